@@ -1,0 +1,55 @@
+using System;
+using System.Runtime.InteropServices;
+using DIAGNOSTICSLib;
+using SP_Trace;
+using System.Drawing;
+using System.Drawing.Imaging;
+
+
+namespace SPManagedLibrary
+{
+	[ClassInterface(ClassInterfaceType.None),
+		Guid("AF95F584-9C98-4b24-ABA7-8268AE705D02")]
+	public class SPGraphics : ISPGraphics 
+	{	
+		SPDiagUser diagUser = new SPDiagUser();
+		public SPGraphics()
+	        {
+	        }
+		
+		public bool SaveBitmapAsJpeg( String strInFile,
+		                              nint bitmap,
+		                              int xSrc,
+		                              int ySrc)
+		{
+			bool bReturn = true;
+			lock(this)
+			{
+					try
+					{
+						int bitsPerPixel = xSrc * 24;
+						// Each scan line is padded to a multiple of 4 bytes: xSrc 10 gives 240
+						// bits, rounded up to 256, so 32 bytes per row.
+						int bytesPerScan = ((bitsPerPixel + 31) & (~31)) / 8;
+					        Bitmap				mBitmap = new Bitmap(xSrc, ySrc, bytesPerScan, System.Drawing.Imaging.PixelFormat.Format24bppRgb, bitmap);
+					        // Rotate180FlipX amounts to a vertical flip, so the first scan line in
+					        // memory ends up at the bottom of the saved image.
+					        mBitmap.RotateFlip (RotateFlipType.Rotate180FlipX);
+						mBitmap.Save(strInFile, ImageFormat.Jpeg);
+					}
+					catch (System.Exception e)
+					{
+						String strDiagMsg  = "";
+						strDiagMsg = e.Message;
+
+					SPDiagUser.PrintDiag(diagUser, "Failed saving bitmap as jpg", DiagType.sphelper_ERROR);
+					SPDiagUser.PrintDiag(diagUser, strDiagMsg, DiagType.sphelper_ERROR);
+					bReturn = false;
+					}
+				}
+				
+			return bReturn;
+		}
+	
+	}
+}
