@@ -1713,7 +1713,7 @@ namespace IxreRix
 					m_cDatabase.Database = SECUREPERFECT;
 					sqlServer = new SQLDMO.SQLServerClass();
 			
-					if(m_cDatabase.ReplicationOption == clsDatabase.replication.GLOBAL_SERVER)
+					if(m_cDatabase.ReplicationOption == clsDatabase.replication.SERVER)
 					{
 						sqlServer.Connect(m_cDatabase.InstanceName, m_cDatabase.UserName, m_cDatabase.Password);
 					}

@@ -421,10 +421,10 @@ namespace IxreRix
 				if (CheckVersion())
 				{
 					
-					// NONE becomes CONVERT_SERVER when this server is a distributor. If the
-					// operator answers Yes, the option stays NONE and the conversion falls to the
-					// default branch.
-					if (m_cDatabase.ReplicationOption == clsDatabase.replication.NONE)
+					// A Global server (SERVER) becomes CONVERT_SERVER when this server is a
+					// distributor. If the operator answers Yes, the option stays SERVER and the
+					// conversion falls to the default branch.
+					if (m_cDatabase.ReplicationOption == clsDatabase.replication.SERVER)
 					{
 						//If connected to the distribution database, this is a Global server
 						if (m_cReplication.IsDistributor(m_cReplication.SqlServer))

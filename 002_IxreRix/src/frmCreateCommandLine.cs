@@ -320,13 +320,13 @@ namespace IxreRix
 			m_cVerification = new DatabaseIntegrity();
 			// Schema validation runs first. Its result event starts the integrity check, so the
 			// integrity check runs only after validation reports no error.
-			m_cVerification.ValidateMessageAlert += new UserMessageEvent(OnVerifyEventNotify);
+			m_cVerification.ValidateMessageAlert += new SPManagedLibrary.UserMessageEvent(OnVerifyEventNotify);
 			m_cVerification.Processing = lblProcessing;
 			m_cVerification.Progress = pbCreateDatabase;
 
 			//Verify the Integrity of the SecurePerfect database
 			m_cIntegrity = new DatabaseIntegrity();
-			m_cIntegrity.MessageAlert += new UserMessageEvent(OnIntegrityEventNotify);
+			m_cIntegrity.MessageAlert += new SPManagedLibrary.UserMessageEvent(OnIntegrityEventNotify);
 			m_cIntegrity.Processing = lblProcessing;
 			m_cIntegrity.Progress = pbCreateDatabase;
 

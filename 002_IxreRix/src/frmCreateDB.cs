@@ -161,7 +161,7 @@ namespace IxreRix
 			try
 			{
 				// Set instance name
-				m_RegKey.SubKey = m_cDatabase.STD_KEY_COMPUTER;
+				m_RegKey.SubKey = clsDatabase.REGISTRY_KEY_DATABASE_COMPUTER_NAME;
                 // Value "1" under the computer key holds the instance name, which is passed
                 // through the instance check before use.
                 m_cDatabase.InstanceName = m_cDatabase.CheckForSPSQLInstanceInKey(m_RegKey.Read("1"));
@@ -171,7 +171,7 @@ namespace IxreRix
 
 
 				// Get scripts path
-				m_RegKey.SubKey = m_cDatabase.STD_KEY_PATHS;
+				m_RegKey.SubKey = clsDatabase.REGISTRY_KEY_CONFIG_PATHS;
 				// The script path value name depends on RequiredVersion, so the version must be
 				// set before this method runs.
 				m_cDatabase.ScriptPath = m_RegKey.Read(m_cDatabase.GetRegistryVersionPath(m_cDatabase.RequiredVersion));
@@ -179,20 +179,20 @@ namespace IxreRix
 
 
 				// Get DLL path
-				m_cDatabase.DLLPath	= m_RegKey.Read(m_cDatabase.STD_VALUE_DLLPATH);
+				m_cDatabase.DLLPath	= m_RegKey.Read("DLL Path");
 				m_cUtility.WriteFile("DLL Path: " + m_cDatabase.DLLPath);
 
 				// Get Database path
-				m_cDatabase.DatabasePath = m_RegKey.Read(m_cDatabase.STD_VALUE_DBPATH);
+				m_cDatabase.DatabasePath = m_RegKey.Read("Database Path");
 				m_cUtility.WriteFile("Database Path: " + m_cDatabase.DatabasePath);
 
 				// Get database log path
-				m_cDatabase.DatabaseLogPath = m_RegKey.Read(m_cDatabase.STD_VALUE_LOGPATH);
+				m_cDatabase.DatabaseLogPath = m_RegKey.Read("Transaction Log Path");
 				m_cUtility.WriteFile("Database Log Path: " + m_cDatabase.DatabaseLogPath);
 			
 				// Get aliasing status
-				m_RegKey.SubKey = m_cDatabase.STD_KEY_CONFIGURATION;
-				m_cDatabase.Alias = m_RegKey.Read(m_cDatabase.STD_VALUE_ALIAS);
+				m_RegKey.SubKey = clsDatabase.REGISTRY_KEY_CONFIG;
+				m_cDatabase.Alias = m_RegKey.Read("Alias");
 				m_cUtility.WriteFile("Aliasing: " + m_cDatabase.Alias);
 			}
 			catch(Exception e)

@@ -43,7 +43,7 @@ namespace SPManagedLibrary
 				SqlDataReader dr = null;
 				string strPCName = SystemInformation.ComputerName;
 				SPDiagUser diagUser = new SPDiagUser();
-				diagUser.Initialize(SP_APP_CMP_ID.SP_ALLAPPS, DiagObjects.sphelper_diagDBAndFile);
+				diagUser.Initialize((int)SP_APP_CMP_ID.SP_ALLAPPS, DiagObjects.sphelper_diagDBAndFile);
 				CDatabase dataBase= new CDatabase("SecurePerfect",diagUser);
 				SqlConnection myConnection = new SqlConnection(dataBase.ConnectString);
 				SqlCommand selectCMD = myConnection.CreateCommand();
@@ -90,7 +90,7 @@ namespace SPManagedLibrary
 				SqlDataReader dr = null;
 				string strPCName = SystemInformation.ComputerName;
 				SPDiagUser diagUser = new SPDiagUser();
-				diagUser.Initialize(SP_APP_CMP_ID.SP_ALLAPPS, DiagObjects.sphelper_diagDBAndFile);
+				diagUser.Initialize((int)SP_APP_CMP_ID.SP_ALLAPPS, DiagObjects.sphelper_diagDBAndFile);
 				CDatabase dataBase= new CDatabase("SecurePerfect",diagUser);
 				SqlConnection myConnection = new SqlConnection(dataBase.ConnectString);
 				SqlCommand selectCMD = myConnection.CreateCommand();
@@ -131,7 +131,7 @@ namespace SPManagedLibrary
 		public static bool LaunchWinHelp(string strHelpFile, string strContextID)
 		{
 			SPDiagUser diagUser = new SPDiagUser();
-			diagUser.Initialize(SP_APP_CMP_ID.SP_ALLAPPS, DiagObjects.sphelper_diagDBAndFile);
+			diagUser.Initialize((int)SP_APP_CMP_ID.SP_ALLAPPS, DiagObjects.sphelper_diagDBAndFile);
 			try
 			{
 				string strRegKey = "SOFTWARE\\GE Lorreria\\Secure Perfect\\Configuration\\Paths";

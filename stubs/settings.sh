@@ -1,0 +1,48 @@
+#!/usr/bin/env bash
+# Settings stand-in: writes the registry values that the product's installer would write on
+# Windows, into Mono's file registry (HKLM lives under /etc/mono/registry/LocalMachine), with
+# paths into this checkout. Settings (environment):
+#   SP_SQL_HOST   the host of the SQL Server stand-in (default: localhost)
+#   SP_STATE_DIR  where databases and logs go (default: <checkout>/run)
+set -euo pipefail
+ROOT=$(cd "$(dirname "$0")/.." && pwd)
+SP_SQL_HOST=${SP_SQL_HOST:-localhost}
+SP_STATE_DIR=${SP_STATE_DIR:-$ROOT/run}
+REGISTRY=${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine
+
+# regkey 'KEY\PATH' name value [name value ...]: writes the string values of one key.
+regkey() {
+	local dir="$REGISTRY/$(printf '%s' "$1" | tr '\\' '/' | tr '[:upper:]' '[:lower:]')"
+	shift
+	mkdir -p "$dir"
+	{
+		echo "<values>"
+		while [ $# -gt 1 ]; do
+			printf '<value name="%s"\ntype="string">%s</value>\n' "$(xmlesc "$1")" "$(xmlesc "$2")"
+			shift 2
+		done
+		echo "</values>"
+	} > "$dir/values.xml"
+}
+xmlesc() { printf '%s' "$1" | sed -e 's/&/\&amp;/g' -e 's/</\&lt;/g' -e 's/>/\&gt;/g' -e 's/"/\&quot;/g'; }
+
+mkdir -p "$SP_STATE_DIR/data" "$SP_STATE_DIR/logs"
+SCRIPTS="$ROOT/002_IxreRix/Database"
+PRODUCT='SOFTWARE\GE Lorreria\Secure Perfect'
+
+regkey "$PRODUCT\\Database\\ComputersName" 1 "$SP_SQL_HOST\\SPSQL"
+regkey "$PRODUCT\\Configuration" Alias 0
+regkey "$PRODUCT\\Configuration\\Paths" \
+	"Script Path" "$SCRIPTS/Scripts30" \
+	"Script31 Path" "$SCRIPTS/Scripts31" \
+	"Script40Path" "$SCRIPTS/Scripts40" \
+	"Script50Path" "$SCRIPTS/Scripts50" \
+	"Script60Path" "$SCRIPTS/Scripts60" \
+	"Script61Path" "$SCRIPTS/Scripts61" \
+	"Script611Path" "$SCRIPTS/Scripts611" \
+	"DLL Path" "$SP_STATE_DIR/dll/" \
+	"Database Path" "$SP_STATE_DIR/data" \
+	"Transaction Log Path" "$SP_STATE_DIR/data" \
+	"Main Path" "$ROOT/001_DatabaseIntegrity/" \
+	"DiagnosticLog" "$SP_STATE_DIR/logs"
+echo "Settings written under $REGISTRY for the SQL Server at $SP_SQL_HOST\\SPSQL."
