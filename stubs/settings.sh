@@ -1,12 +1,19 @@
 #!/usr/bin/env bash
 # Settings stand-in: writes the registry values that the product's installer would write on
 # Windows, into Mono's file registry (HKLM lives under /etc/mono/registry/LocalMachine), with
-# paths into this checkout. Settings (environment):
-#   SP_SQL_HOST   the host of the SQL Server stand-in (default: localhost)
-#   SP_STATE_DIR  where databases and logs go (default: <checkout>/run)
+# paths into this checkout, then (re)starts the SQL Server stand-in (stubs/SqlServer) unless
+# --no-server is given. Settings (environment):
+#   SP_SQL_HOST     the host name the programs use for the SQL Server (default: localhost)
+#   SP_SQL_ADDRESS  the loopback address the stand-in listens on (default: 127.0.0.1)
+#   SP_SQL_PORT     its TCP port (default: 14330); UDP 1434 answers instance lookups
+#   SP_SA_PASSWORD  sa's password (default: the password the programs' code starts with)
+#   SP_STATE_DIR    where databases and logs go (default: <checkout>/run)
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 SP_SQL_HOST=${SP_SQL_HOST:-localhost}
+SP_SQL_ADDRESS=${SP_SQL_ADDRESS:-127.0.0.1}
+SP_SQL_PORT=${SP_SQL_PORT:-14330}
+SP_SA_PASSWORD=${SP_SA_PASSWORD:-<DB_PASSWORD>}
 SP_STATE_DIR=${SP_STATE_DIR:-$ROOT/run}
 REGISTRY=${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine
 
@@ -31,6 +38,7 @@ SCRIPTS="$ROOT/002_IxreRix/Database"
 PRODUCT='SOFTWARE\GE Lorreria\Secure Perfect'
 
 regkey "$PRODUCT\\Database\\ComputersName" 1 "$SP_SQL_HOST\\SPSQL"
+regkey "$PRODUCT\\Database" DefaultUser sa DefaultUserPassword "$SP_SA_PASSWORD"
 regkey "$PRODUCT\\Configuration" Alias 0
 regkey "$PRODUCT\\Configuration\\Paths" \
 	"Script Path" "$SCRIPTS/Scripts30" \
@@ -46,3 +54,20 @@ regkey "$PRODUCT\\Configuration\\Paths" \
 	"Main Path" "$ROOT/001_DatabaseIntegrity/" \
 	"DiagnosticLog" "$SP_STATE_DIR/logs"
 echo "Settings written under $REGISTRY for the SQL Server at $SP_SQL_HOST\\SPSQL."
+
+if [ "${1:-}" != "--no-server" ]; then
+	PID_FILE="$SP_STATE_DIR/sqlserver.pid"
+	if [ -f "$PID_FILE" ] && kill -0 "$(cat "$PID_FILE")" 2>/dev/null; then
+		kill "$(cat "$PID_FILE")"
+		sleep 1
+	fi
+	nohup mono "$ROOT/stubs/SqlServer/bin/Debug/SqlServer.exe" --address "$SP_SQL_ADDRESS" --port "$SP_SQL_PORT" \
+		--instance SPSQL --data "$SP_STATE_DIR/sqlserver" --sa-password "$SP_SA_PASSWORD" \
+		> "$SP_STATE_DIR/logs/sqlserver.log" 2>&1 &
+	echo $! > "$PID_FILE"
+	for _ in $(seq 1 50); do
+		grep -q listening "$SP_STATE_DIR/logs/sqlserver.log" && break
+		sleep 0.2
+	done
+	cat "$SP_STATE_DIR/logs/sqlserver.log"
+fi

@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Windows.Forms;
 using IxreRix;
 using Xunit;
@@ -9,29 +8,19 @@ namespace Tests
 	/// <summary>
 	/// P1: the edition page that frmMain.Main opens.
 	/// </summary>
+	[Collection("Machine")]
 	public class EditionPageTests
 	{
-		private static T Field<T>(object oForm, string strName)
-		{
-			Type type = oForm.GetType();
-			while (type.GetField(strName, BindingFlags.Instance | BindingFlags.NonPublic) == null)
-			{
-				type = type.BaseType;
-			}
-			return (T)type.GetField(strName, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(oForm);
-		}
-
 		/// <summary>
 		/// Shows the edition page, picks an edition and clicks Next; returns the page Next shows.
 		/// </summary>
 		private static Form NextPage(int nEdition)
 		{
-			string strState = Settings.StateDir;
 			frmMain page = new frmMain(new string[] { "IxreRix.exe" });
 			page.Show();
-			Field<ComboBox>(page, "cboSelectEdition").SelectedIndex = nEdition;
-			Field<Button>(page, "btnNext").PerformClick();
-			Form next = Field<Form>(page, "frmNextForm");
+			Forms.Field<ComboBox>(page, "cboSelectEdition").SelectedIndex = nEdition;
+			Forms.Field<Button>(page, "btnNext").PerformClick();
+			Form next = Forms.Field<Form>(page, "frmNextForm");
 			Assert.False(page.Visible);
 			Assert.True(next.Visible);
 			next.Close();
@@ -42,7 +31,7 @@ namespace Tests
 		public void ListsTheFourEditionsWithProfessionalChosen()
 		{
 			frmMain page = new frmMain(new string[] { "IxreRix.exe" });
-			ComboBox editions = Field<ComboBox>(page, "cboSelectEdition");
+			ComboBox editions = Forms.Field<ComboBox>(page, "cboSelectEdition");
 
 			Assert.Equal(new object[] { "eZ Edition", "Professional Edition", "Enterprise Edition", "Global Edition" },
 				new System.Collections.ArrayList(editions.Items).ToArray());

@@ -1,0 +1,91 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+	/// <summary>
+	/// Every test runs in this collection, so that the settings are written before anything in
+	/// the process reads the registry (Mono keeps what it has read).
+	/// </summary>
+	[CollectionDefinition("Machine")]
+	public class MachineCollection : ICollectionFixture<MachineFixture>
+	{
+	}
+
+	public class MachineFixture
+	{
+		public MachineFixture()
+		{
+			Assert.NotNull(StandIn.StateDir);
+		}
+	}
+
+	/// <summary>
+	/// The machine the tests run on: the settings script's registry values, with its state in a
+	/// fresh folder, and the SQL Server stand-in in this process on a loopback address of its own.
+	/// </summary>
+	public static class StandIn
+	{
+		public const string SaPassword = "stand-in-sa";
+		private static readonly object m_oLock = new object();
+		private static string m_strStateDir;
+		private static SqlServerStandIn.Server m_server;
+
+		/// <summary>The loopback address the tests' server listens on (setting SP_TEST_SQL_ADDRESS).</summary>
+		public static string Address
+		{
+			get { return Environment.GetEnvironmentVariable("SP_TEST_SQL_ADDRESS") ?? "127.0.0.2"; }
+		}
+
+		public static string Instance
+		{
+			get { return Address + "\\SPSQL"; }
+		}
+
+		public static string Root
+		{
+			get
+			{
+				string strDir = AppDomain.CurrentDomain.BaseDirectory;
+				while (!File.Exists(Path.Combine(strDir, "SecurePerfectDatabase.sln")))
+				{
+					strDir = Path.GetDirectoryName(strDir.TrimEnd('/'));
+				}
+				return strDir;
+			}
+		}
+
+		/// <summary>The folder the settings put the databases and logs in; starts everything once.</summary>
+		public static string StateDir
+		{
+			get
+			{
+				lock (m_oLock)
+				{
+					if (m_strStateDir == null)
+					{
+						string strDir = Path.Combine(Path.GetTempPath(), "sp-tests-" + Guid.NewGuid().ToString("N"));
+						ProcessStartInfo info = new ProcessStartInfo("bash", "\"" + Path.Combine(Root, "stubs/settings.sh") + "\" --no-server");
+						info.UseShellExecute = false;
+						info.EnvironmentVariables["SP_STATE_DIR"] = strDir;
+						info.EnvironmentVariables["SP_SQL_HOST"] = Address;
+						info.EnvironmentVariables["SP_SA_PASSWORD"] = SaPassword;
+						using (Process process = Process.Start(info))
+						{
+							process.WaitForExit();
+							Assert.Equal(0, process.ExitCode);
+						}
+						m_server = new SqlServerStandIn.Server(Address, 0, "SPSQL", Path.Combine(strDir, "sqlserver"), SaPassword);
+						m_server.Start();
+						m_strStateDir = strDir;
+					}
+					return m_strStateDir;
+				}
+			}
+		}
+	}
+}
