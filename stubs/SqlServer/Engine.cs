@@ -80,6 +80,18 @@ namespace SqlServerStandIn
 				}
 				Run(connection, "INSERT OR REPLACE INTO syslogins (name, password, dbname) VALUES ('sa', @p0, 'master')", strSaPassword);
 			}
+			if (isNew)
+			{
+				// msdb keeps the agent's replication profiles.
+				CreateDatabase("msdb", null, null);
+				using (SqliteConnection msdb = Open(DatabaseFile("msdb")))
+				{
+					Run(msdb,
+						"CREATE TABLE MSagent_profiles (profile_id INTEGER PRIMARY KEY, profile_name TEXT COLLATE SQLCI NOT NULL, agent_type INTEGER NOT NULL, type INTEGER NOT NULL, description TEXT, def_profile INTEGER NOT NULL);" +
+						"CREATE TABLE MSagent_parameters (profile_id INTEGER NOT NULL, parameter_name TEXT COLLATE SQLCI NOT NULL, value TEXT, PRIMARY KEY (profile_id, parameter_name));" +
+						"INSERT INTO sysobjects (name, xtype, crdate) VALUES ('MSagent_profiles', 'S', getdate()), ('MSagent_parameters', 'S', getdate());");
+				}
+			}
 		}
 
 		public string ServerName { get; private set; }

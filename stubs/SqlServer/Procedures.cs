@@ -23,6 +23,10 @@ namespace SqlServerStandIn
 			{ "sp_addrolemember", (e, a) => e.AddRoleMember(a) },
 			{ "sp_fkeys", (e, a) => e.ForeignKeys(a) },
 			{ "xp_servicecontrol", (e, a) => e.ServiceControl(a) },
+			{ "sp_add_agent_profile", (e, a) => e.AddAgentProfile(a) },
+			{ "sp_change_agent_parameter", (e, a) => e.ChangeAgentParameter(a) },
+			{ "sp_removedbreplication", (e, a) => e.RemoveDatabaseReplication(a) },
+			{ "sp_adjustpublisheridentityrange", (e, a) => e.AdjustPublisherIdentityRange(a) },
 		};
 
 		#region EXEC
@@ -502,6 +506,124 @@ namespace SqlServerStandIn
 				rows.Add(message);
 				rows.Send(new[] { "Current Service State" }, m_results);
 			}
+			return 0;
+		}
+
+		#endregion
+
+		#region Replication
+
+		/// <summary>The merge replication tables a publishing or subscribing database holds.</summary>
+		internal static readonly string[] ReplicationTables =
+		{
+			"sysmergepublications", "sysmergearticles", "sysmergesubscriptions", "MSmerge_contents", "MSmerge_tombstone",
+			"MSmerge_genhistory", "MSmerge_replinfo", "MSrepl_identity_range",
+		};
+
+		private SqliteConnection OpenMsdb()
+		{
+			return Engine.Open(m_engine.DatabaseFile("msdb"));
+		}
+
+		/// <summary>sp_add_agent_profile: a new agent profile in msdb, its id as @profile_id.</summary>
+		private int AddAgentProfile(List<Parameter> arguments)
+		{
+			string name = StringArg(arguments, 1, "@profile_name");
+			long agentType = Convert.ToInt64(Arg(arguments, 2, "@agent_type"), CultureInfo.InvariantCulture);
+			long profileType = Convert.ToInt64(Arg(arguments, 3, "@profile_type", false) ?? 1L, CultureInfo.InvariantCulture);
+			string description = StringArg(arguments, 4, "@description", false);
+			bool isDefault = Convert.ToInt64(Arg(arguments, 5, "@default", false) ?? 0L, CultureInfo.InvariantCulture) != 0;
+			long id;
+			using (SqliteConnection msdb = OpenMsdb())
+			{
+				if (Engine.Scalar(msdb, "SELECT profile_id FROM MSagent_profiles WHERE profile_name = @p0 AND agent_type = @p1", name, agentType) != null)
+				{
+					throw new SqlError(20636, 16, "The profile name '" + name + "' already exists for the specified agent type.");
+				}
+				if (isDefault)
+				{
+					Engine.Run(msdb, "UPDATE MSagent_profiles SET def_profile = 0 WHERE agent_type = @p0", agentType);
+				}
+				Engine.Run(msdb, "INSERT INTO MSagent_profiles (profile_name, agent_type, type, description, def_profile) VALUES (@p0, @p1, @p2, @p3, @p4)",
+					name, agentType, profileType, description, isDefault ? 1L : 0L);
+				id = Convert.ToInt64(Engine.Scalar(msdb, "SELECT last_insert_rowid()"));
+			}
+			Parameter output = arguments.FirstOrDefault(a => string.Equals(a.Name, "@profile_id", StringComparison.OrdinalIgnoreCase)) ??
+				(arguments.Count > 0 && arguments[0].Name == null ? arguments[0] : null);
+			if (output != null)
+			{
+				output.Value = id;
+			}
+			m_results.Done(0, false);
+			return 0;
+		}
+
+		private int ChangeAgentParameter(List<Parameter> arguments)
+		{
+			long id = Convert.ToInt64(Arg(arguments, 0, "@profile_id"), CultureInfo.InvariantCulture);
+			string name = StringArg(arguments, 1, "@parameter_name");
+			string value = StringArg(arguments, 2, "@parameter_value");
+			using (SqliteConnection msdb = OpenMsdb())
+			{
+				if (Engine.Scalar(msdb, "SELECT profile_id FROM MSagent_profiles WHERE profile_id = @p0", id) == null)
+				{
+					throw new SqlError(20066, 16, "Profile not valid.");
+				}
+				Engine.Run(msdb, "INSERT OR REPLACE INTO MSagent_parameters (profile_id, parameter_name, value) VALUES (@p0, @p1, @p2)", id, name, value);
+			}
+			m_results.Done(0, false);
+			return 0;
+		}
+
+		/// <summary>sp_removedbreplication: drops every merge replication table of a database.</summary>
+		private int RemoveDatabaseReplication(List<Parameter> arguments)
+		{
+			string database = StringArg(arguments, 0, "@dbname");
+			string saved = m_state.Database;
+			m_state.Database = m_engine.DatabaseName(database) ?? throw new SqlError(15010, 16, "The database '" + database + "' does not exist. Supply a valid database name.");
+			try
+			{
+				foreach (string table in ReplicationTables)
+				{
+					if (ObjectId(table, "U", "S") != 0)
+					{
+						Engine.Run(Connection, "DROP TABLE " + Translator.Quote(table));
+						RemoveObject(ObjectId(table, "U", "S"));
+					}
+				}
+			}
+			finally
+			{
+				m_state.Database = saved;
+			}
+			m_results.Done(0, false);
+			return 0;
+		}
+
+		/// <summary>
+		/// sp_adjustpublisheridentityrange: a table whose identity range is used up past its
+		/// threshold gets the next range.
+		/// </summary>
+		private int AdjustPublisherIdentityRange(List<Parameter> arguments)
+		{
+			string table = Translator.ObjectName(StringArg(arguments, 1, "@table_name"));
+			List<object[]> range = ObjectId("MSrepl_identity_range", "U", "S") == 0 ? new List<object[]>() :
+				Engine.Rows(Connection, "SELECT next_seed, pub_range, threshold, max_used FROM MSrepl_identity_range WHERE tablename = @p0", table);
+			if (range.Count == 0)
+			{
+				throw new SqlError(21195, 16, "Table '" + table + "' is not published with automatic identity range management.");
+			}
+			long nextSeed = Convert.ToInt64(range[0][0]);
+			long publisherRange = Convert.ToInt64(range[0][1]);
+			long threshold = Convert.ToInt64(range[0][2]);
+			long current = Convert.ToInt64(Engine.Scalar(Connection, "SELECT ifnull(current, seed - incr) FROM __identity WHERE tbl = @p0", table) ?? 0L);
+			long rangeStart = nextSeed - publisherRange;
+			if (current - rangeStart >= publisherRange * threshold / 100)
+			{
+				Engine.Run(Connection, "UPDATE __identity SET current = @p1 - 1 WHERE tbl = @p0", table, nextSeed);
+				Engine.Run(Connection, "UPDATE MSrepl_identity_range SET next_seed = next_seed + pub_range, max_used = @p1 + pub_range - 1 WHERE tablename = @p0", table, nextSeed);
+			}
+			m_results.Done(0, false);
 			return 0;
 		}
 
