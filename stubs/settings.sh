@@ -51,7 +51,7 @@ regkey "$PRODUCT\\Configuration\\Paths" \
 	"DLL Path" "$SP_STATE_DIR/dll/" \
 	"Database Path" "$SP_STATE_DIR/data" \
 	"Transaction Log Path" "$SP_STATE_DIR/data" \
-	"Main Path" "$ROOT/001_DatabaseIntegrity/" \
+	"Main Path" "$ROOT/001_DatabaseIntegrity/DatabaseIntegrity/CopyXMLSchema/" \
 	"DiagnosticLog" "$SP_STATE_DIR/logs"
 echo "Settings written under $REGISTRY for the SQL Server at $SP_SQL_HOST\\SPSQL."
 

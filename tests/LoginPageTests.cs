@@ -14,16 +14,12 @@ namespace Tests
 		/// <summary>Sets the SecurePerfect database's version through clsBase, as the wizard runs SQL.</summary>
 		private static void SetVersion(string strVersion)
 		{
-			clsDatabase database = new clsDatabase();
-			database.InstanceName = StandIn.Instance;
-			database.Password = StandIn.SaPassword;
-			database.Database = "master";
-			clsBase cBase = new clsBase();
-			cBase.Database = database;
-			cBase.Progress = new ProgressBar();
-			Assert.True(cBase.ExecuteQuery("IF NOT EXISTS (SELECT * FROM sysdatabases WHERE name = 'SecurePerfect') CREATE DATABASE SecurePerfect"));
-			Assert.True(cBase.ExecuteQuery("USE SecurePerfect IF NOT EXISTS (SELECT * FROM sysobjects WHERE name = 'VersionTable') " +
+			Assert.True(StandIn.Sql("IF NOT EXISTS (SELECT * FROM sysdatabases WHERE name = 'SecurePerfect') CREATE DATABASE SecurePerfect"));
+			Assert.True(StandIn.Sql("USE SecurePerfect IF NOT EXISTS (SELECT * FROM sysobjects WHERE name = 'VersionTable') " +
 				"CREATE TABLE VersionTable (Version nvarchar(10) NOT NULL) DELETE FROM VersionTable INSERT INTO VersionTable (Version) VALUES ('" + strVersion + "')"));
+			clsBase cBase = new clsBase();
+			cBase.Database = StandIn.Login();
+			cBase.Progress = new ProgressBar();
 			Assert.Equal(strVersion, cBase.ReturnExecuteQuery("SELECT Version FROM SecurePerfect..VersionTable"));
 		}
 

@@ -59,6 +59,25 @@ namespace Tests
 			}
 		}
 
+		/// <summary>A connection's settings as the wizard keeps them, for sa on the tests' server.</summary>
+		public static IxreRix.clsDatabase Login()
+		{
+			IxreRix.clsDatabase database = new IxreRix.clsDatabase();
+			database.InstanceName = Instance;
+			database.Password = SaPassword;
+			database.Database = "master";
+			return database;
+		}
+
+		/// <summary>Runs T-SQL on the server through the wizard's clsBase; false when it fails.</summary>
+		public static bool Sql(string strSql)
+		{
+			IxreRix.clsBase cBase = new IxreRix.clsBase();
+			cBase.Database = Login();
+			cBase.Progress = new System.Windows.Forms.ProgressBar();
+			return cBase.ExecuteQuery(strSql);
+		}
+
 		/// <summary>The folder the settings put the databases and logs in; starts everything once.</summary>
 		public static string StateDir
 		{

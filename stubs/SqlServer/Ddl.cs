@@ -18,6 +18,8 @@ namespace SqlServerStandIn
 			"char", "varchar", "nchar", "nvarchar", "text", "ntext", "sysname",
 		};
 
+		private int m_nGeneratedNames;
+
 		private static readonly HashSet<string> m_constraintStarts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 		{
 			"CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK",
@@ -126,9 +128,12 @@ namespace SqlServerStandIn
 			string identity = null;
 			long seed = 1, increment = 1;
 			List<string> items = new List<string>();
+			List<string> clustered = new List<string>();
+			List<Token> named = new List<Token>();
 			foreach (Tuple<int, int> item in Translator.Arguments(tokens, open, close))
 			{
-				List<Token> definition = tokens.GetRange(item.Item1, item.Item2 - item.Item1);
+				List<Token> definition = NameConstraints(tokens.GetRange(item.Item1, item.Item2 - item.Item1), table, clustered);
+				named.AddRange(definition);
 				long[] identityValues;
 				List<Token> clean = CleanDefinition(definition, out identityValues);
 				if (identityValues != null)
@@ -150,11 +155,56 @@ namespace SqlServerStandIn
 				RemoveObject(id);
 				throw Map(e);
 			}
-			AddConstraintObjects(tokens.GetRange(open, close - open), id);
+			AddConstraintObjects(named, id);
+			AddClustered(table, clustered);
 			if (identity != null)
 			{
 				AddIdentity(table, identity, seed, increment);
 			}
+		}
+
+		private void AddClustered(string strTable, IEnumerable<string> names)
+		{
+			foreach (string name in names)
+			{
+				Engine.Run(Connection, "INSERT OR REPLACE INTO __clustered (tbl, name) VALUES (@p0, @p1)", strTable, name);
+			}
+		}
+
+		/// <summary>
+		/// Gives every unnamed constraint of a definition the name SQL Server would make for it
+		/// (PK__table__id), and notes the clustered keys.
+		/// </summary>
+		private List<Token> NameConstraints(List<Token> definition, string strTable, List<string> clustered)
+		{
+			List<Token> named = new List<Token>();
+			bool foreign = false;
+			long next = Convert.ToInt64(Engine.Scalar(Connection, "SELECT ifnull(max(id), 0) + 1 FROM sysobjects")) + m_nGeneratedNames;
+			string column = m_constraintStarts.Contains(definition[0].Text) ? null : Engine.CleanName(definition[0].Value);
+			for (int i = 0; i < definition.Count; i++)
+			{
+				Token token = definition[i];
+				string prefix = token.Is("PRIMARY") ? "PK" : token.Is("UNIQUE") ? "UQ" : token.Is("FOREIGN") || (token.Is("REFERENCES") && !foreign) ? "FK" :
+					token.Is("CHECK") ? "CK" : token.Is("DEFAULT") && column != null ? "DF" : null;
+				bool hasName = named.Count >= 2 && named[named.Count - 2].Is("CONSTRAINT");
+				string name = hasName ? Engine.CleanName(named[named.Count - 1].Value) : null;
+				if (prefix != null && !hasName)
+				{
+					name = prefix + "__" + strTable + "__" + (prefix == "DF" ? column + "__" : "") + (next++).ToString("X8");
+					m_nGeneratedNames++;
+					named.Add(new Token { Kind = TokenKind.Word, Text = "CONSTRAINT", Value = "CONSTRAINT" });
+					named.Add(new Token { Kind = TokenKind.Name, Text = "[" + name + "]", Value = name });
+				}
+				if (token.Is("FOREIGN")) foreign = true;
+				if (token.Is("PRIMARY") || token.Is("UNIQUE"))
+				{
+					int after = i + (token.Is("PRIMARY") ? 2 : 1);
+					bool isClustered = after < definition.Count ? definition[after].Is("CLUSTERED") || (token.Is("PRIMARY") && !definition[after].Is("NONCLUSTERED")) : token.Is("PRIMARY");
+					if (isClustered) clustered.Add(name);
+				}
+				named.Add(token);
+			}
+			return named;
 		}
 
 		/// <summary>Registers the named constraints of a definition in sysobjects.</summary>
@@ -259,6 +309,11 @@ namespace SqlServerStandIn
 					}
 				}
 			}
+			if (clean.Count > 1 && !m_constraintStarts.Contains(clean[0].Text) && clean[1].Kind == TokenKind.Name)
+			{
+				// [int]: a type name written as a name.
+				clean[1] = new Token { Kind = TokenKind.Word, Text = clean[1].Value, Value = clean[1].Value, Position = clean[1].Position };
+			}
 			if (!hasCollate && clean.Count > 1 && !m_constraintStarts.Contains(clean[0].Text) && m_textTypes.Contains(clean[1].Value))
 			{
 				int insert = 2;
@@ -275,6 +330,7 @@ namespace SqlServerStandIn
 		private void CreateIndex(List<Token> tokens, int nKind)
 		{
 			bool unique = tokens.Take(nKind).Any(t => t.Is("UNIQUE"));
+			bool clustered = tokens.Take(nKind).Any(t => t.Is("CLUSTERED"));
 			string index = Engine.CleanName(tokens[nKind + 1].Value);
 			string table;
 			int open = ObjectName(tokens, nKind + 3, out table);
@@ -289,6 +345,7 @@ namespace SqlServerStandIn
 			{
 				Engine.Run(Connection, "CREATE " + (unique ? "UNIQUE " : "") + "INDEX " + Translator.Quote(table + "." + index) + " ON " +
 					Translator.Quote(table) + " (" + columns + ")");
+				if (clustered) AddClustered(table, new[] { index });
 			}
 			catch (SqliteException e)
 			{
@@ -436,6 +493,7 @@ namespace SqlServerStandIn
 			}
 			RemoveObject(id);
 			Engine.Run(Connection, "DELETE FROM __identity WHERE tbl = @p0", strName);
+			Engine.Run(Connection, "DELETE FROM __clustered WHERE tbl = @p0", strName);
 		}
 
 		#endregion
@@ -504,10 +562,28 @@ namespace SqlServerStandIn
 			if (verb.Is("ADD"))
 			{
 				List<List<Token>> added = new List<List<Token>>();
+				List<string> clustered = new List<string>();
+				List<Token> named = new List<Token>();
 				foreach (Tuple<int, int> item in Translator.Arguments(tokens, i, tokens.Count))
 				{
 					long[] identity;
-					List<Token> definition = tokens.GetRange(item.Item1, item.Item2 - item.Item1);
+					List<Token> definition = NameConstraints(tokens.GetRange(item.Item1, item.Item2 - item.Item1), table, clustered);
+					named.AddRange(definition);
+					int forColumn = definition.FindIndex(t => t.Is("FOR"));
+					if (definition[0].Is("CONSTRAINT") && definition[2].Is("DEFAULT") && forColumn > 0)
+					{
+						// ADD CONSTRAINT name DEFAULT value FOR column: the column gets the default.
+						string target = Engine.CleanName(definition[forColumn + 1].Value);
+						List<Token> constraint = Lexer.Tokenize(m_translator.Translate(definition, 0, forColumn));
+						Rebuild(table, items =>
+						{
+							List<Token> column = items.FirstOrDefault(x => IsColumn(x, target));
+							if (column == null) throw new SqlError(1752, 16, "Column '" + target + "' in table '" + table + "' is invalid for creating a default constraint.");
+							if (column.Any(t => t.Is("DEFAULT"))) throw new SqlError(1781, 16, "Column already has a DEFAULT bound to it.");
+							column.AddRange(constraint);
+						}, check);
+						continue;
+					}
 					List<Token> clean = CleanDefinition(definition, out identity);
 					added.Add(Lexer.Tokenize(m_translator.Translate(clean)));
 					if (identity != null)
@@ -521,7 +597,8 @@ namespace SqlServerStandIn
 				{
 					Rebuild(table, items => items.AddRange(added), check);
 				}
-				AddConstraintObjects(tokens.Skip(i).ToList(), ObjectId(table, "U"));
+				AddConstraintObjects(named, ObjectId(table, "U"));
+				AddClustered(table, clustered);
 			}
 			else if (verb.Is("DROP"))
 			{
@@ -548,6 +625,7 @@ namespace SqlServerStandIn
 					}, check);
 					long id = ObjectId(constraint, "PK", "UQ", "F", "C", "D");
 					if (id != 0) RemoveObject(id);
+					Engine.Run(Connection, "DELETE FROM __clustered WHERE tbl = @p0 AND name = @p1", table, constraint);
 				}
 			}
 			else if (verb.Is("ALTER") && tokens[i + 1].Is("COLUMN"))

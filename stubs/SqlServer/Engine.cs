@@ -46,6 +46,8 @@ namespace SqlServerStandIn
 	{
 		public string Login;
 		public string Database;
+		/// <summary>The database the login opened, which a reset goes back to.</summary>
+		public string InitialDatabase;
 		public string IdentityInsertTable;
 		public object LastIdentity;
 		public long LastRowCount;
@@ -198,6 +200,7 @@ namespace SqlServerStandIn
 				"CREATE TABLE sysusers (uid INTEGER PRIMARY KEY, name TEXT COLLATE SQLCI NOT NULL, islogin INTEGER, issqlrole INTEGER);" +
 				"CREATE TABLE sysmembers (memberuid INTEGER NOT NULL, groupuid INTEGER NOT NULL);" +
 				"CREATE VIEW __objtypes AS SELECT id AS __objid, name AS __objname, xtype AS __xtype FROM sysobjects;" +
+				"CREATE TABLE __clustered (tbl TEXT COLLATE SQLCI, name TEXT COLLATE SQLCI, PRIMARY KEY (tbl, name));" +
 				"CREATE TABLE __identity (tbl TEXT COLLATE SQLCI PRIMARY KEY, col TEXT COLLATE SQLCI, seed INTEGER, incr INTEGER, current INTEGER);" +
 				"INSERT INTO sysusers VALUES (0, 'public', 0, 1), (1, 'dbo', 1, 0), (16384, 'db_owner', 0, 1), (16385, 'db_accessadmin', 0, 1)," +
 				" (16386, 'db_securityadmin', 0, 1), (16387, 'db_ddladmin', 0, 1), (16389, 'db_backupoperator', 0, 1), (16390, 'db_datareader', 0, 1)," +
@@ -336,7 +339,7 @@ namespace SqlServerStandIn
 				{
 					throw new SqlError(4060, 11, "Cannot open database \"" + strName + "\" requested by the login. The login failed.");
 				}
-				return new SessionState { Login = (string)rows[0][0], Database = strActual };
+				return new SessionState { Login = (string)rows[0][0], Database = strActual, InitialDatabase = strActual };
 			}
 		}
 

@@ -22,11 +22,19 @@ namespace SqlServerStandIn
 			{ "sp_grantdbaccess", (e, a) => e.GrantDatabaseAccess(a) },
 			{ "sp_addrolemember", (e, a) => e.AddRoleMember(a) },
 			{ "sp_fkeys", (e, a) => e.ForeignKeys(a) },
+			{ "sp_help", (e, a) => e.Help(a) },
 			{ "xp_servicecontrol", (e, a) => e.ServiceControl(a) },
 			{ "sp_add_agent_profile", (e, a) => e.AddAgentProfile(a) },
 			{ "sp_change_agent_parameter", (e, a) => e.ChangeAgentParameter(a) },
 			{ "sp_removedbreplication", (e, a) => e.RemoveDatabaseReplication(a) },
 			{ "sp_adjustpublisheridentityrange", (e, a) => e.AdjustPublisherIdentityRange(a) },
+			{ "sp_get_distributor", (e, a) => e.GetDistributor() },
+			{ "sp_helpdistributiondb", (e, a) => e.HelpDistributionDatabase(a) },
+			{ "sp_rename", (e, a) => e.Rename(a) },
+			{ "sp_adddistributor", (e, a) => e.AddDistributor(a) },
+			{ "sp_adddistributiondb", (e, a) => e.AddDistributionDatabase(a) },
+			{ "sp_adddistpublisher", (e, a) => e.AddDistributionPublisher(a) },
+			{ "sp_dropdistributor", (e, a) => e.DropDistributor() },
 		};
 
 		#region EXEC
@@ -523,6 +531,182 @@ namespace SqlServerStandIn
 		private SqliteConnection OpenMsdb()
 		{
 			return Engine.Open(m_engine.DatabaseFile("msdb"));
+		}
+
+		/// <summary>The distributor's catalog: master knows the distributor, msdb its databases and publishers.</summary>
+		private void DistributorCatalog(SqliteConnection master, SqliteConnection msdb)
+		{
+			Engine.Run(master, "CREATE TABLE IF NOT EXISTS sysdistributor (name TEXT COLLATE SQLCI PRIMARY KEY, password TEXT)");
+			Engine.Run(msdb, "CREATE TABLE IF NOT EXISTS MSdistributiondbs (name TEXT COLLATE SQLCI PRIMARY KEY, min_distretention INTEGER, max_distretention INTEGER, history_retention INTEGER, data_folder TEXT, log_folder TEXT)");
+			Engine.Run(msdb, "CREATE TABLE IF NOT EXISTS MSdistpublishers (name TEXT COLLATE SQLCI PRIMARY KEY, distribution_db TEXT COLLATE SQLCI, working_directory TEXT, security_mode INTEGER, login TEXT, password TEXT, active INTEGER)");
+		}
+
+		/// <summary>sp_get_distributor: whether this server has a distributor, and its state.</summary>
+		private int GetDistributor()
+		{
+			using (SqliteConnection master = m_engine.OpenMaster())
+			using (SqliteConnection msdb = OpenMsdb())
+			{
+				DistributorCatalog(master, msdb);
+				string distributor = (string)Engine.Scalar(master, "SELECT name FROM sysdistributor");
+				bool databases = Convert.ToInt64(Engine.Scalar(msdb, "SELECT count(*) FROM MSdistributiondbs")) > 0;
+				long publishers = Convert.ToInt64(Engine.Scalar(msdb, "SELECT count(*) FROM MSdistpublishers WHERE name = @p0", m_engine.ServerName));
+				long remote = Convert.ToInt64(Engine.Scalar(msdb, "SELECT count(*) FROM MSdistpublishers WHERE name <> @p0", m_engine.ServerName));
+				DataRows rows = new DataRows();
+				rows.Add(distributor != null, distributor, databases, publishers > 0, remote > 0);
+				rows.Send(new[] { "installed", "distribution server", "distribution db installed", "is distribution publisher", "has remote distribution publisher" }, m_results);
+			}
+			return 0;
+		}
+
+		/// <summary>sp_adddistributor @distributor, @password: this server gets its distributor.</summary>
+		private int AddDistributor(List<Parameter> arguments)
+		{
+			string distributor = StringArg(arguments, 0, "@distributor");
+			string password = StringArg(arguments, 1, "@password", false);
+			using (SqliteConnection master = m_engine.OpenMaster())
+			using (SqliteConnection msdb = OpenMsdb())
+			{
+				DistributorCatalog(master, msdb);
+				if (Engine.Scalar(master, "SELECT name FROM sysdistributor") != null)
+				{
+					throw new SqlError(14099, 16, "The server '" + distributor + "' is already defined as a Distributor.");
+				}
+				Engine.Run(master, "INSERT INTO sysdistributor (name, password) VALUES (@p0, @p1)", distributor, password);
+			}
+			m_results.Done(0, false);
+			return 0;
+		}
+
+		private void RequireDistributor(SqliteConnection master)
+		{
+			if (Engine.Scalar(master, "SELECT name FROM sysdistributor") == null)
+			{
+				throw new SqlError(14071, 16, "Could not find the Distributor or the distribution database for the local server. The Distributor may not be installed, or the local server may not be configured as a Publisher at the Distributor.");
+			}
+		}
+
+		/// <summary>sp_adddistributiondb @database [, @data_folder, …, @log_folder, …]: a new distribution database.</summary>
+		private int AddDistributionDatabase(List<Parameter> arguments)
+		{
+			string database = StringArg(arguments, 0, "@database");
+			string dataFolder = StringArg(arguments, 1, "@data_folder", false);
+			string logFolder = StringArg(arguments, 4, "@log_folder", false);
+			using (SqliteConnection master = m_engine.OpenMaster())
+			using (SqliteConnection msdb = OpenMsdb())
+			{
+				DistributorCatalog(master, msdb);
+				RequireDistributor(master);
+				m_engine.CreateDatabase(database, dataFolder == null ? null : dataFolder + "/" + database + ".MDF", logFolder == null ? null : logFolder + "/" + database + ".LDF");
+				Engine.Run(msdb, "INSERT INTO MSdistributiondbs (name, min_distretention, max_distretention, history_retention, data_folder, log_folder) VALUES (@p0, 0, 72, 48, @p1, @p2)",
+					database, dataFolder, logFolder);
+			}
+			m_results.Done(0, false);
+			return 0;
+		}
+
+		/// <summary>sp_adddistpublisher @publisher, @distribution_db [, @security_mode, @login, @password, @working_directory].</summary>
+		private int AddDistributionPublisher(List<Parameter> arguments)
+		{
+			string publisher = StringArg(arguments, 0, "@publisher");
+			string database = StringArg(arguments, 1, "@distribution_db");
+			using (SqliteConnection master = m_engine.OpenMaster())
+			using (SqliteConnection msdb = OpenMsdb())
+			{
+				DistributorCatalog(master, msdb);
+				RequireDistributor(master);
+				if (Engine.Scalar(msdb, "SELECT name FROM MSdistributiondbs WHERE name = @p0", database) == null)
+				{
+					throw new SqlError(14117, 16, "'" + database + "' is not configured as a distribution database.");
+				}
+				if (Engine.Scalar(msdb, "SELECT name FROM MSdistpublishers WHERE name = @p0", publisher) != null)
+				{
+					throw new SqlError(14080, 16, "The remote server \"" + publisher + "\" does not exist, or has not been designated as a valid Publisher, or you may not have permission to see available Publishers.");
+				}
+				Engine.Run(msdb, "INSERT INTO MSdistpublishers (name, distribution_db, working_directory, security_mode, login, password, active) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, 1)",
+					publisher, database, StringArg(arguments, 5, "@working_directory", false), Convert.ToInt64(Arg(arguments, 2, "@security_mode", false) ?? 1L),
+					StringArg(arguments, 3, "@login", false), StringArg(arguments, 4, "@password", false));
+			}
+			m_results.Done(0, false);
+			return 0;
+		}
+
+		/// <summary>sp_dropdistributor: the distributor, its publishers and distribution databases go.</summary>
+		private int DropDistributor()
+		{
+			List<string> databases;
+			using (SqliteConnection master = m_engine.OpenMaster())
+			using (SqliteConnection msdb = OpenMsdb())
+			{
+				DistributorCatalog(master, msdb);
+				RequireDistributor(master);
+				databases = Engine.Rows(msdb, "SELECT name FROM MSdistributiondbs").Select(r => (string)r[0]).ToList();
+				Engine.Run(msdb, "DELETE FROM MSdistpublishers");
+				Engine.Run(msdb, "DELETE FROM MSdistributiondbs");
+				Engine.Run(master, "DELETE FROM sysdistributor");
+			}
+			foreach (string database in databases)
+			{
+				m_engine.DropDatabase(database);
+			}
+			m_results.Done(0, false);
+			return 0;
+		}
+
+		/// <summary>sp_helpdistributiondb [@database]: the distribution databases.</summary>
+		private int HelpDistributionDatabase(List<Parameter> arguments)
+		{
+			string database = StringArg(arguments, 0, "@database", false);
+			using (SqliteConnection master = m_engine.OpenMaster())
+			using (SqliteConnection msdb = OpenMsdb())
+			{
+				DistributorCatalog(master, msdb);
+				DataRows rows = new DataRows();
+				foreach (object[] row in Engine.Rows(msdb, "SELECT name, min_distretention, max_distretention, history_retention, data_folder, log_folder FROM MSdistributiondbs" +
+					(database == null ? "" : " WHERE name = @p0"), database ?? ""))
+				{
+					rows.Add(row);
+				}
+				rows.Send(new[] { "name", "min_distretention", "max_distretention", "history retention", "data_folder", "log_folder" }, m_results);
+			}
+			return 0;
+		}
+
+		/// <summary>sp_rename 'table', 'new' or sp_rename 'table.column', 'new', 'COLUMN'.</summary>
+		private int Rename(List<Parameter> arguments)
+		{
+			string old = StringArg(arguments, 0, "@objname");
+			string name = Engine.CleanName(StringArg(arguments, 1, "@newname"));
+			string kind = StringArg(arguments, 2, "@objtype", false);
+			List<string> parts = Lexer.Tokenize(old).Where(t => t.IsName).Select(t => Engine.CleanName(t.Value)).ToList();
+			if (string.Equals(kind, "COLUMN", StringComparison.OrdinalIgnoreCase))
+			{
+				string table = parts[parts.Count - 2];
+				Engine.Run(Connection, "ALTER TABLE " + Translator.Quote(table) + " RENAME COLUMN " + Translator.Quote(parts[parts.Count - 1]) + " TO " + Translator.Quote(name));
+				Engine.Run(Connection, "UPDATE __identity SET col = @p2 WHERE tbl = @p0 AND col = @p1", table, parts[parts.Count - 1], name);
+			}
+			else
+			{
+				string table = parts[parts.Count - 1];
+				if (ObjectId(table, "U") == 0)
+				{
+					throw new SqlError(15248, 11, "Either the parameter @objname is ambiguous or the claimed @objtype (object) is wrong.");
+				}
+				object[] identity = Engine.Rows(Connection, "SELECT col, seed, incr, current FROM __identity WHERE tbl = @p0", table).FirstOrDefault();
+				Engine.Run(Connection, "DROP TRIGGER IF EXISTS " + Translator.Quote("__identity_" + table));
+				Engine.Run(Connection, "ALTER TABLE " + Translator.Quote(table) + " RENAME TO " + Translator.Quote(name));
+				Engine.Run(Connection, "UPDATE sysobjects SET name = @p1 WHERE name = @p0 AND xtype = 'U'", table, name);
+				Engine.Run(Connection, "UPDATE __clustered SET tbl = @p1 WHERE tbl = @p0", table, name);
+				Engine.Run(Connection, "DELETE FROM __identity WHERE tbl = @p0", table);
+				if (identity != null)
+				{
+					AddIdentity(name, (string)identity[0], Convert.ToInt64(identity[1]), Convert.ToInt64(identity[2]));
+					Engine.Run(Connection, "UPDATE __identity SET current = @p1 WHERE tbl = @p0", name, identity[3]);
+				}
+			}
+			m_results.Info(15477, "Caution: Changing any part of an object name could break scripts and stored procedures.");
+			m_results.Done(0, false);
+			return 0;
 		}
 
 		/// <summary>sp_add_agent_profile: a new agent profile in msdb, its id as @profile_id.</summary>

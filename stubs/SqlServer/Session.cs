@@ -46,8 +46,14 @@ namespace SqlServerStandIn
 			{
 				byte type;
 				byte[] data;
-				while (m_tds.ReadMessage(out type, out data))
+				byte status;
+				while (m_tds.ReadMessage(out type, out data, out status))
 				{
+					if ((status & 0x18) != 0 && m_state != null)
+					{
+						// A pooled connection handed out again: the session starts afresh.
+						m_state = new SessionState { Login = m_state.Login, Database = m_state.InitialDatabase, InitialDatabase = m_state.InitialDatabase };
+					}
 					switch (type)
 					{
 						case PacketType.PreLogin:

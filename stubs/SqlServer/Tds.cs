@@ -32,12 +32,17 @@ namespace SqlServerStandIn
 
 		public int PacketSize { get; set; }
 
-		/// <summary>Reads one message; returns false when the client has gone.</summary>
-		public bool ReadMessage(out byte type, out byte[] data)
+		/// <summary>
+		/// Reads one message; returns false when the client has gone. status is the first packet's
+		/// status byte (0x08 and 0x10: reset the session first).
+		/// </summary>
+		public bool ReadMessage(out byte type, out byte[] data, out byte status)
 		{
 			MemoryStream message = new MemoryStream();
 			type = 0;
 			data = null;
+			status = 0;
+			bool first = true;
 			byte[] header = new byte[HEADER_SIZE];
 			while (true)
 			{
@@ -46,6 +51,11 @@ namespace SqlServerStandIn
 					return false;
 				}
 				type = header[0];
+				if (first)
+				{
+					status = header[1];
+					first = false;
+				}
 				int length = (header[2] << 8) | header[3];
 				byte[] body = new byte[length - HEADER_SIZE];
 				if (!ReadFully(body, body.Length))

@@ -47,16 +47,17 @@ namespace SqlServerStandIn
 				string limit;
 				if (limits.TryGetValue(i, out limit))
 				{
-					sql.Append(" LIMIT ").Append(limit);
+					Emit(sql, "LIMIT");
+					Emit(sql, limit);
 				}
 				Token token = tokens[i];
 				if (token.Is("SELECT"))
 				{
-					sql.Append(" SELECT");
+					Emit(sql, "SELECT");
 					i++;
 					if (i < nEnd && (tokens[i].Is("DISTINCT") || tokens[i].Is("ALL")))
 					{
-						sql.Append(' ').Append(tokens[i].Upper);
+						Emit(sql, tokens[i].Upper);
 						i++;
 					}
 					if (i < nEnd && tokens[i].Is("TOP"))
@@ -86,37 +87,37 @@ namespace SqlServerStandIn
 					string function = Function(tokens, i, close);
 					if (function != null)
 					{
-						sql.Append(' ').Append(function);
+						Emit(sql, function);
 						i = close + 1;
 						continue;
 					}
 					string name;
-					sql.Append(' ').Append(m_functions.TryGetValue(token.Text, out name) ? name : token.Text);
+					Emit(sql, m_functions.TryGetValue(token.Text, out name) ? name : token.Text);
 					i++;
 					continue;
 				}
 				switch (token.Kind)
 				{
 					case TokenKind.Name:
-						sql.Append(' ').Append(Quote(token.Value));
+						Emit(sql, Quote(token.Value));
 						break;
 					case TokenKind.String:
-						sql.Append(' ').Append(Literal(token.Value));
+						Emit(sql, Literal(token.Value));
 						break;
 					case TokenKind.Variable:
-						sql.Append(' ').Append(Variable(token));
+						Emit(sql, Variable(token));
 						break;
 					case TokenKind.Number:
-						sql.Append(' ').Append(token.Text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? "X'" + token.Text.Substring(2) + "'" : token.Text);
+						Emit(sql, token.Text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? "X'" + token.Text.Substring(2) + "'" : token.Text);
 						break;
 					case TokenKind.Symbol:
 						if (token.Text == "+" && ((i > nStart && tokens[i - 1].Kind == TokenKind.String) || (i + 1 < nEnd && tokens[i + 1].Kind == TokenKind.String)))
 						{
-							sql.Append(" ||");
+							Emit(sql, "||");
 						}
 						else
 						{
-							sql.Append(' ').Append(token.Text);
+							Emit(sql, token.Text);
 						}
 						break;
 					default:
@@ -127,7 +128,7 @@ namespace SqlServerStandIn
 							i += 2;
 							continue;
 						}
-						sql.Append(' ').Append(token.Text);
+						Emit(sql, token.Text);
 						break;
 				}
 				i++;
@@ -135,9 +136,29 @@ namespace SqlServerStandIn
 			string last;
 			if (limits.TryGetValue(nEnd, out last))
 			{
-				sql.Append(" LIMIT ").Append(last);
+				Emit(sql, "LIMIT");
+				Emit(sql, last);
 			}
 			return sql.ToString().Trim();
+		}
+
+		/// <summary>
+		/// Adds a piece of SQL, with a blank before it except after "(" and ".", and before ")",
+		/// ",", "." and the "(" of a call or a type's length.
+		/// </summary>
+		private static void Emit(StringBuilder sql, string strText)
+		{
+			if (sql.Length > 0)
+			{
+				char last = sql[sql.Length - 1];
+				bool tight = last == '(' || last == '.' || strText == ")" || strText == "," || strText == "." ||
+					(strText == "(" && (char.IsLetterOrDigit(last) || last == '"' || last == '_'));
+				if (!tight)
+				{
+					sql.Append(' ');
+				}
+			}
+			sql.Append(strText);
 		}
 
 		/// <summary>The index where a SELECT that starts before nFrom ends at its own depth.</summary>
@@ -214,6 +235,10 @@ namespace SqlServerStandIn
 				}
 				case "IDENT_CURRENT":
 					return "(SELECT current FROM __identity WHERE tbl = " + NameArgument(tokens, arguments[0]) + ")";
+				case "IDENT_SEED":
+					return "(SELECT seed FROM __identity WHERE tbl = " + NameArgument(tokens, arguments[0]) + ")";
+				case "IDENT_INCR":
+					return "(SELECT incr FROM __identity WHERE tbl = " + NameArgument(tokens, arguments[0]) + ")";
 				case "SCOPE_IDENTITY":
 					return Value(m_executor.State.LastIdentity);
 				case "DB_NAME":
@@ -286,7 +311,7 @@ namespace SqlServerStandIn
 			{
 				text = string.Join(".", parts.Select(QuotePart));
 			}
-			sql.Append(' ').Append(text);
+			Emit(sql, text);
 			return i;
 		}
 
