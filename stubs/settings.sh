@@ -56,15 +56,11 @@ regkey "$PRODUCT\\Configuration\\Paths" \
 echo "Settings written under $REGISTRY for the SQL Server at $SP_SQL_HOST\\SPSQL."
 
 if [ "${1:-}" != "--no-server" ]; then
-	PID_FILE="$SP_STATE_DIR/sqlserver.pid"
-	if [ -f "$PID_FILE" ] && kill -0 "$(cat "$PID_FILE")" 2>/dev/null; then
-		kill "$(cat "$PID_FILE")"
-		sleep 1
-	fi
+	# A stand-in already serving this address and port makes way for the new one.
+	pkill -f "SqlServer.exe --address $SP_SQL_ADDRESS --port $SP_SQL_PORT " && sleep 1 || true
 	nohup mono "$ROOT/stubs/SqlServer/bin/Debug/SqlServer.exe" --address "$SP_SQL_ADDRESS" --port "$SP_SQL_PORT" \
 		--instance SPSQL --data "$SP_STATE_DIR/sqlserver" --sa-password "$SP_SA_PASSWORD" \
 		> "$SP_STATE_DIR/logs/sqlserver.log" 2>&1 &
-	echo $! > "$PID_FILE"
 	for _ in $(seq 1 50); do
 		grep -q listening "$SP_STATE_DIR/logs/sqlserver.log" && break
 		sleep 0.2

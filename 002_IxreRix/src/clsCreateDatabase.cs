@@ -102,9 +102,9 @@ namespace IxreRix
 					// connection is currently using.
 					sqlconn.ChangeDatabase("master");
 
-					// res starts at No. An interactive run that finds no database falls into the
-					// cancel branch below and returns CANCELED.
-					DialogResult res = DialogResult.No;
+					// res starts at Yes, so a server without the databases goes straight on; when one
+					// is found, an interactive run asks and the answer decides.
+					DialogResult res = DialogResult.Yes;
 					m_cDatabase.Utility.WriteFile("WARNING: This will permanently delete ALL data in the SECURE PERFECT database. It is recommended that you  back up the database before deleting it. Do you wish to continue and delete the database?");
 
 					if(!bCommandLine)

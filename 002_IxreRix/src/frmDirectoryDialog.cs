@@ -48,18 +48,19 @@ namespace IxreRix
 					int nCol = 0;
 					int nIndex = 0;
 					string strPath = "";
-					// Splits the start path into bare folder names. For example, "C:\Data\Db"
-					// gives ["C:", "Data", "Db"], and a trailing "\" adds an empty last entry.
-					while ((nIndex=m_strInitialPath.IndexOf("\\", nCol, m_strInitialPath.Length-nCol))>=0)
+					// Splits the start path into bare folder names at the system's separator. For
+					// example, "C:\Data\Db" gives ["C:", "Data", "Db"] and "/data/db" gives ["", "data",
+					// "db"]; a trailing separator adds an empty last entry.
+					while ((nIndex=m_strInitialPath.IndexOf(Path.DirectorySeparatorChar, nCol, m_strInitialPath.Length-nCol))>=0)
 					{
 						strPath = m_strInitialPath.Substring(nCol, nIndex+1-nCol);
 
 						nCol+=strPath.Length;
-						m_alPath.Add(strPath.Replace("\\", ""));
+						m_alPath.Add(strPath.Replace(Path.DirectorySeparatorChar.ToString(), ""));
 
 					}
 					strPath = m_strInitialPath.Substring(nCol, m_strInitialPath.Length-nCol);
-					m_alPath.Add(strPath.Replace("\\", ""));
+					m_alPath.Add(strPath.Replace(Path.DirectorySeparatorChar.ToString(), ""));
 
 					// set the combo box
 					cmbDriveList.SelectedIndex = cmbDriveList.Items.IndexOf(path.Root.ToString());
@@ -70,6 +71,16 @@ namespace IxreRix
 
 
 		#region Directory Methods
+		/// <summary>
+		/// The folder of a node. The root's text ends with the separator the tree adds again,
+		/// and the doubled separator ("C:\\Data", "//data") is made single.
+		/// </summary>
+		private static string NodePath(TreeNode node)
+		{
+			string strSeparator = Path.DirectorySeparatorChar.ToString();
+			return node.FullPath.Replace(strSeparator + strSeparator, strSeparator);
+		}
+
 		private void CreateParentNode(System.IO.DirectoryInfo path)
 		{
 			treeView1.Nodes.Clear();
@@ -86,7 +97,7 @@ namespace IxreRix
 
 					// Make sure the parent root 
 					// is expanded
-					if (m_alPath.Contains(parent.Text.Replace("\\", "")))
+					if (m_alPath.Contains(parent.Text.Replace(Path.DirectorySeparatorChar.ToString(), "")))
 					{
 						parent.Expand();
 					}
@@ -137,7 +148,7 @@ namespace IxreRix
 				if (parent.Nodes.Count == 0)		
 				{
 					// create a DirectoryInfo object refrencing the parent
-					DirectoryInfo current = new DirectoryInfo(parent.FullPath);
+					DirectoryInfo current = new DirectoryInfo(NodePath(parent));
 					// for each subDirectory in the current parent node, add a node
 					// below the root node for each existing Directory
 					foreach (DirectoryInfo subDirectory in current.GetDirectories())
@@ -178,7 +189,7 @@ namespace IxreRix
 				if (parent.Nodes.Count == 0)
 				{		
 					// create a DirectoryInfo object refrencing the parent
-					DirectoryInfo current = new DirectoryInfo(parent.FullPath);
+					DirectoryInfo current = new DirectoryInfo(NodePath(parent));
 					// for each subDirectory in the current parent node, add a node
 					// below the root node for each existing Directory
 					foreach (DirectoryInfo subDirectory in current.GetDirectories())
@@ -293,6 +304,7 @@ namespace IxreRix
 			this.treeView1.ImageList = this.imgListFolders;
 			this.treeView1.Location = new System.Drawing.Point(11, 41);
 			this.treeView1.Name = "treeView1";
+			this.treeView1.PathSeparator = Path.DirectorySeparatorChar.ToString();
 			this.treeView1.Size = new System.Drawing.Size(274, 169);
 			this.treeView1.TabIndex = 8;
 			this.treeView1.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.treeSelect_click);
@@ -335,7 +347,7 @@ namespace IxreRix
 		#region Events
 		private void treeSelect_click(object sender, System.Windows.Forms.TreeViewEventArgs e)
 		{
-			DirectoryInfo di = new DirectoryInfo(e.Node.TreeView.SelectedNode.FullPath);
+			DirectoryInfo di = new DirectoryInfo(NodePath(e.Node.TreeView.SelectedNode));
 			txtSelectedDirectory.Text = di.FullName.ToString();
 			m_strDirectory = txtSelectedDirectory.Text;
 		}

@@ -2541,12 +2541,12 @@ namespace SPManagedLibrary
 					// the result depends only on m_bValidateError.
 					if(sc.Count > 0)
 					{						
-						//Create text and validation readers
+						//Create text and validation readers. Neither reader is given a null resolver:
+						// with none, the validating reader never takes the schema from sc and
+						// reports every element as unknown.
 						XmlTextReader XmlReader = new XmlTextReader(m_strXMLDocument);
-						XmlReader.XmlResolver = null;
 
 						XmlValidatingReader vdrValidate = new XmlValidatingReader(XmlReader);
-						vdrValidate.XmlResolver = null;
 						vdrValidate.ValidationType = System.Xml.ValidationType.Schema;
 						vdrValidate.Schemas.Add(sc);
 
