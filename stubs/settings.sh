@@ -17,7 +17,8 @@ SP_SA_PASSWORD=${SP_SA_PASSWORD:-<DB_PASSWORD>}
 SP_STATE_DIR=${SP_STATE_DIR:-$ROOT/run}
 REGISTRY=${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine
 
-# regkey 'KEY\PATH' name value [name value ...]: writes the string values of one key.
+# regkey 'KEY\PATH' name value [name value ...]: writes the values of one key; a value written
+# as int:N is a DWORD, any other a string.
 regkey() {
 	local dir="$REGISTRY/$(printf '%s' "$1" | tr '\\' '/' | tr '[:upper:]' '[:lower:]')"
 	shift
@@ -25,7 +26,10 @@ regkey() {
 	{
 		echo "<values>"
 		while [ $# -gt 1 ]; do
-			printf '<value name="%s"\ntype="string">%s</value>\n' "$(xmlesc "$1")" "$(xmlesc "$2")"
+			case "$2" in
+				int:*) printf '<value name="%s"\ntype="int">%s</value>\n' "$(xmlesc "$1")" "${2#int:}" ;;
+				*) printf '<value name="%s"\ntype="string">%s</value>\n' "$(xmlesc "$1")" "$(xmlesc "$2")" ;;
+			esac
 			shift 2
 		done
 		echo "</values>"
@@ -40,6 +44,7 @@ PRODUCT='SOFTWARE\GE Lorreria\Secure Perfect'
 regkey "$PRODUCT\\Database\\ComputersName" 1 "$SP_SQL_HOST\\SPSQL"
 regkey "$PRODUCT\\Database" DefaultUser sa DefaultUserPassword "$SP_SA_PASSWORD"
 regkey "$PRODUCT\\Configuration" Alias 0
+regkey "$PRODUCT\\Misc" DiagLightFile int:1
 regkey "$PRODUCT\\Configuration\\Paths" \
 	"Script Path" "$SCRIPTS/Scripts30" \
 	"Script31 Path" "$SCRIPTS/Scripts31" \

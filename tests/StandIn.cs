@@ -78,6 +78,37 @@ namespace Tests
 			return cBase.ExecuteQuery(strSql);
 		}
 
+		/// <summary>
+		/// Makes the three databases afresh as the silent create does, with the wizard's own
+		/// classes and the shipped CreateDB.xml and scripts: tables, procedures and the default
+		/// operator.
+		/// </summary>
+		public static void CreateProductDatabases()
+		{
+			IxreRix.clsDatabase database = Login();
+			database.DatabasePath = Path.Combine(StateDir, "data");
+			database.DatabaseLogPath = database.DatabasePath;
+			database.ScriptPath = Path.Combine(Root, "002_IxreRix", "Database", "Scripts611");
+			IxreRix.clsCreateDatabase create = new IxreRix.clsCreateDatabase();
+			create.Database = database;
+			create.Progress = new System.Windows.Forms.ProgressBar();
+			create.Processing = new System.Windows.Forms.Label();
+			Assert.Equal(IxreRix.clsBase.return_status.SUCCESS, create.DeleteDatabase(true));
+			Assert.True(create.CreateDatabase());
+			Assert.True(create.CallDatabaseScript(Path.Combine(Root, "002_IxreRix", "Database", "Resources", "CreateDB.xml"), "6.11"));
+			create.EncryptDefaultPassword();
+		}
+
+		/// <summary>Sets a value of the registry under the product's key, as the settings would.</summary>
+		public static void Setting(string strKey, string strName, object value)
+		{
+			using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\GE Lorreria\\Secure Perfect\\" + strKey))
+			{
+				if (value == null) key.DeleteValue(strName, false);
+				else key.SetValue(strName, value);
+			}
+		}
+
 		/// <summary>The folder the settings put the databases and logs in; starts everything once.</summary>
 		public static string StateDir
 		{

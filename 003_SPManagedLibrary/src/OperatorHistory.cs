@@ -71,8 +71,8 @@ namespace SPManagedLibrary
                     m_pSPDiagUser = pSPDiagUser;
                 }
 
-                m_cDatabase = new CDatabase("NorsaNor", m_pSPDiagUser);
-                m_cHistoryDatabase = new CDatabase("NorsaNorHistory", m_pSPDiagUser);
+                m_cDatabase = new CDatabase("SecurePerfect", m_pSPDiagUser);
+                m_cHistoryDatabase = new CDatabase("SecurePerfectHistory", m_pSPDiagUser);
 
                 // Setting OperatorID runs the lookup against m_cDatabase, so it has to come after
                 // the databases are created.

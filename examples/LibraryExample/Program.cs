@@ -1,0 +1,70 @@
+using System;
+using System.Runtime.InteropServices;
+using SPManagedLibrary;
+
+namespace LibraryExample
+{
+	/// <summary>
+	/// Calls the library the way the product's programs do. Run it after the settings script and a
+	/// database create; "autoupdate" also opens the auto-update settings dialog.
+	/// </summary>
+	public static class Program
+	{
+		[STAThread]
+		public static void Main(string[] args)
+		{
+			// Diagnostics (L10): a diagnostics object registered for this program.
+			SPDiagUser diag = new SPDiagUser();
+			diag.Initialize(0, DIAGNOSTICSLib.DiagObjects.diaguserlvl);
+			SPDiagUser.PrintDiag(diag, "Library example started.", DIAGNOSTICSLib.DiagType.diagInformational);
+
+			// Connection settings (L11) and helper functions (L12).
+			CDatabase database = new CDatabase("SecurePerfect", diag);
+			Console.WriteLine("Database server " + database.InstanceName + " as " + database.UserName);
+			Console.WriteLine("This computer: client " + HelperFunction.ClientId + ", region " + HelperFunction.RegionId);
+
+			// Operator history (L4): a record for operator 1.
+			OperatorHistory history = new OperatorHistory(1, diag);
+			history.Object = "Library example";
+			history.InsertRecord((byte)AuditOperatorChanges.eAuditVideo, "LibraryExample", "Run", "Done");
+			Console.WriteLine("History written for " + history.Login + " at facility " + history.FacilityID);
+
+			// Strings (L8).
+			SPResources resources = new SPResources();
+			resources.InitGetResourceString(1033, diag);
+			Console.WriteLine(resources.GetResourceString("IDS_AUTOUPDATE_ALREADY_UPTODATE"));
+
+			// A 24-bit picture saved as JPEG (L7): 32 x 32 pixels, a grey ramp.
+			byte[] pixels = new byte[32 * 32 * 3];
+			for (int i = 0; i < pixels.Length; i++)
+			{
+				pixels[i] = (byte)(i / 96 * 8);
+			}
+			GCHandle handle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
+			Console.WriteLine("example.jpg written: " + new SPGraphics().SaveBitmapAsJpeg("example.jpg", handle.AddrOfPinnedObject(), 32, 32));
+			handle.Free();
+
+			// LDAP sign-in (L9): Mono's DirectoryEntry does not bind, so this reaches its error path.
+			string error = "";
+			bool signedIn = new LdapAuthentication("LDAP://localhost").IsAuthenticated("DOMAIN", "operator", "password", ref error);
+			Console.WriteLine("LDAP sign-in: " + signedIn + " " + error);
+
+			// Windows-only helpers (L12): WinHlp32 and the main window's handle.
+			HelperFunction.LaunchWinHelp("SecurePerfect.hlp", "");
+			try
+			{
+				Console.WriteLine("Main window: " + HelperFunction.GetSPWindowHandle());
+			}
+			catch (Exception e)
+			{
+				Console.WriteLine("Main window: " + e.GetType().Name);
+			}
+
+			// The auto-update settings dialog (L13).
+			if (Array.IndexOf(args, "autoupdate") >= 0)
+			{
+				new SPAutoUpdateConfig().AutoUpdateConfig(1, 1033, 1);
+			}
+		}
+	}
+}
