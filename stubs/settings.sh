@@ -37,7 +37,7 @@ regkey() {
 }
 xmlesc() { printf '%s' "$1" | sed -e 's/&/\&amp;/g' -e 's/</\&lt;/g' -e 's/>/\&gt;/g' -e 's/"/\&quot;/g'; }
 
-mkdir -p "$SP_STATE_DIR/data" "$SP_STATE_DIR/logs"
+mkdir -p "$SP_STATE_DIR/data" "$SP_STATE_DIR/logs" "$SP_STATE_DIR/video"
 SCRIPTS="$ROOT/002_IxreRix/Database"
 PRODUCT='SOFTWARE\GE Lorreria\Secure Perfect'
 
@@ -57,7 +57,8 @@ regkey "$PRODUCT\\Configuration\\Paths" \
 	"Database Path" "$SP_STATE_DIR/data" \
 	"Transaction Log Path" "$SP_STATE_DIR/data" \
 	"Main Path" "$ROOT/001_DatabaseIntegrity/DatabaseIntegrity/CopyXMLSchema/" \
-	"DiagnosticLog" "$SP_STATE_DIR/logs"
+	"DiagnosticLog" "$SP_STATE_DIR/logs" \
+	"Video Path" "$SP_STATE_DIR/video"
 echo "Settings written under $REGISTRY for the SQL Server at $SP_SQL_HOST\\SPSQL."
 
 if [ "${1:-}" != "--no-server" ]; then

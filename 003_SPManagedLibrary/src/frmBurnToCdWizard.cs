@@ -356,7 +356,7 @@ namespace SPManagedLibrary
 				// is only logged.
 				if (curDir.Root.Exists)
 				{
-					string strPathSplit = "\\";
+					string strPathSplit = System.IO.Path.DirectorySeparatorChar.ToString();
 					char[]	separator = strPathSplit.ToCharArray();
 
 					// check and see if we must change the path by adding "\\" to the beginning.
@@ -378,7 +378,7 @@ namespace SPManagedLibrary
 						m_alPath = new System.Collections.ArrayList( strPath.Split(separator) );
 						// For "D:\Video", the split gives "D:" and "Video", and the drive segment
 						// regains its backslash to match the drive node text.
-						m_alPath[0] = m_alPath[0] + "\\";
+						m_alPath[0] = m_alPath[0] + strPathSplit;
 					}
 
 					// populate the intial Tree
@@ -424,12 +424,13 @@ namespace SPManagedLibrary
 
 				TreeNodeCollection nodes = root.Nodes;
 
-				ManagementObjectCollection oReturnCollection = GetDrives();
-				foreach (ManagementObject oReturnObject in oReturnCollection)
+				// DriveInfo's DriveType values are the Win32_LogicalDisk codes, and its Name is the
+				// drive root ("C:\", or "/" on Linux), so the code works where WMI does not.
+				foreach (System.IO.DriveInfo oDrive in System.IO.DriveInfo.GetDrives())
 				{
 					// RAM drives and unknown drive types fall back to the plain folder images 0
 					// and 1.
-					switch (int.Parse(oReturnObject["DriveType"].ToString()))   
+					switch ((int)oDrive.DriveType)
 					{
 						case (int)drives.REMOVABLE_DRIVE:
 							nImage = 2;
@@ -454,9 +455,9 @@ namespace SPManagedLibrary
 					}
 
 					// Drives offered as recording targets are left out of the browse tree.
-					if (!sStringArray.Contains(oReturnObject["Name"].ToString() + "\\"))
+					if (!sStringArray.Contains(oDrive.Name))
 					{
-						directoryNode = new DirectoryNode(oReturnObject["Name"].ToString() + "\\");
+						directoryNode = new DirectoryNode(oDrive.Name);
 						directoryNode.ImageIndex = nImage;
 						directoryNode.SelectedImageIndex = nSelectImage;
 						nodes.Add( directoryNode );
@@ -873,7 +874,7 @@ namespace SPManagedLibrary
 				// Init the listview first...
 				InitListView();
 
-				System.IO.DirectoryInfo dirInfo = new System.IO.DirectoryInfo( GetFullPath(parent.FullPath) );
+				System.IO.DirectoryInfo dirInfo = new System.IO.DirectoryInfo( GetPathFromNode(parent) );
 				long lFileSize = 0;
 
 				// btnAddFiles builds full paths from this field, so it must describe the folder

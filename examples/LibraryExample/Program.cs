@@ -6,7 +6,8 @@ namespace LibraryExample
 {
 	/// <summary>
 	/// Calls the library the way the product's programs do. Run it after the settings script and a
-	/// database create; "autoupdate" also opens the auto-update settings dialog.
+	/// database create; "autoupdate" also opens the auto-update settings dialog, "burn" the window that
+	/// records the video clips of the Video Path folder to CD.
 	/// </summary>
 	public static class Program
 	{
@@ -64,6 +65,18 @@ namespace LibraryExample
 			if (Array.IndexOf(args, "autoupdate") >= 0)
 			{
 				new SPAutoUpdateConfig().AutoUpdateConfig(1, 1033, 1);
+			}
+
+			// Burn video clips to CD (L5), as the video viewer does: open the window, then poll it.
+			if (Array.IndexOf(args, "burn") >= 0)
+			{
+				ISPRecordingToCD recording = new SPRecordingToCD();
+				recording.BurnToCd(1033, 1);
+				while (!recording.IsFormClosed())
+				{
+					System.Windows.Forms.Application.DoEvents();
+					System.Threading.Thread.Sleep(20);
+				}
 			}
 		}
 	}
