@@ -54,8 +54,8 @@ namespace Tests
 				ListView lvFiles = Forms.Field<ListView>(wizard, "lvFiles");
 				PumpUntil(() => lvFiles.Items.Count > 0);
 
-				// Mono has no WMI: the writer list reaches its message and stays empty.
-				Assert.Contains("The recordable drives could not be listed", boxes.Texts);
+				// Mono has no WMI: the writer list reaches its messages and stays empty.
+				Assert.Equal(new[] { "The recordable drives could not be listed", "No recordable CD or DVD drive was found on this computer." }, boxes.Texts);
 				Assert.Equal("Camera 1", Forms.Field<TreeView>(wizard, "tvListFiles").SelectedNode.Text);
 				Assert.Equal(new[] { "clip1.60d 2 KB", "clip2.20D 1 KB" },
 					lvFiles.Items.Cast<ListViewItem>().Select(i => i.Text + " " + i.SubItems[1].Text).OrderBy(s => s));
