@@ -298,13 +298,6 @@ namespace SPManagedLibrary
 			return mscRecordableDrives;
 		}
 
-		protected ManagementObjectCollection GetDrives()
-		{
-			ManagementObjectSearcher ms = new ManagementObjectSearcher("SELECT * From Win32_LogicalDisk");
-			ManagementObjectCollection mscRecordableDrives = ms.Get();
-			return mscRecordableDrives;
-		}
-
 		#region Methods
 
 		private void IntitializeTree()
@@ -793,16 +786,6 @@ namespace SPManagedLibrary
 					NetApiBufferFree(servers1);
 				}
 			}
-		}
-
-		protected string GetFullPath(string stringPath)
-		{
-			string fullPath = "";
-			string sMyComputer = m_spresources.GetString("IDS_MY_COMPUTER");
-			// This removes the localized root name that TreeNode.FullPath puts in front of every
-			// path.
-			fullPath = stringPath.Replace(sMyComputer + "\\","");
-			return fullPath;
 		}
 
 		private bool AddRecordableDrives()

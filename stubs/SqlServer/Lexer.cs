@@ -162,27 +162,6 @@ namespace SqlServerStandIn
 			}
 			return tokens;
 		}
-
-		/// <summary>Splits a script into batches at lines that hold only GO.</summary>
-		public static List<string> SplitBatches(string strScript)
-		{
-			List<string> batches = new List<string>();
-			StringBuilder batch = new StringBuilder();
-			foreach (string line in strScript.Replace("\r\n", "\n").Split('\n'))
-			{
-				if (line.Trim().Equals("GO", StringComparison.OrdinalIgnoreCase))
-				{
-					batches.Add(batch.ToString());
-					batch.Clear();
-				}
-				else
-				{
-					batch.Append(line).Append('\n');
-				}
-			}
-			batches.Add(batch.ToString());
-			return batches.Where(b => b.Trim().Length > 0).ToList();
-		}
 	}
 
 	/// <summary>
