@@ -80,22 +80,24 @@ namespace Tests
 
 		/// <summary>
 		/// Makes the three databases afresh as the silent create does, with the wizard's own
-		/// classes and the shipped CreateDB.xml and scripts: tables, procedures and the default
-		/// operator.
+		/// classes and the shipped CreateDB.xml and the scripts of the version's folder that the
+		/// settings name: tables, procedures and the default operator.
 		/// </summary>
-		public static void CreateProductDatabases()
+		public static void CreateProductDatabases(string strVersion = "6.11")
 		{
 			IxreRix.clsDatabase database = Login();
 			database.DatabasePath = Path.Combine(StateDir, "data");
 			database.DatabaseLogPath = database.DatabasePath;
-			database.ScriptPath = Path.Combine(Root, "002_IxreRix", "Database", "Scripts611");
+			IxreRix.clsRegistry registry = new IxreRix.clsRegistry();
+			registry.SubKey = IxreRix.clsDatabase.REGISTRY_KEY_CONFIG_PATHS;
+			database.ScriptPath = registry.Read(database.GetRegistryVersionPath(strVersion));
 			IxreRix.clsCreateDatabase create = new IxreRix.clsCreateDatabase();
 			create.Database = database;
 			create.Progress = new System.Windows.Forms.ProgressBar();
 			create.Processing = new System.Windows.Forms.Label();
 			Assert.Equal(IxreRix.clsBase.return_status.SUCCESS, create.DeleteDatabase(true));
 			Assert.True(create.CreateDatabase());
-			Assert.True(create.CallDatabaseScript(Path.Combine(Root, "002_IxreRix", "Database", "Resources", "CreateDB.xml"), "6.11"));
+			Assert.True(create.CallDatabaseScript(Path.Combine(Root, "002_IxreRix", "Database", "Resources", "CreateDB.xml"), strVersion));
 			create.EncryptDefaultPassword();
 		}
 

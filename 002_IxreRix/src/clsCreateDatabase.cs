@@ -495,6 +495,19 @@ namespace IxreRix
 		}
 
 		/// <summary>
+		/// An operator's password encrypted with the keys from setKeys, as the operators' passwords
+		/// are kept.
+		/// </summary>
+		public string EncryptPassword(string strPassword)
+		{
+			SPEncryptor Encryptor = new SPEncryptor();
+
+			Encryptor.InitializeEncryptor(m_strEncryptorParameter1, m_strEncryptorParameter2);
+
+			return Encryptor.EncryptString(strPassword);
+		}
+
+		/// <summary>
 		/// Adds the default operator, whose password "master" is encrypted with the keys from
 		/// setKeys. Failures are only logged; the caller gets no result.
 		/// </summary>
@@ -505,11 +518,7 @@ namespace IxreRix
 			
 			try
 			{
-				SPEncryptor Encryptor = new SPEncryptor();
-
-				Encryptor.InitializeEncryptor(m_strEncryptorParameter1, m_strEncryptorParameter2);
-
-				string szQuery = "INSERT INTO OperatorTable (Login, [Name], Password, PermissionId, FacilityId, LanguageId, modified) VALUES ('Secure', 'Default Login','" + Encryptor.EncryptString("master") + "', 1, 1, 9, 0)";
+				string szQuery = "INSERT INTO OperatorTable (Login, [Name], Password, PermissionId, FacilityId, LanguageId, modified) VALUES ('Secure', 'Default Login','" + EncryptPassword("master") + "', 1, 1, 9, 0)";
 				if(!ExecuteQuery(szQuery))
 					m_cUtility.WriteFile("ERROR: EncryptDefaultPassword()");
 

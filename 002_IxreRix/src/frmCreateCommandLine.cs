@@ -181,6 +181,9 @@ namespace IxreRix
 			m_cDatabase.DatabasePath = m_RegKey.Read("Database Path");
 			m_cUtility.WriteFile("Database Path: " + m_cDatabase.DatabasePath);
 
+			m_cDatabase.DatabaseLogPath = m_RegKey.Read("Transaction Log Path");
+			m_cUtility.WriteFile("Database Log Path: " + m_cDatabase.DatabaseLogPath);
+
 			m_RegKey.SubKey = "SOFTWARE\\GE Lorreria\\Secure Perfect\\Configuration";
 			m_cCreateDatabase.Database.Alias = m_RegKey.Read("Alias");
 			m_cUtility.WriteFile("Aliasing: " + m_cCreateDatabase.Database.Alias);
@@ -506,6 +509,7 @@ namespace IxreRix
 			m_cIntegrity.SetConnectionInfo(m_cDatabase.InstanceName, 
 											m_cDatabase.UserName, 
 											m_cDatabase.Password);
+			m_cIntegrity.SetLogFileInfo();
 
 			m_cIntegrity.CheckDatabaseIntegrity();
 		}

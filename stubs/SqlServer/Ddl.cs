@@ -588,14 +588,14 @@ namespace SqlServerStandIn
 					added.Add(Lexer.Tokenize(m_translator.Translate(clean)));
 					if (identity != null)
 					{
-						Rebuild(table, items => items.AddRange(added), check);
+						Rebuild(table, items => AddDefinitions(items, added), check);
 						AddIdentity(table, definition[0].Value, identity[0], identity[1]);
 						added.Clear();
 					}
 				}
 				if (added.Count > 0)
 				{
-					Rebuild(table, items => items.AddRange(added), check);
+					Rebuild(table, items => AddDefinitions(items, added), check);
 				}
 				AddConstraintObjects(named, ObjectId(table, "U"));
 				AddClustered(table, clustered);
@@ -655,6 +655,16 @@ namespace SqlServerStandIn
 			else
 			{
 				throw new SqlError(102, 15, "Incorrect syntax near '" + verb + "'.");
+			}
+		}
+
+		/// <summary>Adds columns and constraints to a table's definitions: SQLite takes the columns first.</summary>
+		private static void AddDefinitions(List<List<Token>> items, List<List<Token>> added)
+		{
+			foreach (List<Token> item in added)
+			{
+				int constraints = items.FindIndex(x => m_constraintStarts.Contains(x[0].Text));
+				items.Insert(constraints < 0 || m_constraintStarts.Contains(item[0].Text) ? items.Count : constraints, item);
 			}
 		}
 

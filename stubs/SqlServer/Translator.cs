@@ -307,6 +307,13 @@ namespace SqlServerStandIn
 			{
 				text = QuotePart(parts[1]);
 			}
+			else if (parts[0].Equals("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase) && parts[1].Equals("COLUMNS", StringComparison.OrdinalIgnoreCase))
+			{
+				// The view of the columns of the database's user tables, read from SQLite's own.
+				text = "(SELECT " + Literal(m_executor.State.Database) + " COLLATE SQLCI AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name COLLATE SQLCI AS TABLE_NAME," +
+					" c.name COLLATE SQLCI AS COLUMN_NAME, c.cid + 1 AS ORDINAL_POSITION FROM sqlite_master m JOIN pragma_table_info(m.name) c" +
+					" WHERE m.type = 'table' AND m.name IN (SELECT name FROM sysobjects WHERE xtype = 'U'))";
+			}
 			else
 			{
 				text = string.Join(".", parts.Select(QuotePart));

@@ -47,6 +47,7 @@ CREATE TABLE [dbo].[OperatorTable] (
 	[FacilityId] [int] NULL ,
 	[LanguageId] [int] NULL ,
 	[Modified] [float] NULL ,
+	[PasswordEncrypted] [bit] NULL CONSTRAINT [DF_OperatorTable_PasswordEncrypted] DEFAULT (1),
 	CONSTRAINT [PK_OperatorTable] PRIMARY KEY CLUSTERED ([Id]) ON [PRIMARY] ,
 	CONSTRAINT [FK_OperatorTable_FacilityTable] FOREIGN KEY ([FacilityId]) REFERENCES [dbo].[FacilityTable] ([Id])
 ) ON [PRIMARY]
@@ -70,6 +71,54 @@ CREATE TABLE [dbo].[MutexTable] (
 ) ON [PRIMARY]
 GO
 
+CREATE TABLE [dbo].[AlarmGroupTable] (
+	[Id] [int] IDENTITY (1, 1) NOT NULL ,
+	[Description] [nvarchar] (50) NULL ,
+	CONSTRAINT [PK_AlarmGroupTable] PRIMARY KEY CLUSTERED ([Id]) ON [PRIMARY]
+) ON [PRIMARY]
+GO
+
+CREATE TABLE [dbo].[AlarmTable] (
+	[Id] [int] IDENTITY (1, 1) NOT NULL ,
+	[Name] [nvarchar] (50) NOT NULL ,
+	[Description] [nvarchar] (100) NULL ,
+	[AlarmGroupId] [int] NULL ,
+	CONSTRAINT [PK_AlarmTable] PRIMARY KEY CLUSTERED ([Id]) ON [PRIMARY] ,
+	CONSTRAINT [FK_AlarmTable_AlarmGroupTable] FOREIGN KEY ([AlarmGroupId]) REFERENCES [dbo].[AlarmGroupTable] ([Id])
+) ON [PRIMARY]
+GO
+
+CREATE TABLE [dbo].[DVMRTable] (
+	[Id] [int] IDENTITY (1, 1) NOT NULL ,
+	[Description] [nvarchar] (50) NULL ,
+	[ClientId] [int] NULL ,
+	CONSTRAINT [PK_DVMRTable] PRIMARY KEY CLUSTERED ([Id]) ON [PRIMARY]
+) ON [PRIMARY]
+GO
+
+CREATE TABLE [dbo].[CameraTable] (
+	[Id] [int] IDENTITY (1, 1) NOT NULL ,
+	[Description] [nvarchar] (50) NULL ,
+	[DVRId] [int] NULL ,
+	CONSTRAINT [PK_CameraTable] PRIMARY KEY CLUSTERED ([Id]) ON [PRIMARY] ,
+	CONSTRAINT [FK_CameraTable_DVMRTable] FOREIGN KEY ([DVRId]) REFERENCES [dbo].[DVMRTable] ([Id])
+) ON [PRIMARY]
+GO
+
+CREATE TABLE [dbo].[DiagnosticTable] (
+	[Id] [int] IDENTITY (1, 1) NOT NULL ,
+	[Name] [nvarchar] (50) NOT NULL ,
+	[DiagLevel] [int] NOT NULL CONSTRAINT [DF_DiagnosticTable_DiagLevel] DEFAULT (0),
+	CONSTRAINT [PK_DiagnosticTable] PRIMARY KEY CLUSTERED ([Id]) ON [PRIMARY]
+) ON [PRIMARY]
+GO
+
+CREATE TABLE [dbo].[IntegrityCheckSetTable] (
+	[DatabaseName] [nvarchar] (128) NOT NULL ,
+	CONSTRAINT [PK_IntegrityCheckSetTable] PRIMARY KEY CLUSTERED ([DatabaseName]) ON [PRIMARY]
+) ON [PRIMARY]
+GO
+
 CREATE PROCEDURE [dbo].[usp_Parameter_Alias] @AutoAlias bit, @ManualAlias bit AS
 UPDATE ParameterTable SET AutoAlias = @AutoAlias, ManualAlias = @ManualAlias
 GO
@@ -81,4 +130,12 @@ GO
 INSERT INTO ParameterTable (RegionId, LastArchiveDate) VALUES (NULL, NULL)
 INSERT INTO FacilityTable (Description) VALUES ('Default Facility')
 INSERT INTO MutexTable (Name, Locked) VALUES ('Database', 0)
+INSERT INTO DiagnosticTable (Name) VALUES ('API')
+INSERT INTO DiagnosticTable (Name) VALUES ('DI')
+INSERT INTO DiagnosticTable (Name) VALUES ('DBTrigger')
+INSERT INTO DiagnosticTable (Name) VALUES ('GuardTour')
+INSERT INTO DiagnosticTable (Name) VALUES ('DigitalOutput')
+INSERT INTO IntegrityCheckSetTable (DatabaseName) VALUES ('SecurePerfect')
+INSERT INTO IntegrityCheckSetTable (DatabaseName) VALUES ('SecurePerfectArchive')
+INSERT INTO IntegrityCheckSetTable (DatabaseName) VALUES ('SecurePerfectHistory')
 GO
