@@ -643,6 +643,9 @@ namespace SPManagedLibrary
 								strError = "Attempting to create table " + rTable["Name"].ToString() + "...";
 								WriteFile("<tr><td colspan=\"4\">" + SetFont(strError) + "</td></tr>");
 								bIsValid = CreateTable(rTable, dataset, rTable["Name"].ToString());
+								// The checks below work on the new table.
+								m_cSqlDatabase.Tables.Refresh(true);
+								cTable = (SQLDMO._Table2) m_cSqlDatabase.Tables.Item (rTable["Name"].ToString(), rTable["Owner"].ToString());
 							}
 						}
 
@@ -794,9 +797,13 @@ namespace SPManagedLibrary
 							{
 								strColumns += QuoteName(columnName) + ", ";
 								// This builds a conversion such as CAST([Badge] AS varchar(20))
-								// for DataType "varchar" and Length "20". The length is always
-								// appended, whatever the data type.
-								strConversion += "CAST(" + QuoteName(columnName) + " AS " + rColumn["DataType"] + "(" + rColumn["Length"] + ")), ";
+								// for DataType "varchar" and Length "20", CAST([Amount] AS
+								// decimal(10, 2)) from the precision and scale, and CAST([Id] AS
+								// int) for a type that takes neither.
+								string strType = rColumn["DataType"].ToString().ToLower();
+								string strSize = (strType.EndsWith("char") || strType.EndsWith("binary")) ? "(" + rColumn["Length"] + ")" :
+									(strType == "decimal" || strType == "numeric") ? "(" + rColumn["NumericPrecision"] + ", " + rColumn["NumericScale"] + ")" : "";
+								strConversion += "CAST(" + QuoteName(columnName) + " AS " + rColumn["DataType"] + strSize + "), ";
 							}
 						}
 						catch(Exception e1)
@@ -1006,7 +1013,7 @@ namespace SPManagedLibrary
 				DataRow rColumn = column.Row;
 				try
 				{
-					bRetVal = CreateSingleColumn(rColumn, table, dataset, ref bHasRowGuid, ref strGuidColumnName);
+					bRetVal &= CreateSingleColumn(rColumn, table, dataset, ref bHasRowGuid, ref strGuidColumnName);
 				}
 				catch(Exception e)
 				{
@@ -1123,9 +1130,7 @@ namespace SPManagedLibrary
 
 						bool bNeedRowguidAttribute = false;
 						string strColumnName = "";
-						// Plain assignment: the result of the last creation replaces any earlier
-						// failure from this loop.
-						bRetVal = CreateSingleColumn(rColumn, table, dataset, ref bNeedRowguidAttribute, ref strColumnName);
+						bRetVal &= CreateSingleColumn(rColumn, table, dataset, ref bNeedRowguidAttribute, ref strColumnName);
 						table.Refresh();
 
 						//If we are missing a rowguid column we need to reset the rowguid property
@@ -2228,6 +2233,7 @@ namespace SPManagedLibrary
 			try
 			{
 				connect.Open();
+				connect.ChangeDatabase(m_cSqlDatabase.Name.ToString());
 				string strDropIndex;
 				foreach (SQLDMO._Index2 index in table.Indexes)
 				{
@@ -2748,8 +2754,9 @@ namespace SPManagedLibrary
 			{
 				connect.Open();
 				string strStoredProcedure = "EXEC SecurePerfect..usp_MutexUNLock";
-				ExecuteQuery(strStoredProcedure, connect);
-				strMessage = "Successfully unlocked database mutex for " + m_cDatabase.InstanceName + "!!";
+				bSuccess = ExecuteQuery(strStoredProcedure, connect);
+				strMessage = bSuccess ? "Successfully unlocked database mutex for " + m_cDatabase.InstanceName + "!!"
+					: "ERROR: Unable to unlock database mutex for " + m_cDatabase.InstanceName + "!!";
 			}
 			catch(Exception e)
 			{
@@ -2762,7 +2769,7 @@ namespace SPManagedLibrary
 				connect.Close();
 			}
 
-			SendMessage(strMessage, bSuccess);
+			SendMessage(strMessage, !bSuccess);
 		}
 
 		/// <summary>

@@ -61,6 +61,18 @@ namespace LibraryExample
 				Console.WriteLine("Main window: " + e.GetType().Name);
 			}
 
+			// Integrity check (L1) of the three databases against the schema snapshot, as the wizard
+			// runs it: AutoCorrect (on unless set off) repairs what differs.
+			DatabaseIntegrity integrity = new DatabaseIntegrity();
+			integrity.Processing = new System.Windows.Forms.Label();
+			integrity.Progress = new System.Windows.Forms.ProgressBar();
+			integrity.MessageAlert += delegate(object sender, MessageEventArgs e) { Console.WriteLine("Integrity check: " + e.ErrorMessage); };
+			integrity.CheckDatabase = new System.Collections.ArrayList { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory" };
+			integrity.SetConnectionInfo(database.InstanceName, database.UserName, database.Password);
+			integrity.SetLogFileInfo();
+			integrity.CheckDatabaseIntegrity();
+			Console.WriteLine("Integrity report: " + System.IO.Path.Combine(integrity.LogFilePath, integrity.LogFileName));
+
 			// The auto-update settings dialog (L13).
 			if (Array.IndexOf(args, "autoupdate") >= 0)
 			{

@@ -427,7 +427,12 @@ namespace SqlServerStandIn
 		private void Change(List<Token> tokens)
 		{
 			int target = 1;
-			if (tokens[0].Is("INSERT") && tokens[target].Is("INTO")) target++;
+			if (tokens[0].Is("INSERT") && !tokens[target].Is("INTO"))
+			{
+				// INSERT table …: SQLite takes only INSERT INTO.
+				tokens = tokens.Take(1).Concat(new[] { new Token { Kind = TokenKind.Word, Text = "INTO", Value = "INTO" } }).Concat(tokens.Skip(1)).ToList();
+			}
+			if (tokens[0].Is("INSERT")) target++;
 			if (tokens[0].Is("DELETE") && tokens[target].Is("FROM")) target++;
 			string strTable = TargetTable(tokens, target);
 			if (m_systemTables.Contains(strTable) && !AllowUpdates())

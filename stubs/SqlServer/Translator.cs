@@ -25,6 +25,13 @@ namespace SqlServerStandIn
 			{ "IsPrimaryKey", "'PK'" }, { "IsForeignKey", "'F'" }, { "IsCheckCnst", "'C'" }, { "IsDefaultCnst", "'D'" },
 		};
 
+		/// <summary>Types that take no length or precision.</summary>
+		private static readonly HashSet<string> m_fixedTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+		{
+			"int", "bigint", "smallint", "tinyint", "bit", "datetime", "smalldatetime", "money", "smallmoney", "real",
+			"uniqueidentifier", "text", "ntext", "image", "timestamp",
+		};
+
 		private readonly Executor m_executor;
 
 		public Translator(Executor executor)
@@ -247,6 +254,16 @@ namespace SqlServerStandIn
 				case "SUSER_SNAME":
 				case "SUSER_NAME":
 					return Literal(m_executor.State.Login);
+				case "CAST":
+				{
+					// A length or precision on a type that takes none is refused, as SQL Server does.
+					int type = tokens.FindIndex(arguments[0].Item1, t => t.Is("AS")) + 1;
+					if (type > 0 && type + 1 < nClose && tokens[type + 1].IsSymbol("(") && m_fixedTypes.Contains(tokens[type].Value))
+					{
+						throw new SqlError(291, 16, "CAST or CONVERT: invalid attributes specified for type '" + tokens[type].Value + "'");
+					}
+					return null;
+				}
 				case "CONVERT":
 					return "CAST(" + Translate(tokens, arguments[1].Item1, arguments[1].Item2) + " AS " + Translate(tokens, arguments[0].Item1, arguments[0].Item2) + ")";
 				default:
