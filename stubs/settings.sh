@@ -37,7 +37,7 @@ regkey() {
 }
 xmlesc() { printf '%s' "$1" | sed -e 's/&/\&amp;/g' -e 's/</\&lt;/g' -e 's/>/\&gt;/g' -e 's/"/\&quot;/g'; }
 
-mkdir -p "$SP_STATE_DIR/data" "$SP_STATE_DIR/logs" "$SP_STATE_DIR/video"
+mkdir -p "$SP_STATE_DIR/data" "$SP_STATE_DIR/logs" "$SP_STATE_DIR/video" "$SP_STATE_DIR/cdwriter"
 SCRIPTS="$ROOT/002_IxreRix/Database"
 PRODUCT='SOFTWARE\GE Lorreria\Secure Perfect'
 
@@ -59,6 +59,8 @@ regkey "$PRODUCT\\Configuration\\Paths" \
 	"Main Path" "$ROOT/001_DatabaseIntegrity/DatabaseIntegrity/CopyXMLSchema/" \
 	"DiagnosticLog" "$SP_STATE_DIR/logs" \
 	"Video Path" "$SP_STATE_DIR/video"
+# The CD writer stand-in (stubs/Interop/Management.cs): a folder the recording copies onto.
+regkey 'SOFTWARE\CD Writer stand-in' Drive "$SP_STATE_DIR/cdwriter"
 echo "Settings written under $REGISTRY for the SQL Server at $SP_SQL_HOST\\SPSQL."
 
 if [ "${1:-}" != "--no-server" ]; then

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using SPManagedLibrary;
@@ -10,7 +11,8 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Burning video clips to CD (L5) through ISPRecordingToCD, as the video viewer calls it.
+	/// Burning video clips to CD (L5) through ISPRecordingToCD, as the video viewer calls it, onto
+	/// the CD writer stand-in: the folder the settings name.
 	/// </summary>
 	[Collection("Machine")]
 	public class BurnToCdTests
@@ -18,6 +20,14 @@ namespace Tests
 		private static Form Wizard()
 		{
 			return Application.OpenForms.Cast<Form>().Single(f => f is frmBurnToCdWizard);
+		}
+
+		private static string Query(string strSql)
+		{
+			IxreRix.clsBase cBase = new IxreRix.clsBase();
+			cBase.Database = StandIn.Login();
+			cBase.Progress = new ProgressBar();
+			return cBase.ReturnExecuteQuery(strSql);
 		}
 
 		private static void PumpUntil(Func<bool> done)
@@ -36,8 +46,68 @@ namespace Tests
 			typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
 		}
 
+		private static string Writer
+		{
+			get { return Path.Combine(StandIn.StateDir, "cdwriter"); }
+		}
+
+		/// <summary>The file system that holds a folder, as DriveInfo lists this machine's.</summary>
+		private static DriveInfo DriveOf(string strFolder)
+		{
+			return DriveInfo.GetDrives().Where(d => (strFolder + "/").StartsWith(d.RootDirectory.FullName.TrimEnd('/') + "/"))
+				.OrderByDescending(d => d.RootDirectory.FullName.Length).First();
+		}
+
+		/// <summary>A size as the window shows it, in KB.</summary>
+		private static long Kilobytes(string strSize)
+		{
+			return long.Parse(strSize.Replace(" KB", "").Replace(",", ""));
+		}
+
+		/// <summary>A folder under the Video Path with these clips, of these sizes in bytes; the folder chosen in the window.</summary>
+		private static string Clips(params long[] sizes)
+		{
+			string strVideo = Path.Combine(StandIn.StateDir, "video", "Camera-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(strVideo);
+			Random random = new Random(7);
+			for (int i = 0; i < sizes.Length; i++)
+			{
+				using (FileStream clip = File.Create(Path.Combine(strVideo, "clip" + i + ".60d")))
+				{
+					if (sizes[i] > 16 * 1048576)
+					{
+						// Larger than any test copies: a sparse file, which takes no space.
+						clip.SetLength(sizes[i]);
+						continue;
+					}
+					byte[] bytes = new byte[sizes[i]];
+					random.NextBytes(bytes);
+					clip.Write(bytes, 0, bytes.Length);
+				}
+			}
+			StandIn.Setting("Configuration\\Paths", "Video Path", strVideo);
+			return strVideo;
+		}
+
+		/// <summary>Opens the window as the video viewer does, chooses every clip of the folder and adds them.</summary>
+		private static Form ChooseAllClips(ISPRecordingToCD recording, int nClips)
+		{
+			recording.BurnToCd(1033, 1);
+			Form wizard = Wizard();
+			ListView lvFiles = Forms.Field<ListView>(wizard, "lvFiles");
+			PumpUntil(() => lvFiles.Items.Count == nClips);
+			foreach (ListViewItem item in lvFiles.Items)
+			{
+				item.Selected = true;
+			}
+			Click(lvFiles);
+			Forms.Field<Button>(wizard, "btnAddFiles").PerformClick();
+			Assert.Equal(nClips, Forms.Field<ListBox>(wizard, "lstSelectedFiles").Items.Count);
+			return wizard;
+		}
+
 		[Fact]
-		public void TheWizardListsTheVideoPathClipsAndAddAndRemoveChangeTheSelection()
+		public void TheWizardListsTheWriterAndTheVideoPathClipsAndAddAndRemoveChangeTheSelection()
 		{
 			string strVideo = Path.Combine(StandIn.StateDir, "video", "Camera 1");
 			Directory.CreateDirectory(strVideo);
@@ -54,17 +124,16 @@ namespace Tests
 				ListView lvFiles = Forms.Field<ListView>(wizard, "lvFiles");
 				PumpUntil(() => lvFiles.Items.Count > 0);
 
-				// Mono has no WMI: the writer list reaches its messages and stays empty.
-				Assert.Equal(new[] { "The recordable drives could not be listed", "No recordable CD or DVD drive was found on this computer." }, boxes.Texts);
+				// The writer stand-in is the only recordable drive, and it is chosen.
+				Assert.Empty(boxes.Texts);
+				ComboBox cbRecordingDevice = Forms.Field<ComboBox>(wizard, "cbRecordingDevice");
+				Assert.Equal(new[] { Writer + "\\" }, cbRecordingDevice.Items.Cast<string>());
+				Assert.Equal(0, cbRecordingDevice.SelectedIndex);
 				Assert.Equal("Camera 1", Forms.Field<TreeView>(wizard, "tvListFiles").SelectedNode.Text);
 				Assert.Equal(new[] { "clip1.60d 2 KB", "clip2.20D 1 KB" },
 					lvFiles.Items.Cast<ListViewItem>().Select(i => i.Text + " " + i.SubItems[1].Text).OrderBy(s => s));
 				Assert.False(recording.IsFormClosed());
 
-				// A writer in the list, as WMI would give it on Windows, lets clips be chosen.
-				ComboBox cbRecordingDevice = Forms.Field<ComboBox>(wizard, "cbRecordingDevice");
-				cbRecordingDevice.Items.Add("E:\\");
-				cbRecordingDevice.SelectedIndex = 0;
 				Button btnAddFiles = Forms.Field<Button>(wizard, "btnAddFiles");
 				ListBox lstSelectedFiles = Forms.Field<ListBox>(wizard, "lstSelectedFiles");
 				for (int nTimes = 0; nTimes < 2; nTimes++)
@@ -86,6 +155,55 @@ namespace Tests
 
 				wizard.Close();
 				Assert.True(recording.IsFormClosed());
+			}
+		}
+
+		[Fact]
+		public void RecordCopiesTheChosenClipsOntoTheWriterWithTheHistoryRecords()
+		{
+			StandIn.CreateProductDatabases();
+			StandIn.ProgramLogin();
+			string strVideo = Clips(1536 * 1024, 300 * 1024);
+			Directory.CreateDirectory(Writer);
+			File.WriteAllText(Path.Combine(Writer, "left over.txt"), "from an earlier disc");
+
+			using (MessageBoxes boxes = new MessageBoxes())
+			{
+				ISPRecordingToCD recording = new SPRecordingToCD();
+				Form wizard = ChooseAllClips(recording, 2);
+				// The space figures are the writer folder's file system's, less the chosen clips.
+				Assert.Equal("1,836 KB", Forms.Field<Label>(wizard, "txtSpaceUsed").Text);
+				long lFree = DriveOf(Writer).AvailableFreeSpace / 1024 - 1836;
+				Assert.InRange(Kilobytes(Forms.Field<Label>(wizard, "txtSpaceAvailable").Text), lFree - 65536, lFree + 65536);
+
+				Forms.Field<Button>(wizard, "btnStartRecording").PerformClick();
+				PumpUntil(() => Query("SELECT COUNT(*) FROM SecurePerfectHistory..OperatorHistoryTable WHERE Field = 'Record to CD'") == "4");
+				Assert.Contains("The video clips were copied to the disc.", boxes.Texts.Select(t => Regex.Replace(t, @"\s+", " ")));
+				// DirectCD, which starts the recording on Windows, is not here.
+				Assert.Contains("The CD writing program is not installed or could not be started on this computer.", boxes.Texts.Select(t => Regex.Replace(t, @"\s+", " ")));
+				wizard.Close();
+			}
+			Assert.False(File.Exists(Path.Combine(Writer, "left over.txt")));
+			Assert.Equal("Copy of video clips started|Video clips copied|Video clips copied|Video clips copied",
+				string.Join("|", Enumerable.Range(1, 4).Select(n => Query("SELECT Object FROM SecurePerfectHistory..OperatorHistoryTable WHERE Id = " + n))));
+			foreach (string strClip in new[] { "clip0.60d", "clip1.60d" })
+			{
+				Assert.Equal(File.ReadAllBytes(Path.Combine(strVideo, strClip)), File.ReadAllBytes(Path.Combine(Writer, "QuickWave", strClip)));
+				Assert.Equal("1", Query("SELECT COUNT(*) FROM SecurePerfectHistory..OperatorHistoryTable WHERE Value = '" + Writer + "\\QuickWave\\" + strClip + "'"));
+			}
+		}
+
+		[Fact]
+		public void RecordRefusesMoreClipsThanTheWriterHolds()
+		{
+			long lTotal = DriveOf(Path.Combine(StandIn.StateDir, "video")).TotalSize;
+			Clips(1024, lTotal + 1048576);
+			using (MessageBoxes boxes = new MessageBoxes())
+			{
+				Form wizard = ChooseAllClips(new SPRecordingToCD(), 2);
+				Forms.Field<Button>(wizard, "btnStartRecording").PerformClick();
+				Assert.Equal("The selected video clips do not fit on the disc. Remove some clips and try again.", Assert.Single(boxes.Texts));
+				wizard.Close();
 			}
 		}
 	}

@@ -17,13 +17,6 @@ namespace Tests
 	[Collection("Machine")]
 	public class LibraryTests
 	{
-		/// <summary>The login the library's programs take from the registry: sa on the tests' server.</summary>
-		private static void ProgramLogin()
-		{
-			StandIn.Setting("Database", "DefaultUser", "sa");
-			StandIn.Setting("Database", "DefaultUserPassword", StandIn.SaPassword);
-		}
-
 		private static string Query(string strSql)
 		{
 			IxreRix.clsBase cBase = new IxreRix.clsBase();
@@ -36,7 +29,7 @@ namespace Tests
 		public void OperatorHistoryWritesTheOperatorsRecordAndLeavesAnUnknownOperatorBlank()
 		{
 			StandIn.CreateProductDatabases();
-			ProgramLogin();
+			StandIn.ProgramLogin();
 			OperatorHistory history = new OperatorHistory(1, null);
 			Assert.Equal("Secure", history.Login);
 			Assert.Equal(1, history.FacilityID);
@@ -124,7 +117,7 @@ namespace Tests
 		[Fact]
 		public void CDatabaseConnectsWithTheRegistrysLoginAndStaysEmptyWithoutIt()
 		{
-			ProgramLogin();
+			StandIn.ProgramLogin();
 			CDatabase database = new CDatabase("master");
 			Assert.Equal(StandIn.Instance, database.InstanceName);
 			using (System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(database.ConnectString))
@@ -142,7 +135,7 @@ namespace Tests
 			}
 			finally
 			{
-				ProgramLogin();
+				StandIn.ProgramLogin();
 			}
 		}
 
@@ -150,7 +143,7 @@ namespace Tests
 		public void ClientIdAndRegionIdComeFromThisComputersRowOfClientTable()
 		{
 			StandIn.CreateProductDatabases();
-			ProgramLogin();
+			StandIn.ProgramLogin();
 			Assert.Equal(0, HelperFunction.ClientId);
 			Assert.True(StandIn.Sql("INSERT INTO SecurePerfect..ClientTable (PCName, RegionId) VALUES ('another computer', 3) " +
 				"INSERT INTO SecurePerfect..ClientTable (PCName, RegionId) VALUES ('" + SystemInformation.ComputerName + "', 7)"));

@@ -111,6 +111,13 @@ namespace Tests
 			}
 		}
 
+		/// <summary>The login the library's programs take from the registry: sa on the tests' server.</summary>
+		public static void ProgramLogin()
+		{
+			Setting("Database", "DefaultUser", "sa");
+			Setting("Database", "DefaultUserPassword", SaPassword);
+		}
+
 		/// <summary>The folder the settings put the databases and logs in; starts everything once.</summary>
 		public static string StateDir
 		{
