@@ -8,6 +8,7 @@
 #   SP_SQL_PORT     its TCP port (default: 14330); UDP 1434 answers instance lookups
 #   SP_SA_PASSWORD  sa's password (default: the password the programs' code starts with)
 #   SP_STATE_DIR    where databases and logs go (default: <checkout>/run)
+#   SP_SERVICE_ACCOUNT  the domain account the SQL Server services run as (default: SPDOMAIN\sqlservice)
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 SP_SQL_HOST=${SP_SQL_HOST:-localhost}
@@ -15,6 +16,7 @@ SP_SQL_ADDRESS=${SP_SQL_ADDRESS:-127.0.0.1}
 SP_SQL_PORT=${SP_SQL_PORT:-14330}
 SP_SA_PASSWORD=${SP_SA_PASSWORD:-<DB_PASSWORD>}
 SP_STATE_DIR=${SP_STATE_DIR:-$ROOT/run}
+SP_SERVICE_ACCOUNT=${SP_SERVICE_ACCOUNT:-SPDOMAIN\\sqlservice}
 REGISTRY=${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine
 
 # regkey 'KEY\PATH' name value [name value ...]: writes the values of one key; a value written
@@ -59,6 +61,10 @@ regkey "$PRODUCT\\Configuration\\Paths" \
 	"Main Path" "$ROOT/001_DatabaseIntegrity/DatabaseIntegrity/CopyXMLSchema/" \
 	"DiagnosticLog" "$SP_STATE_DIR/logs" \
 	"Video Path" "$SP_STATE_DIR/video"
+# The accounts the SQL Server services run as, where Windows keeps them (read by stubs/Helpers).
+for service in 'MSSQL$SPSQL' 'SQLAgent$SPSQL'; do
+	regkey "SYSTEM\\CurrentControlSet\\Services\\$service" ObjectName "$SP_SERVICE_ACCOUNT"
+done
 # The CD writer stand-in (stubs/Interop/Management.cs): a folder the recording copies onto.
 regkey 'SOFTWARE\CD Writer stand-in' Drive "$SP_STATE_DIR/cdwriter"
 echo "Settings written under $REGISTRY for the SQL Server at $SP_SQL_HOST\\SPSQL."

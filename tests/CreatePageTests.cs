@@ -18,10 +18,14 @@ namespace Tests
 	{
 		private static readonly string[] m_databases = { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory" };
 
-		/// <summary>The create page, reached as a user reaches it: login page, password, Next.</summary>
-		private static frmLogFilePaths CreatePage()
+		/// <summary>
+		/// The create page, reached as a user reaches it: login page (after the server-type page
+		/// for Global Edition, which sets the replication option), password, Next.
+		/// </summary>
+		internal static frmLogFilePaths CreatePage(clsDatabase.replication option = clsDatabase.replication.STANDARD)
 		{
 			clsDatabase database = new clsDatabase();
+			database.ReplicationOption = option;
 			frmCreateDB login = new frmCreateDB(null, ref database);
 			login.Show();
 			Forms.Field<TextBox>(login, "txtPassword").Text = StandIn.SaPassword;
@@ -30,7 +34,7 @@ namespace Tests
 		}
 
 		/// <summary>Clicks Create Database and lets the page run until a message says it ended.</summary>
-		private static void Create(frmLogFilePaths page, MessageBoxes messages, string strEnd)
+		internal static void Create(frmLogFilePaths page, MessageBoxes messages, string strEnd)
 		{
 			Forms.Field<Button>(page, "btnCreateDatabase").PerformClick();
 			Stopwatch watch = Stopwatch.StartNew();

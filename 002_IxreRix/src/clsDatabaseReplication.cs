@@ -1177,6 +1177,11 @@ namespace IxreRix
 		//Status 6: Agent has Expired
 		private SQLINITXLib.STATUS_RETURN_CODE SnapShotAgentStatus(string strMessage, int nPercent)
 		{
+			// The agent reports from the chain's thread; the controls are used from their own.
+			if(clsBase.m_pbDatabase.InvokeRequired)
+			{
+				return (SQLINITXLib.STATUS_RETURN_CODE)clsBase.m_pbDatabase.Invoke(new SQLINITXLib._SQLSnapshotEvents_StatusEventHandler(SnapShotAgentStatus), strMessage, nPercent);
+			}
 			SQLINITXLib.STATUS_RETURN_CODE bTerminateAgent	= SQLINITXLib.STATUS_RETURN_CODE.STATUS_CONTINUE;
 
 			// Returning TERMINATE tells the running agent to stop once termination has been
@@ -2191,7 +2196,7 @@ namespace IxreRix
 
 					SQLDMO.LogFile oLogFile = new SQLDMO.LogFileClass();
 					oLogFile.Name			= GE_SECUREPERFECTHISTORY + "_log";
-					oLogFile.PhysicalName	= m_cDatabase.DatabaseLogPath + @"\" + GE_SECUREPERFECTHISTORY + "_log.ldf'";
+					oLogFile.PhysicalName	= m_cDatabase.DatabaseLogPath + @"\" + GE_SECUREPERFECTHISTORY + "_log.ldf";
 					oLogFile.Size			= 1;
 					oLogFile.FileGrowthType	= SQLDMO.SQLDMO_GROWTH_TYPE.SQLDMOGrowth_Percent;
 					oLogFile.FileGrowth		= 10;

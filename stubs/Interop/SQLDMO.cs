@@ -1562,14 +1562,29 @@ namespace SQLDMO
 		}
 
 		public Distributor Distributor { get { return new Distributor(m_server); } }
-		public Publisher Publisher { get { throw Dmo.NI(); } }
-		public ReplicationDatabases ReplicationDatabases { get { throw Dmo.NI(); } }
+		public Publisher Publisher { get { return new Publisher(m_server); } }
+
+		/// <summary>The user databases, as sp_helpreplicationdboption lists them.</summary>
+		public ReplicationDatabases ReplicationDatabases
+		{
+			get
+			{
+				return new ReplicationDatabases(() => m_server.Server.Table("master", "EXEC sp_helpreplicationdboption").Rows.Cast<DataRow>()
+					.Select(r => new ReplicationDatabase { m_server = m_server, Name = (string)r["name"] }).ToList());
+			}
+		}
 	}
 
-	/// <summary>The server's distributor, as sp_get_distributor and sp_helpdistributiondb report it.</summary>
+	/// <summary>
+	/// The server's distributor, as sp_get_distributor and sp_helpdistributiondb report it. A
+	/// distribution database or password given before Install waits for it.
+	/// </summary>
 	public class Distributor
 	{
 		private readonly SQLServer m_server;
+		private readonly List<_DistributionDatabase> m_pending = new List<_DistributionDatabase>();
+		private string m_strPassword;
+		private string m_strServer;
 
 		internal Distributor(SQLServer server)
 		{
@@ -1584,26 +1599,67 @@ namespace SQLDMO
 		public bool DistributorInstalled { get { return Convert.ToBoolean(State["installed"]); } }
 		public bool DistributorAvailable { get { return Convert.ToBoolean(State["distribution db installed"]); } }
 		public bool IsDistributionPublisher { get { return Convert.ToBoolean(State["is distribution publisher"]); } }
-		public string DistributionServer { get { return State["distribution server"] as string; } set { throw Dmo.NI(); } }
+
+		public string DistributionServer
+		{
+			get { return State["distribution server"] as string; }
+			set { m_strServer = value; }
+		}
 
 		public DistributionDatabases DistributionDatabases
 		{
 			get
 			{
 				return new DistributionDatabases(() => m_server.Server.Table("master", "EXEC sp_helpdistributiondb").Rows.Cast<DataRow>()
-					.Select(r => (DistributionDatabase)new DistributionDatabaseClass { Name = (string)r["name"] }).ToList());
+					.Select(r => (DistributionDatabase)new DistributionDatabaseClass { Name = (string)r["name"] }).ToList(), AddDatabase);
 			}
 		}
 
-		public DistributionPublishers DistributionPublishers { get { throw Dmo.NI(); } }
-		public void SetUpDistributorPassword(string password) { throw Dmo.NI(); }
-		public void Install() { throw Dmo.NI(); }
-		public void Uninstall() { throw Dmo.NI(); }
+		private void AddDatabase(_DistributionDatabase database)
+		{
+			if (DistributorInstalled)
+			{
+				database.Create(m_server);
+				return;
+			}
+			m_pending.Add(database);
+		}
+
+		public DistributionPublishers DistributionPublishers
+		{
+			get { return new DistributionPublishers(m_server); }
+		}
+
+		public void SetUpDistributorPassword(string password)
+		{
+			m_strPassword = password;
+			if (DistributorInstalled)
+			{
+				m_server.Server.Execute("master", "EXEC sp_changedistributor_password @p0", password);
+			}
+		}
+
+		/// <summary>This server becomes a distributor, with the distribution databases added so far.</summary>
+		public void Install()
+		{
+			m_server.Server.Execute("master", "EXEC sp_adddistributor @p0, @p1", m_strServer ?? m_server.Name, m_strPassword);
+			foreach (_DistributionDatabase database in m_pending)
+			{
+				database.Create(m_server);
+			}
+			m_pending.Clear();
+		}
+
+		/// <summary>The distributor goes, with its publishers and distribution databases.</summary>
+		public void Uninstall()
+		{
+			m_server.Server.Execute("master", "EXEC sp_dropdistributor");
+		}
 	}
 
 	public class DistributionDatabases : DmoAddCollection<DistributionDatabase, _DistributionDatabase>
 	{
-		internal DistributionDatabases(Func<List<DistributionDatabase>> load) : base(load, d => d.Name, "DistributionDatabases", d => { throw Dmo.NI(); })
+		internal DistributionDatabases(Func<List<DistributionDatabase>> load, Action<_DistributionDatabase> add) : base(load, d => d.Name, "DistributionDatabases", add)
 		{
 		}
 	}
@@ -1611,87 +1667,205 @@ namespace SQLDMO
 	public class _DistributionDatabase
 	{
 		public string Name { get; set; }
-		public string StandardLogin { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string StandardPassword { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string LogFolder { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string DataFolder { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
+		public string StandardLogin { get; set; }
+		public string StandardPassword { get; set; }
+		public string LogFolder { get; set; }
+		public string DataFolder { get; set; }
+
+		internal void Create(SQLServer server)
+		{
+			server.Server.Execute("master", "EXEC sp_adddistributiondb @database = @p0, @data_folder = @p1, @log_folder = @p2, @security_mode = 0, @login = @p3, @password = @p4",
+				Name, DataFolder, LogFolder, StandardLogin, StandardPassword);
+		}
 	}
 	public class DistributionDatabase : _DistributionDatabase { }
 	public class DistributionDatabaseClass : DistributionDatabase { }
 
+	/// <summary>The publishers that use this distributor, as sp_helpdistpublisher lists them.</summary>
 	public class DistributionPublishers : DmoAddCollection<DistributionPublisher, _DistributionPublisher>
 	{
-		private DistributionPublishers() : base(null, p => p.Name, "DistributionPublishers", null) { }
+		internal DistributionPublishers(SQLServer server) : base(
+			() => server.Server.Table("master", "EXEC sp_helpdistpublisher").Rows.Cast<DataRow>().Select(r => (DistributionPublisher)new DistributionPublisherClass
+			{
+				Name = (string)r["name"], DistributionDatabase = (string)r["distribution_db"], DistributionWorkingDirectory = r["working_directory"] as string,
+			}).ToList(),
+			p => p.Name, "DistributionPublishers",
+			p => server.Server.Execute("master", "EXEC sp_adddistpublisher @publisher = @p0, @distribution_db = @p1, @security_mode = @p2, @login = @p3, @password = @p4, @working_directory = @p5",
+				p.Name, p.DistributionDatabase, (int)p.PublisherSecurity.SecurityMode == 0 ? 0 : 1, p.PublisherSecurity.StandardLogin, p.PublisherSecurity.StandardPassword,
+				p.DistributionWorkingDirectory))
+		{
+		}
 	}
 
 	public class _DistributionPublisher
 	{
-		public string Name { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string DistributionDatabase { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string DistributionWorkingDirectory { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public ReplicationSecurity PublisherSecurity { get { throw Dmo.NI(); } }
+		private readonly ReplicationSecurity m_security = new ReplicationSecurity();
+
+		public string Name { get; set; }
+		public string DistributionDatabase { get; set; }
+		public string DistributionWorkingDirectory { get; set; }
+		public ReplicationSecurity PublisherSecurity { get { return m_security; } }
 	}
 	public class DistributionPublisher : _DistributionPublisher { }
 	public class DistributionPublisherClass : DistributionPublisher { }
 
 	public class ReplicationSecurity
 	{
-		public SQLDMO_REPLSECURITY_TYPE SecurityMode { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string StandardLogin { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string StandardPassword { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
+		public SQLDMO_REPLSECURITY_TYPE SecurityMode { get; set; }
+		public string StandardLogin { get; set; }
+		public string StandardPassword { get; set; }
 	}
 
 	public class Publisher
 	{
-		public RegisteredSubscribers RegisteredSubscribers { get { throw Dmo.NI(); } }
+		private readonly SQLServer m_server;
+
+		internal Publisher(SQLServer server)
+		{
+			m_server = server;
+		}
+
+		/// <summary>The subscribers registered at this publisher, as sp_helpsubscriberinfo lists them.</summary>
+		public RegisteredSubscribers RegisteredSubscribers
+		{
+			get { return new RegisteredSubscribers(m_server); }
+		}
 	}
 
 	public class RegisteredSubscribers : DmoAddCollection<RegisteredSubscriber, _RegisteredSubscriber>
 	{
-		private RegisteredSubscribers() : base(null, s => s.Name, "RegisteredSubscribers", null) { }
+		internal RegisteredSubscribers(SQLServer server) : base(
+			() => server.Server.Table("master", "EXEC sp_helpsubscriberinfo").Rows.Cast<DataRow>().Select(r => (RegisteredSubscriber)new RegisteredSubscriberClass
+			{
+				m_server = server, Name = (string)r["subscriber"], Description = r["description"] as string,
+			}).ToList(),
+			s => s.Name, "RegisteredSubscribers", s => s.Create(server))
+		{
+		}
 	}
 
 	public class _RegisteredSubscriber
 	{
-		public string Name { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string Description { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public Schedule DefaultMergeSchedule { get { throw Dmo.NI(); } }
-		public ReplicationSecurity ReplicationSecurity { get { throw Dmo.NI(); } }
-		public void BeginAlter() { throw Dmo.NI(); }
-		public void DoAlter() { throw Dmo.NI(); }
-		public void Remove() { throw Dmo.NI(); }
+		internal SQLServer m_server;
+		private readonly Schedule m_schedule = new Schedule();
+		private readonly ReplicationSecurity m_security = new ReplicationSecurity();
+
+		public string Name { get; set; }
+		public string Description { get; set; }
+		public Schedule DefaultMergeSchedule { get { return m_schedule; } }
+		public ReplicationSecurity ReplicationSecurity { get { return m_security; } }
+		public void BeginAlter() { throw Dmo.NI("P6"); }
+		public void DoAlter() { throw Dmo.NI("P6"); }
+
+		/// <summary>RegisteredSubscribers.Add: sp_addsubscriber and the default merge schedule.</summary>
+		internal void Create(SQLServer server)
+		{
+			server.Server.Execute("master", "EXEC sp_addsubscriber @subscriber = @p0, @login = @p1, @password = @p2, @security_mode = @p3, @description = @p4",
+				Name, m_security.StandardLogin, m_security.StandardPassword, (int)m_security.SecurityMode == 0 ? 0 : 1, Description);
+			server.Server.Execute("master", "EXEC sp_addsubscriber_schedule @subscriber = @p0, @agent_type = 1, @frequency_type = @p1, @frequency_interval = @p2, " +
+				"@frequency_subday = @p3, @frequency_subday_interval = @p4", Name, (int)m_schedule.FrequencyType, m_schedule.FrequencyInterval,
+				(int)m_schedule.FrequencySubDay, m_schedule.FrequencySubDayInterval);
+			m_server = server;
+		}
+
+		public void Remove()
+		{
+			m_server.Server.Execute("master", "EXEC sp_dropsubscriber @p0", Name);
+		}
 	}
 	public class RegisteredSubscriber : _RegisteredSubscriber { }
 	public class RegisteredSubscriberClass : RegisteredSubscriber { }
 
 	public class ReplicationDatabases : DmoCollection<ReplicationDatabase>
 	{
-		private ReplicationDatabases() : base(null, d => d.Name, "ReplicationDatabases") { }
+		internal ReplicationDatabases(Func<List<ReplicationDatabase>> load) : base(load, d => d.Name, "ReplicationDatabases") { }
 	}
 
 	public class _ReplicationDatabase
 	{
-		public string Name { get { throw Dmo.NI(); } }
-		public bool EnableMergePublishing { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public MergePublications MergePublications { get { throw Dmo.NI(); } }
+		internal SQLServer m_server;
+
+		public string Name { get; internal set; }
+
+		/// <summary>Setting it turns merge publishing of the database on or off (sp_replicationdboption).</summary>
+		public bool EnableMergePublishing
+		{
+			get { return Convert.ToBoolean(m_server.Server.Table("master", "EXEC sp_helpreplicationdboption @p0", Name).Rows[0]["mergepublish"]); }
+			set { m_server.Server.Execute("master", "EXEC sp_replicationdboption @p0, 'merge publish', @p1", Name, value ? "true" : "false"); }
+		}
+
+		/// <summary>The database's merge publications, as sp_helpmergepublication lists them.</summary>
+		public MergePublications MergePublications
+		{
+			get
+			{
+				return new MergePublications(() => m_server.Server.Table(Name, "EXEC sp_helpmergepublication").Rows.Cast<DataRow>()
+					.Select(r => (MergePublication)new MergePublicationClass { m_database = this, Name = (string)r["name"], Description = r["description"] as string }).ToList(),
+					p => p.Create(this));
+			}
+		}
 	}
 	public class ReplicationDatabase : _ReplicationDatabase { }
 
 	public class MergePublications : DmoAddCollection<MergePublication, _MergePublication>
 	{
-		private MergePublications() : base(null, p => p.Name, "MergePublications", null) { }
+		internal MergePublications(Func<List<MergePublication>> load, Action<_MergePublication> add) : base(load, p => p.Name, "MergePublications", add) { }
 	}
 
+	/// <summary>A merge publication; articles added before the publication is wait for it.</summary>
 	public class _MergePublication
 	{
-		public string Name { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string Description { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public SQLDMO_PUBATTRIB_TYPE PublicationAttributes { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public bool KeepPartitionChanges { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public MergeArticles MergeArticles { get { throw Dmo.NI(); } }
-		public MergeSubscriptions MergeSubscriptions { get { throw Dmo.NI(); } }
-		public void Remove() { throw Dmo.NI(); }
-		public void RefreshChildren() { throw Dmo.NI(); }
+		internal _ReplicationDatabase m_database;
+		internal readonly List<_MergeArticle> m_pending = new List<_MergeArticle>();
+
+		public _MergePublication()
+		{
+			PublicationAttributes = SQLDMO_PUBATTRIB_TYPE.SQLDMOPubAttrib_AllowPush;
+		}
+
+		public string Name { get; set; }
+		public string Description { get; set; }
+		public SQLDMO_PUBATTRIB_TYPE PublicationAttributes { get; set; }
+		public bool KeepPartitionChanges { get; set; }
+
+		/// <summary>The publication's articles, as sp_helpmergearticle lists them.</summary>
+		public MergeArticles MergeArticles
+		{
+			get
+			{
+				return new MergeArticles(() => m_database == null ? m_pending.Cast<MergeArticle>().ToList() :
+					m_database.m_server.Server.Table(m_database.Name, "EXEC sp_helpmergearticle @p0", Name).Rows.Cast<DataRow>()
+						.Select(r => (MergeArticle)new MergeArticleClass { Name = (string)r["name"], SourceObjectName = (string)r["source_object"] }).ToList(),
+					a =>
+					{
+						if (m_database == null) m_pending.Add(a);
+						else a.Create(this);
+					});
+			}
+		}
+
+		public MergeSubscriptions MergeSubscriptions { get { throw Dmo.NI("P4"); } }
+
+		/// <summary>MergePublications.Add: sp_addmergepublication, then the articles that waited.</summary>
+		internal void Create(_ReplicationDatabase database)
+		{
+			database.m_server.Server.Execute(database.Name, "EXEC sp_addmergepublication @publication = @p0, @description = @p1, @allow_push = @p2, @allow_pull = @p3, @keep_partition_changes = @p4",
+				Name, Description, (PublicationAttributes & SQLDMO_PUBATTRIB_TYPE.SQLDMOPubAttrib_AllowPush) != 0 ? "true" : "false",
+				(PublicationAttributes & SQLDMO_PUBATTRIB_TYPE.SQLDMOPubAttrib_AllowPull) != 0 ? "true" : "false", KeepPartitionChanges ? "true" : "false");
+			m_database = database;
+			foreach (_MergeArticle article in m_pending)
+			{
+				article.Create(this);
+			}
+			m_pending.Clear();
+		}
+
+		public void Remove()
+		{
+			m_database.m_server.Server.Execute(m_database.Name, "EXEC sp_dropmergepublication @p0", Name);
+		}
+
+		public void RefreshChildren() { }
 	}
 	public class _MergePublication2 : _MergePublication { }
 	public class MergePublication : _MergePublication2 { }
@@ -1699,23 +1873,42 @@ namespace SQLDMO
 
 	public class MergeArticles : DmoAddCollection<MergeArticle, _MergeArticle>
 	{
-		private MergeArticles() : base(null, a => a.Name, "MergeArticles", null) { }
+		internal MergeArticles(Func<List<MergeArticle>> load, Action<_MergeArticle> add) : base(load, a => a.Name, "MergeArticles", add) { }
 	}
 
 	public class _MergeArticle
 	{
-		public string Name { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string Description { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string SourceObjectName { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string SourceObjectOwner { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string SubsetFilterClause { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public bool ColumnTracking { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public bool AutoIdentityRange { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public int IdentityRangeThreshold { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public object PublisherIdentityRangeSize { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public object SubscriberIdentityRangeSize { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public SQLDMO_PREARTICLE_TYPE PreCreationMethod { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public SQLDMO_CREATIONSCRIPT_TYPE CreationScriptOptions { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
+		public _MergeArticle()
+		{
+			SourceObjectOwner = "dbo";
+			PreCreationMethod = SQLDMO_PREARTICLE_TYPE.SQLDMOPreCreation_Drop;
+		}
+
+		public string Name { get; set; }
+		public string Description { get; set; }
+		public string SourceObjectName { get; set; }
+		public string SourceObjectOwner { get; set; }
+		public string SubsetFilterClause { get; set; }
+		public bool ColumnTracking { get; set; }
+		public bool AutoIdentityRange { get; set; }
+		public int IdentityRangeThreshold { get; set; }
+		public object PublisherIdentityRangeSize { get; set; }
+		public object SubscriberIdentityRangeSize { get; set; }
+		public SQLDMO_PREARTICLE_TYPE PreCreationMethod { get; set; }
+		public SQLDMO_CREATIONSCRIPT_TYPE CreationScriptOptions { get; set; }
+
+		/// <summary>MergeArticles.Add on a publication that exists: sp_addmergearticle.</summary>
+		internal void Create(_MergePublication publication)
+		{
+			string preCreation = PreCreationMethod == SQLDMO_PREARTICLE_TYPE.SQLDMOPreArtl_None ? "none" :
+				PreCreationMethod == SQLDMO_PREARTICLE_TYPE.SQLDMOPreCreation_Delete ? "delete" : PreCreationMethod == SQLDMO_PREARTICLE_TYPE.SQLDMOPreCreation_Truncate ? "truncate" : "drop";
+			publication.m_database.m_server.Server.Execute(publication.m_database.Name, "EXEC sp_addmergearticle @publication = @p0, @article = @p1, @source_object = @p2, " +
+				"@source_owner = @p3, @description = @p4, @column_tracking = @p5, @subset_filterclause = @p6, @pre_creation_cmd = @p7, @schema_option = @p8, " +
+				"@auto_identity_range = @p9, @pub_identity_range = @p10, @identity_range = @p11, @threshold = @p12",
+				publication.Name, Name, SourceObjectName, SourceObjectOwner, Description, ColumnTracking ? "true" : "false", SubsetFilterClause, preCreation,
+				(int)CreationScriptOptions, AutoIdentityRange ? "true" : "false", AutoIdentityRange ? Convert.ToInt64(PublisherIdentityRangeSize) : (object)null,
+				AutoIdentityRange ? Convert.ToInt64(SubscriberIdentityRangeSize) : (object)null, AutoIdentityRange ? IdentityRangeThreshold : (object)null);
+		}
 	}
 	public class _MergeArticle2 : _MergeArticle { }
 	public class MergeArticle : _MergeArticle2 { }
@@ -1738,15 +1931,16 @@ namespace SQLDMO
 	public class MergeSubscription : _MergeSubscription { }
 	public class MergeSubscriptionClass : MergeSubscription { }
 
+	/// <summary>A schedule as an object that is being made holds it.</summary>
 	public class Schedule
 	{
-		public SQLDMO_FREQUENCY_TYPE FrequencyType { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public int FrequencyInterval { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public SQLDMO_FREQSUB_TYPE FrequencySubDay { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public int FrequencySubDayInterval { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public int ActiveStartDate { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public int ActiveStartTimeOfDay { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public void DoAlter() { throw Dmo.NI(); }
+		public SQLDMO_FREQUENCY_TYPE FrequencyType { get; set; }
+		public int FrequencyInterval { get; set; }
+		public SQLDMO_FREQSUB_TYPE FrequencySubDay { get; set; }
+		public int FrequencySubDayInterval { get; set; }
+		public int ActiveStartDate { get; set; }
+		public int ActiveStartTimeOfDay { get; set; }
+		public void DoAlter() { throw Dmo.NI("P4"); }
 	}
 
 	#endregion

@@ -538,7 +538,6 @@ namespace SqlServerStandIn
 			}
 			using (SqliteConnection master = m_engine.OpenMaster())
 			{
-				Engine.Run(master, "CREATE TABLE IF NOT EXISTS sysdboptions (dbname TEXT COLLATE SQLCI, name TEXT COLLATE SQLCI, value TEXT, PRIMARY KEY (dbname, name))");
 				Engine.Run(master, "INSERT OR REPLACE INTO sysdboptions (dbname, name, value) VALUES (@p0, @p1, @p2)",
 					name, tokens[4].Upper, string.Join(" ", tokens.Skip(5).Select(t => t.Value)));
 			}

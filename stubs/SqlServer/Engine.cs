@@ -45,6 +45,8 @@ namespace SqlServerStandIn
 	internal class SessionState
 	{
 		public string Login;
+		/// <summary>The server as the client named it at login.</summary>
+		public string ServerName;
 		public string Database;
 		/// <summary>The database the login opened, which a reset goes back to.</summary>
 		public string InitialDatabase;
@@ -81,6 +83,8 @@ namespace SqlServerStandIn
 					Run(connection, "INSERT INTO sysservices (name, state) VALUES ('SQLServerAgent', 'Running.')");
 				}
 				Run(connection, "INSERT OR REPLACE INTO syslogins (name, password, dbname) VALUES ('sa', @p0, 'master')", strSaPassword);
+				// The databases' options (ALTER DATABASE … SET, sp_replicationdboption).
+				Run(connection, "CREATE TABLE IF NOT EXISTS sysdboptions (dbname TEXT COLLATE SQLCI, name TEXT COLLATE SQLCI, value TEXT, PRIMARY KEY (dbname, name))");
 			}
 			if (isNew)
 			{
@@ -306,6 +310,7 @@ namespace SqlServerStandIn
 						throw new SqlError(3701, 11, "Cannot drop the database '" + strName + "', because it does not exist or you do not have permission.");
 					}
 					Run(master, "DELETE FROM sysdatabases WHERE name = @p0", strName);
+					Run(master, "DELETE FROM sysdboptions WHERE dbname = @p0", strName);
 				}
 				SqliteConnection.ClearAllPools();
 				foreach (object oFile in rows[0])

@@ -49,7 +49,7 @@ namespace SqlServerStandIn
 
 		public string ServerName
 		{
-			get { return m_engine.ServerName; }
+			get { return m_state.ServerName ?? m_engine.ServerName; }
 		}
 
 		public void Dispose()

@@ -164,7 +164,7 @@ namespace SqlServerStandIn
 			try
 			{
 				SystemProcedure system;
-				if (m_systemProcedures.TryGetValue(strName, out system))
+				if (m_systemProcedures.TryGetValue(strName, out system) || m_replicationProcedures.TryGetValue(strName, out system))
 				{
 					return system(this, arguments);
 				}
@@ -550,8 +550,8 @@ namespace SqlServerStandIn
 				DistributorCatalog(master, msdb);
 				string distributor = (string)Engine.Scalar(master, "SELECT name FROM sysdistributor");
 				bool databases = Convert.ToInt64(Engine.Scalar(msdb, "SELECT count(*) FROM MSdistributiondbs")) > 0;
-				long publishers = Convert.ToInt64(Engine.Scalar(msdb, "SELECT count(*) FROM MSdistpublishers WHERE name = @p0", m_engine.ServerName));
-				long remote = Convert.ToInt64(Engine.Scalar(msdb, "SELECT count(*) FROM MSdistpublishers WHERE name <> @p0", m_engine.ServerName));
+				long publishers = Convert.ToInt64(Engine.Scalar(msdb, "SELECT count(*) FROM MSdistpublishers WHERE name = @p0", ServerName));
+				long remote = Convert.ToInt64(Engine.Scalar(msdb, "SELECT count(*) FROM MSdistpublishers WHERE name <> @p0", ServerName));
 				DataRows rows = new DataRows();
 				rows.Add(distributor != null, distributor, databases, publishers > 0, remote > 0);
 				rows.Send(new[] { "installed", "distribution server", "distribution db installed", "is distribution publisher", "has remote distribution publisher" }, m_results);

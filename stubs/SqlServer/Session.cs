@@ -52,7 +52,7 @@ namespace SqlServerStandIn
 					if ((status & 0x18) != 0 && m_state != null)
 					{
 						// A pooled connection handed out again: the session starts afresh.
-						m_state = new SessionState { Login = m_state.Login, Database = m_state.InitialDatabase, InitialDatabase = m_state.InitialDatabase };
+						m_state = new SessionState { Login = m_state.Login, Database = m_state.InitialDatabase, InitialDatabase = m_state.InitialDatabase, ServerName = m_state.ServerName };
 					}
 					switch (type)
 					{
@@ -163,6 +163,9 @@ namespace SqlServerStandIn
 			try
 			{
 				m_state = m_engine.Login(strUser, strPassword, strDatabase);
+				// The server as the client names it (host\instance), which @@SERVERNAME answers.
+				string strServer = LoginString(data, 52);
+				m_state.ServerName = strServer.Contains("\\") ? strServer : m_engine.ServerName;
 			}
 			catch (SqlError e)
 			{
