@@ -26,7 +26,7 @@ namespace Tests
 		}
 
 		/// <summary>A server with none of the product's databases and no distributor.</summary>
-		private static void EmptyServer()
+		internal static void EmptyServer()
 		{
 			Assert.True(StandIn.Sql("IF EXISTS (SELECT * FROM sysdatabases WHERE name = 'SecurePerfectDistributor') EXEC sp_dropdistributor"));
 			foreach (string name in new[] { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory", "SecurePerfectGlobalHistory" })
@@ -35,7 +35,7 @@ namespace Tests
 			}
 		}
 
-		private static void CreateGlobal(params DialogResult[] answers)
+		internal static void CreateGlobal(params DialogResult[] answers)
 		{
 			using (MessageBoxes messages = new MessageBoxes(answers))
 			{

@@ -53,7 +53,7 @@ namespace Tests
 		private const string DAMAGE =
 			"USE SecurePerfect INSERT INTO ClientTable (PCName, RegionId) VALUES ('PC1', 1) INSERT INTO FacilityTable (Description) VALUES ('Second') " +
 			"DROP TABLE MutexTable ALTER TABLE ClientTable DROP COLUMN RegionId ALTER TABLE FacilityTable ALTER COLUMN Description nvarchar(80) NULL " +
-			"DROP PROCEDURE usp_Parameter_Alias EXEC ('CREATE PROCEDURE usp_Parameter_Alias @AutoAlias bit, @ManualAlias bit AS UPDATE ParameterTable SET AutoAlias = @ManualAlias')";
+			"DROP PROCEDURE usp_Parameter_Alias EXEC ('CREATE PROCEDURE usp_Parameter_Alias @AutoAlias bit, @ManualAlias bit AS UPDATE ParameterTable SET Alias = @ManualAlias')";
 
 		[Fact]
 		public void AutoCorrectRepairsEveryDamageKeepingTheRowsAndASecondRunMatches()
@@ -74,7 +74,7 @@ namespace Tests
 			Assert.True(StandIn.Sql("INSERT INTO SecurePerfect..MutexTable (Name) VALUES ('Database')"));
 			Assert.False(StandIn.Sql("INSERT INTO SecurePerfect..MutexTable (Name) VALUES ('Database')"));
 			Assert.True(StandIn.Sql("USE SecurePerfect EXEC usp_Parameter_Alias 0, 1"));
-			Assert.Equal("0|1", Query("SELECT CAST(AutoAlias AS nvarchar(5)) + '|' + CAST(ManualAlias AS nvarchar(5)) FROM SecurePerfect..ParameterTable"));
+			Assert.Equal("0|1", Query("SELECT CAST(Alias AS nvarchar(5)) + '|' + CAST(ManualAlias AS nvarchar(5)) FROM SecurePerfect..ParameterTable"));
 
 			report = Check(true, out result);
 			Assert.False(result.ErrorStatus, result.ErrorMessage);
@@ -88,14 +88,14 @@ namespace Tests
 		{
 			StandIn.CreateProductDatabases();
 			Assert.True(StandIn.Sql("USE SecurePerfect ALTER TABLE FacilityTable ALTER COLUMN Description nvarchar(80) NULL " +
-				"DROP PROCEDURE usp_Parameter_Alias EXEC ('CREATE PROCEDURE usp_Parameter_Alias @AutoAlias bit, @ManualAlias bit AS UPDATE ParameterTable SET AutoAlias = @ManualAlias')"));
+				"DROP PROCEDURE usp_Parameter_Alias EXEC ('CREATE PROCEDURE usp_Parameter_Alias @AutoAlias bit, @ManualAlias bit AS UPDATE ParameterTable SET Alias = @ManualAlias')"));
 			MessageEventArgs result;
 			string report = Check(false, out result);
 			Assert.True(result.ErrorStatus);
 			Assert.Contains("FacilityTable: </font><font color=\"red\" size=\"4\" face=\"Arial Narrow\">Failed!", report);
 			Assert.Contains("usp_Parameter_Alias: </font><font color=\"red\" size=\"4\" face=\"Arial Narrow\">Failed!", report);
 			Assert.DoesNotContain("Successfully created", report);
-			Assert.Contains("SET AutoAlias = @ManualAlias", Query("SELECT text FROM SecurePerfect..syscomments WHERE id = (SELECT id FROM SecurePerfect..sysobjects WHERE name = 'usp_Parameter_Alias')"));
+			Assert.Contains("SET Alias = @ManualAlias", Query("SELECT text FROM SecurePerfect..syscomments WHERE id = (SELECT id FROM SecurePerfect..sysobjects WHERE name = 'usp_Parameter_Alias')"));
 		}
 
 		[Fact]

@@ -41,6 +41,15 @@ namespace Tests
 			get { return Environment.GetEnvironmentVariable("SP_TEST_SQL_ADDRESS") ?? "127.0.0.2"; }
 		}
 
+		/// <summary>
+		/// The loopback address of a second server on this machine, the Regional server of a
+		/// Global Edition (setting SP_TEST_SQL_REGIONAL_ADDRESS).
+		/// </summary>
+		public static string RegionalAddress
+		{
+			get { return Environment.GetEnvironmentVariable("SP_TEST_SQL_REGIONAL_ADDRESS") ?? "127.0.0.3"; }
+		}
+
 		public static string Instance
 		{
 			get { return Address + "\\SPSQL"; }
@@ -132,13 +141,14 @@ namespace Tests
 						info.UseShellExecute = false;
 						info.EnvironmentVariables["SP_STATE_DIR"] = strDir;
 						info.EnvironmentVariables["SP_SQL_HOST"] = Address;
+						info.EnvironmentVariables["SP_SQL_ADDRESS"] = Address + "," + RegionalAddress;
 						info.EnvironmentVariables["SP_SA_PASSWORD"] = SaPassword;
 						using (Process process = Process.Start(info))
 						{
 							process.WaitForExit();
 							Assert.Equal(0, process.ExitCode);
 						}
-						m_server = new SqlServerStandIn.Server(Address, 0, "SPSQL", Path.Combine(strDir, "sqlserver"), SaPassword);
+						m_server = new SqlServerStandIn.Server(Address + "," + RegionalAddress, 0, "SPSQL", Path.Combine(strDir, "sqlserver"), SaPassword);
 						m_server.Start();
 						m_strStateDir = strDir;
 					}

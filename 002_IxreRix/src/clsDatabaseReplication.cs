@@ -1202,9 +1202,29 @@ namespace IxreRix
 			return bTerminateAgent;
 		}
 
+		/// <summary>
+		/// Repaints the progress bar on the thread that owns it: the chains' handlers run on their
+		/// workers, and a control painted from two threads at once fails under Mono.
+		/// </summary>
+		private static void RefreshProgress()
+		{
+			if(!clsBase.m_pbDatabase.InvokeRequired)
+			{
+				clsBase.m_pbDatabase.Refresh();
+			}
+			else if(!clsBase.m_pbDatabase.IsDisposed)
+			{
+				clsBase.m_pbDatabase.BeginInvoke(new System.Windows.Forms.MethodInvoker(clsBase.m_pbDatabase.Refresh));
+			}
+		}
+
 		private SQLMERGXLib.STATUS_RETURN_CODE MergeAgentStatus(string strMessage, int nPercent)
 		{
 			// The same contract applies here, for the merge agent.
+			if(clsBase.m_pbDatabase.InvokeRequired)
+			{
+				return (SQLMERGXLib.STATUS_RETURN_CODE)clsBase.m_pbDatabase.Invoke(new SQLMERGXLib._SQLMergeEvents_StatusEventHandler(MergeAgentStatus), strMessage, nPercent);
+			}
 			SQLMERGXLib.STATUS_RETURN_CODE bTerminateAgent	= SQLMERGXLib.STATUS_RETURN_CODE.STATUS_CONTINUE;
 
 			clsBase.m_lblProcessing.Text = strMessage;
@@ -1317,7 +1337,7 @@ namespace IxreRix
 						break;
 				}
 
-				clsBase.m_pbDatabase.Refresh();
+				RefreshProgress();
 				System.Windows.Forms.Application.DoEvents();
 			}
 			catch(Exception e)
@@ -1413,7 +1433,7 @@ namespace IxreRix
 						break;
 				}
 
-				clsBase.m_pbDatabase.Refresh();
+				RefreshProgress();
 				System.Windows.Forms.Application.DoEvents();
 			}
 			catch(Exception e)
@@ -1454,7 +1474,7 @@ namespace IxreRix
 						break;
 				}
 
-				clsBase.m_pbDatabase.Refresh();
+				RefreshProgress();
 				System.Windows.Forms.Application.DoEvents();
 			}
 			catch(Exception e)
@@ -1507,7 +1527,7 @@ namespace IxreRix
 						break;
 				}
 
-				clsBase.m_pbDatabase.Refresh();
+				RefreshProgress();
 				System.Windows.Forms.Application.DoEvents();
 			}
 			catch(Exception e)
@@ -1581,7 +1601,7 @@ namespace IxreRix
 						break;
 				}
 
-				clsBase.m_pbDatabase.Refresh();
+				RefreshProgress();
 				System.Windows.Forms.Application.DoEvents();
 			}
 			catch(Exception e)

@@ -332,7 +332,10 @@ namespace SQLDMO
 			get { return new Replication(this); }
 		}
 
-		public JobServer JobServer { get { throw Dmo.NI(); } }
+		public JobServer JobServer
+		{
+			get { return new JobServer(this); }
+		}
 	}
 
 	public class SQLServerClass : SQLServer { }
@@ -1844,7 +1847,21 @@ namespace SQLDMO
 			}
 		}
 
-		public MergeSubscriptions MergeSubscriptions { get { throw Dmo.NI("P4"); } }
+		/// <summary>The publication's subscriptions, as sp_helpmergesubscription lists them.</summary>
+		public MergeSubscriptions MergeSubscriptions
+		{
+			get
+			{
+				_ReplicationDatabase database = m_database;
+				return new MergeSubscriptions(() => database.m_server.Server.Table(database.Name, "EXEC sp_helpmergesubscription @p0", Name).Rows.Cast<DataRow>()
+					.Select(r => (MergeSubscription)new MergeSubscriptionClass
+					{
+						m_publication = this, Subscriber = (string)r["subscriber"], SubscriptionDB = (string)r["subscriber_db"], Description = r["description"] as string,
+						MergeJobID = r["merge_jobid"] as string,
+					}).ToList(),
+					s => s.Create(this));
+			}
+		}
 
 		/// <summary>MergePublications.Add: sp_addmergepublication, then the articles that waited.</summary>
 		internal void Create(_ReplicationDatabase database)
@@ -1916,90 +1933,248 @@ namespace SQLDMO
 
 	public class MergeSubscriptions : DmoAddCollection<MergeSubscription, _MergeSubscription>
 	{
-		private MergeSubscriptions() : base(null, s => s.Subscriber, "MergeSubscriptions", null) { }
+		internal MergeSubscriptions(Func<List<MergeSubscription>> load, Action<_MergeSubscription> add) : base(load, s => s.Subscriber, "MergeSubscriptions", add) { }
 	}
 
 	public class _MergeSubscription
 	{
-		public string Description { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string SubscriptionDB { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string Subscriber { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public Schedule MergeSchedule { get { throw Dmo.NI(); } }
-		public string MergeJobID { get { throw Dmo.NI(); } }
-		public void Remove() { throw Dmo.NI(); }
+		internal _MergePublication m_publication;
+		private readonly Schedule m_schedule = new Schedule();
+
+		public string Description { get; set; }
+		public string SubscriptionDB { get; set; }
+		public string Subscriber { get; set; }
+		public Schedule MergeSchedule { get { return m_schedule; } }
+		/// <summary>The merge agent's job at the distributor.</summary>
+		public string MergeJobID { get; internal set; }
+
+		/// <summary>MergeSubscriptions.Add: a push subscription (sp_addmergesubscription).</summary>
+		internal void Create(_MergePublication publication)
+		{
+			publication.m_database.m_server.Server.Execute(publication.m_database.Name, "EXEC sp_addmergesubscription @publication = @p0, @subscriber = @p1, " +
+				"@subscriber_db = @p2, @subscription_type = 'push', @description = @p3, @frequency_type = @p4, @frequency_interval = @p5, @frequency_subday = @p6, " +
+				"@frequency_subday_interval = @p7", publication.Name, Subscriber, SubscriptionDB, Description, (int)m_schedule.FrequencyType, m_schedule.FrequencyInterval,
+				(int)m_schedule.FrequencySubDay, m_schedule.FrequencySubDayInterval);
+			m_publication = publication;
+		}
+
+		public void Remove()
+		{
+			m_publication.m_database.m_server.Server.Execute(m_publication.m_database.Name, "EXEC sp_dropmergesubscription @p0, @p1, @p2",
+				m_publication.Name, Subscriber, SubscriptionDB);
+		}
 	}
 	public class MergeSubscription : _MergeSubscription { }
 	public class MergeSubscriptionClass : MergeSubscription { }
 
-	/// <summary>A schedule as an object that is being made holds it.</summary>
+	/// <summary>
+	/// A schedule: held by an object that is being made, or a job's schedule, which DoAlter
+	/// changes (sp_update_jobschedule).
+	/// </summary>
 	public class Schedule
 	{
+		internal SQLServer m_server;
+		internal string m_strJobId;
+		internal string m_strName;
+
 		public SQLDMO_FREQUENCY_TYPE FrequencyType { get; set; }
 		public int FrequencyInterval { get; set; }
 		public SQLDMO_FREQSUB_TYPE FrequencySubDay { get; set; }
 		public int FrequencySubDayInterval { get; set; }
 		public int ActiveStartDate { get; set; }
 		public int ActiveStartTimeOfDay { get; set; }
-		public void DoAlter() { throw Dmo.NI("P4"); }
+
+		public void DoAlter()
+		{
+			if (m_server == null)
+			{
+				throw Dmo.Error("[SQL-DMO]This schedule is not the schedule of a job.");
+			}
+			m_server.Server.Execute("msdb", "EXEC sp_update_jobschedule @job_id = @p0, @name = @p1, @freq_type = @p2, @freq_interval = @p3, @freq_subday_type = @p4, " +
+				"@freq_subday_interval = @p5, @active_start_date = @p6, @active_start_time = @p7", m_strJobId, m_strName, (int)FrequencyType, FrequencyInterval,
+				(int)FrequencySubDay, FrequencySubDayInterval, ActiveStartDate, ActiveStartTimeOfDay);
+		}
 	}
 
 	#endregion
 
 	#region Agent jobs
 
+	/// <summary>SQL Server Agent's jobs, through the msdb job procedures.</summary>
 	public class JobServer
 	{
-		public Jobs Jobs { get { throw Dmo.NI(); } }
-		public Job GetJobByID(string jobId, bool refresh = false) { throw Dmo.NI(); }
-		public void RemoveJobByID(string jobId) { throw Dmo.NI(); }
-		public void Refresh() { throw Dmo.NI(); }
+		private readonly SQLServer m_server;
+
+		internal JobServer(SQLServer server)
+		{
+			m_server = server;
+		}
+
+		public Jobs Jobs
+		{
+			get
+			{
+				return new Jobs(() => m_server.Server.Table("msdb", "EXEC sp_help_job").Rows.Cast<DataRow>().Select(r => Job(r)).ToList());
+			}
+		}
+
+		private Job Job(DataRow row)
+		{
+			return new Job { m_server = m_server, JobID = (string)row["job_id"], m_strName = (string)row["name"], Category = row["category"] as string };
+		}
+
+		public Job GetJobByID(string jobId, bool refresh = false)
+		{
+			return Job(m_server.Server.Table("msdb", "EXEC sp_help_job @job_id = @p0", jobId).Rows[0]);
+		}
+
+		public void RemoveJobByID(string jobId)
+		{
+			m_server.Server.Execute("msdb", "EXEC sp_delete_job @job_id = @p0", jobId);
+		}
+
+		/// <summary>The job server reads msdb on every use, so there is nothing to reload.</summary>
+		public void Refresh()
+		{
+		}
 	}
 
 	public class Jobs : DmoCollection<Job>
 	{
-		private Jobs() : base(null, j => j.Name, "Jobs") { }
+		internal Jobs(Func<List<Job>> load) : base(load, j => j.Name, "Jobs") { }
 	}
 
+	/// <summary>A job; a new name given between BeginAlter and DoAlter goes to the server at DoAlter.</summary>
 	public class _Job
 	{
-		public string Name { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string Category { get { throw Dmo.NI(); } }
-		public JobSchedules JobSchedules { get { throw Dmo.NI(); } }
-		public JobSteps JobSteps { get { throw Dmo.NI(); } }
-		public void BeginAlter() { throw Dmo.NI(); }
-		public void DoAlter() { throw Dmo.NI(); }
-		public void Remove() { throw Dmo.NI(); }
+		internal SQLServer m_server;
+		internal string m_strName;
+
+		public string JobID { get; internal set; }
+		public string Category { get; internal set; }
+
+		public string Name
+		{
+			get { return m_strName; }
+			set { m_strName = value; }
+		}
+
+		public JobSchedules JobSchedules
+		{
+			get
+			{
+				return new JobSchedules(() => m_server.Server.Table("msdb", "EXEC sp_help_jobschedule @job_id = @p0", JobID).Rows.Cast<DataRow>()
+					.Select(r => new JobSchedule(new Schedule
+					{
+						m_server = m_server, m_strJobId = JobID, m_strName = (string)r["schedule_name"], FrequencyType = (SQLDMO_FREQUENCY_TYPE)Convert.ToInt32(r["freq_type"]),
+						FrequencyInterval = Convert.ToInt32(r["freq_interval"]), FrequencySubDay = (SQLDMO_FREQSUB_TYPE)Convert.ToInt32(r["freq_subday_type"]),
+						FrequencySubDayInterval = Convert.ToInt32(r["freq_subday_interval"]), ActiveStartDate = Convert.ToInt32(r["active_start_date"]),
+						ActiveStartTimeOfDay = Convert.ToInt32(r["active_start_time"]),
+					})).ToList());
+			}
+		}
+
+		public JobSteps JobSteps
+		{
+			get { return new JobSteps(this); }
+		}
+
+		public void BeginAlter()
+		{
+		}
+
+		public void DoAlter()
+		{
+			m_server.Server.Execute("msdb", "EXEC sp_update_job @job_id = @p0, @new_name = @p1", JobID, m_strName);
+		}
+
+		public void Remove()
+		{
+			m_server.Server.Execute("msdb", "EXEC sp_delete_job @job_id = @p0", JobID);
+		}
 	}
 	public class Job : _Job { }
 
 	public class JobSchedules : DmoCollection<JobSchedule>
 	{
-		private JobSchedules() : base(null, s => "", "JobSchedules") { }
+		internal JobSchedules(Func<List<JobSchedule>> load) : base(load, s => s.Schedule.m_strName, "JobSchedules") { }
 	}
 
 	public class JobSchedule
 	{
-		public Schedule Schedule { get { throw Dmo.NI(); } }
+		internal JobSchedule(Schedule schedule)
+		{
+			Schedule = schedule;
+		}
+
+		public Schedule Schedule { get; private set; }
 	}
 
+	/// <summary>A job's steps, as sp_help_jobstep lists them; Add inserts a step at its StepID.</summary>
 	public class JobSteps : DmoAddCollection<JobStep, _JobStep>
 	{
-		private JobSteps() : base(null, s => s.Name, "JobSteps", null) { }
-		public JobStep ItemByID(int stepId) { throw Dmo.NI(); }
+		internal JobSteps(_Job job) : base(
+			() => job.m_server.Server.Table("msdb", "EXEC sp_help_jobstep @job_id = @p0", job.JobID).Rows.Cast<DataRow>().Select(r => (JobStep)new JobStepClass
+			{
+				m_job = job, StepID = Convert.ToInt32(r["step_id"]), Name = (string)r["step_name"], Command = r["command"] as string,
+				OnSuccessAction = (SQLDMO_JOBSTEPACTION_TYPE)Convert.ToInt32(r["on_success_action"]), OnSuccessStep = Convert.ToInt32(r["on_success_step_id"]),
+				OnFailAction = (SQLDMO_JOBSTEPACTION_TYPE)Convert.ToInt32(r["on_fail_action"]), OnFailStep = Convert.ToInt32(r["on_fail_step_id"]),
+				RetryAttempts = Convert.ToInt32(r["retry_attempts"]),
+			}).ToList(),
+			s => s.Name, "JobSteps", s => s.Create(job))
+		{
+		}
+
+		public JobStep ItemByID(int stepId)
+		{
+			JobStep step = this.Cast<JobStep>().FirstOrDefault(s => s.StepID == stepId);
+			if (step == null)
+			{
+				throw Dmo.Error("[SQL-DMO]The step " + stepId + " was not found in the JobSteps collection.");
+			}
+			return step;
+		}
 	}
 
+	/// <summary>A job step; what is changed between BeginAlter and DoAlter goes to the server at DoAlter.</summary>
 	public class _JobStep
 	{
-		public int StepID { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string Name { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public string Command { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public SQLDMO_JOBSTEPACTION_TYPE OnSuccessAction { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public SQLDMO_JOBSTEPACTION_TYPE OnFailAction { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public int OnSuccessStep { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public int OnFailStep { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public int RetryAttempts { get { throw Dmo.NI(); } set { throw Dmo.NI(); } }
-		public void BeginAlter() { throw Dmo.NI(); }
-		public void DoAlter() { throw Dmo.NI(); }
+		internal _Job m_job;
+
+		public _JobStep()
+		{
+			OnSuccessAction = SQLDMO_JOBSTEPACTION_TYPE.SQLDMOJobStepAction_QuitWithSuccess;
+			OnFailAction = SQLDMO_JOBSTEPACTION_TYPE.SQLDMOJobStepAction_QuitWithFailure;
+		}
+
+		public int StepID { get; set; }
+		public string Name { get; set; }
+		public string Command { get; set; }
+		public SQLDMO_JOBSTEPACTION_TYPE OnSuccessAction { get; set; }
+		public SQLDMO_JOBSTEPACTION_TYPE OnFailAction { get; set; }
+		public int OnSuccessStep { get; set; }
+		public int OnFailStep { get; set; }
+		public int RetryAttempts { get; set; }
+
+		/// <summary>JobSteps.Add: sp_add_jobstep at the step's StepID.</summary>
+		internal void Create(_Job job)
+		{
+			job.m_server.Server.Execute("msdb", "EXEC sp_add_jobstep @job_id = @p0, @step_id = @p1, @step_name = @p2, @subsystem = 'TSQL', @command = @p3, " +
+				"@on_success_action = @p4, @on_success_step_id = @p5, @on_fail_action = @p6, @on_fail_step_id = @p7, @retry_attempts = @p8", job.JobID, StepID, Name, Command,
+				(int)OnSuccessAction, OnSuccessStep, (int)OnFailAction, OnFailStep, RetryAttempts);
+			m_job = job;
+		}
+
+		public void BeginAlter()
+		{
+		}
+
+		public void DoAlter()
+		{
+			m_job.m_server.Server.Execute("msdb", "EXEC sp_update_jobstep @job_id = @p0, @step_id = @p1, @step_name = @p2, @command = @p3, @on_success_action = @p4, " +
+				"@on_success_step_id = @p5, @on_fail_action = @p6, @on_fail_step_id = @p7, @retry_attempts = @p8", m_job.JobID, StepID, Name, Command, (int)OnSuccessAction,
+				OnSuccessStep, (int)OnFailAction, OnFailStep, RetryAttempts);
+		}
 	}
 	public class JobStep : _JobStep { }
 	public class JobStepClass : JobStep { }

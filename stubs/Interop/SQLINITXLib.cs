@@ -96,15 +96,21 @@ namespace SQLINITXLib
 				throw new COMException("The snapshot agent stand-in makes merge snapshots only.");
 			}
 			m_publisher = Open(Publisher, PublisherLogin, PublisherPassword, PublisherDatabase);
-			SqlConnection distributor = Open(Distributor, DistributorLogin, DistributorPassword, "master");
-			DataTable publisher = Table(distributor, "EXEC sp_helpdistpublisher @p0", Publisher);
+			m_distributor = OpenDistribution(Distributor, DistributorLogin, DistributorPassword, Publisher);
+		}
+
+		/// <summary>The distribution database of a publisher at its distributor.</summary>
+		internal static SqlConnection OpenDistribution(string strDistributor, string strLogin, string strPassword, string strPublisher)
+		{
+			SqlConnection distributor = Open(strDistributor, strLogin, strPassword, "master");
+			DataTable publisher = Table(distributor, "EXEC sp_helpdistpublisher @p0", strPublisher);
 			if (publisher.Rows.Count == 0)
 			{
 				distributor.Close();
-				throw new COMException("The publisher '" + Publisher + "' does not use the distributor '" + Distributor + "'.");
+				throw new COMException("The publisher '" + strPublisher + "' does not use the distributor '" + strDistributor + "'.");
 			}
 			distributor.ChangeDatabase((string)publisher.Rows[0]["distribution_db"]);
-			m_distributor = distributor;
+			return distributor;
 		}
 
 		private void Report(string strMessage, int nPercent)

@@ -65,12 +65,13 @@ namespace SqlServerStandIn
 		private readonly string m_strDataDir;
 		private readonly object m_oLock = new object();
 
-		public Engine(string strDataDir, string strSaPassword, string strInstance)
+		/// <summary>A server kept in strDataDir, named strHost\strInstance.</summary>
+		public Engine(string strDataDir, string strSaPassword, string strInstance, string strHost)
 		{
 			SqliteFunctions.Register();
 			m_strDataDir = Path.GetFullPath(strDataDir);
 			Directory.CreateDirectory(m_strDataDir);
-			ServerName = Environment.MachineName + "\\" + strInstance;
+			ServerName = strHost + "\\" + strInstance;
 			string strMaster = Path.Combine(m_strDataDir, "master.mdf");
 			bool isNew = !File.Exists(strMaster);
 			using (SqliteConnection connection = Open(strMaster))

@@ -280,6 +280,9 @@ namespace SqlServerStandIn
 				case "RECONFIGURE":
 					Reconfigure();
 					break;
+				case "DBCC":
+					Dbcc(tokens);
+					break;
 				case "PRINT":
 					m_results.Info(0, Convert.ToString(Evaluate(tokens, 1, tokens.Count), CultureInfo.InvariantCulture));
 					break;
@@ -521,6 +524,34 @@ namespace SqlServerStandIn
 				}
 				i = end + 1;
 			}
+		}
+
+		/// <summary>DBCC CHECKIDENT (table [, RESEED [, value]]): a table's identity, set again with RESEED.</summary>
+		private void Dbcc(List<Token> tokens)
+		{
+			if (tokens.Count < 4 || !tokens[1].Is("CHECKIDENT") || !tokens[2].IsSymbol("("))
+			{
+				throw new SqlError(2526, 16, "Incorrect DBCC statement. The stand-in runs DBCC CHECKIDENT only.");
+			}
+			List<Tuple<int, int>> arguments = Translator.Arguments(tokens, 2, Translator.Close(tokens, 2, tokens.Count));
+			string table = Translator.ObjectName(Convert.ToString(tokens[arguments[0].Item1].Value));
+			object[] identity = Engine.Rows(Connection, "SELECT current, seed FROM __identity WHERE tbl = @p0", table).FirstOrDefault();
+			if (identity == null)
+			{
+				throw new SqlError(7997, 16, "'" + table + "' does not contain an identity column.");
+			}
+			object current = identity[0] ?? identity[1];
+			if (arguments.Count > 2 && tokens[arguments[1].Item1].Is("RESEED"))
+			{
+				object value = Evaluate(tokens, arguments[2].Item1, arguments[2].Item2);
+				Engine.Run(Connection, "UPDATE __identity SET current = @p1 WHERE tbl = @p0", table, value);
+				m_results.Info(2560, "Checking identity information: current identity value '" + current + "', current column value '" + value + "'.");
+			}
+			else
+			{
+				m_results.Info(7998, "Checking identity information: current identity value '" + current + "'.");
+			}
+			m_results.Info(2528, "DBCC execution completed. If DBCC printed error messages, contact your system administrator.");
 		}
 
 		private void Set(List<Token> tokens)

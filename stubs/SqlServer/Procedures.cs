@@ -164,7 +164,8 @@ namespace SqlServerStandIn
 			try
 			{
 				SystemProcedure system;
-				if (m_systemProcedures.TryGetValue(strName, out system) || m_replicationProcedures.TryGetValue(strName, out system))
+				if (m_systemProcedures.TryGetValue(strName, out system) || m_replicationProcedures.TryGetValue(strName, out system) ||
+					m_agentProcedures.TryGetValue(strName, out system))
 				{
 					return system(this, arguments);
 				}

@@ -1,5 +1,5 @@
 // SQL Server stand-in: its command line.
-//   SqlServer.exe --address 127.0.0.1 --port 14330 --instance SPSQL --data DIR --sa-password PASSWORD
+//   SqlServer.exe --address 127.0.0.1[,ADDRESS…] --port 14330 --instance SPSQL --data DIR --sa-password PASSWORD
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -25,7 +25,7 @@ namespace SqlServerStandIn
 			}
 			Server server = new Server(options["--address"], int.Parse(options["--port"]), options["--instance"], options["--data"], options["--sa-password"]);
 			server.Start();
-			Console.WriteLine("SQL Server stand-in {0}\\{1} listening on {0}:{2}, data in {3}", options["--address"], options["--instance"], server.Port, server.Engine.DataDir);
+			Console.WriteLine("SQL Server stand-in for instance {1} listening on {0}, port {2}, data in {3}", options["--address"], options["--instance"], server.Port, server.DataDir);
 			Thread.Sleep(Timeout.Infinite);
 			return 0;
 		}

@@ -1,7 +1,9 @@
 // SQL Server stand-in: the merge replication procedures on the publisher's side, done on the
 // catalogs SQL Server keeps them in: a database enabled for merge publishing holds
-// sysmergepublications, sysmergearticles, sysmergesubscriptions and MSrepl_identity_range, and
-// master holds the registered subscribers.
+// sysmergepublications, sysmergearticles, sysmergesubscriptions and MSrepl_identity_range,
+// master holds the registered subscribers, and msdb the agent job of each push subscription (this
+// server is its own distributor). A subscription's status is 0 until the merge agent has applied
+// the snapshot, then 1 (active).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,6 +29,9 @@ namespace SqlServerStandIn
 			{ "sp_addsubscriber_schedule", (e, a) => e.AddSubscriberSchedule(a) },
 			{ "sp_dropsubscriber", (e, a) => e.DropSubscriber(a) },
 			{ "sp_helpsubscriberinfo", (e, a) => e.HelpSubscriberInfo(a) },
+			{ "sp_addmergesubscription", (e, a) => e.AddMergeSubscription(a) },
+			{ "sp_helpmergesubscription", (e, a) => e.HelpMergeSubscription(a) },
+			{ "sp_dropmergesubscription", (e, a) => e.DropMergeSubscription(a) },
 		};
 
 		private static readonly string[] m_systemDatabases = { "master", "msdb", "tempdb", "model" };
@@ -78,7 +83,7 @@ namespace SqlServerStandIn
 				"source_object TEXT COLLATE SQLCI, source_owner TEXT, description TEXT, column_tracking INTEGER, subset_filterclause TEXT, " +
 				"pre_creation_command INTEGER, schema_option INTEGER, identity_support INTEGER)",
 			"CREATE TABLE sysmergesubscriptions (subid TEXT PRIMARY KEY, pubid TEXT NOT NULL, subscriber_server TEXT COLLATE SQLCI, " +
-				"db_name TEXT COLLATE SQLCI, description TEXT, subscription_type INTEGER, status INTEGER)",
+				"db_name TEXT COLLATE SQLCI, description TEXT, subscription_type INTEGER, status INTEGER NOT NULL DEFAULT 0, merge_jobid TEXT)",
 			"CREATE TABLE MSrepl_identity_range (objid INTEGER, tablename TEXT COLLATE SQLCI PRIMARY KEY, next_seed INTEGER, pub_range INTEGER, " +
 				"range INTEGER, max_identity INTEGER, threshold INTEGER, max_used INTEGER)",
 		};
@@ -234,6 +239,7 @@ namespace SqlServerStandIn
 			Engine.Run(Connection, "DELETE FROM MSrepl_identity_range WHERE tablename IN (SELECT source_object FROM sysmergearticles WHERE pubid = @p0) " +
 				"AND tablename NOT IN (SELECT source_object FROM sysmergearticles WHERE pubid <> @p0)", pubid);
 			Engine.Run(Connection, "DELETE FROM sysmergearticles WHERE pubid = @p0", pubid);
+			RemoveSubscriptionJobs("pubid = @p0", pubid);
 			Engine.Run(Connection, "DELETE FROM sysmergesubscriptions WHERE pubid = @p0", pubid);
 			Engine.Run(Connection, "DELETE FROM sysmergepublications WHERE pubid = @p0", pubid);
 			m_results.Done(0, false);
@@ -380,6 +386,7 @@ namespace SqlServerStandIn
 				foreach (string database in PublishedDatabases())
 				{
 					m_state.Database = database;
+					RemoveSubscriptionJobs("subscriber_server = @p0", subscriber);
 					Engine.Run(Connection, "DELETE FROM sysmergesubscriptions WHERE subscriber_server = @p0", subscriber);
 				}
 			}
@@ -415,6 +422,105 @@ namespace SqlServerStandIn
 				rows.Send(new[] { "publisher", "subscriber", "type", "login", "security_mode", "description", "frequency_type", "frequency_interval",
 					"frequency_subday", "frequency_subday_interval" }, m_results);
 			}
+			return 0;
+		}
+
+		#endregion
+
+		#region Subscriptions
+
+		/// <summary>The agent jobs of this database's subscriptions that strWhere picks go.</summary>
+		private void RemoveSubscriptionJobs(string strWhere, string strValue)
+		{
+			List<string> jobs = Engine.Rows(Connection, "SELECT merge_jobid FROM sysmergesubscriptions WHERE merge_jobid IS NOT NULL AND " + strWhere, strValue)
+				.Select(r => (string)r[0]).ToList();
+			using (SqliteConnection msdb = OpenMsdb())
+			{
+				jobs.ForEach(j => RemoveJob(msdb, j));
+			}
+		}
+
+		/// <summary>
+		/// sp_addmergesubscription @publication, @subscriber, @subscriber_db [, @subscription_type,
+		/// @description, @frequency_type, @frequency_interval, @frequency_subday,
+		/// @frequency_subday_interval]: a push subscription gets its merge agent job, with the
+		/// subscriber's default schedule where none is given.
+		/// </summary>
+		private int AddMergeSubscription(List<Parameter> arguments)
+		{
+			string publication = StringArg(arguments, 0, "@publication");
+			string pubid = PublicationId(publication);
+			string subscriber = StringArg(arguments, 1, "@subscriber");
+			string database = StringArg(arguments, 2, "@subscriber_db");
+			bool push = !string.Equals(StringArg(arguments, 3, "@subscription_type", false), "pull", StringComparison.OrdinalIgnoreCase);
+			object[] defaults;
+			using (SqliteConnection master = m_engine.OpenMaster())
+			{
+				SubscriberCatalog(master);
+				defaults = Engine.Rows(master, "SELECT frequency_type, frequency_interval, frequency_subday, frequency_subday_interval FROM syssubscribers WHERE name = @p0", subscriber)
+					.FirstOrDefault();
+			}
+			if (push && defaults == null)
+			{
+				throw new SqlError(14010, 16, "The remote server '" + subscriber + "' is not defined as a subscription server.");
+			}
+			if (Engine.Scalar(Connection, "SELECT subid FROM sysmergesubscriptions WHERE pubid = @p0 AND subscriber_server = @p1 AND db_name = @p2", pubid, subscriber, database) != null)
+			{
+				throw new SqlError(14058, 16, "Cannot create the subscription because the subscription already exists in the subscription database.");
+			}
+			string jobId = null;
+			if (push)
+			{
+				string agent = "-Publisher " + Translator.Quote(ServerName) + " -PublisherDB " + Translator.Quote(m_state.Database) + " -Publication " + Translator.Quote(publication) +
+					" -Subscriber " + Translator.Quote(subscriber) + " -SubscriberDB " + Translator.Quote(database) + " -Distributor " + Translator.Quote(ServerName);
+				string[][] steps =
+				{
+					new[] { "Merge Agent startup message.", "TSQL", "sp_MSadd_merge_history @runstatus = 1, @comments = 'Starting agent.'", "3", "3" },
+					new[] { "Run agent.", "Merge", agent, "1", "3" },
+					new[] { "Detect nonlogged agent shutdown.", "TSQL", "sp_MSdetect_nonlogged_shutdown @subsystem = 'Merge'", "2", "2" },
+				};
+				long[] schedule = { LongArg(arguments, 5, "@frequency_type", Convert.ToInt64(defaults[0] ?? 4L)), LongArg(arguments, 6, "@frequency_interval", Convert.ToInt64(defaults[1] ?? 1L)),
+					LongArg(arguments, 7, "@frequency_subday", Convert.ToInt64(defaults[2] ?? 4L)), LongArg(arguments, 8, "@frequency_subday_interval", Convert.ToInt64(defaults[3] ?? 60L)) };
+				jobId = AddJob(ServerName + "-" + m_state.Database + "-" + publication + "-" + subscriber, "REPL-Merge", "Merge agent of " + publication + " for " + subscriber + ".",
+					steps, "Replication agent schedule.", schedule);
+			}
+			Engine.Run(Connection, "INSERT INTO sysmergesubscriptions (subid, pubid, subscriber_server, db_name, description, subscription_type, status, merge_jobid) " +
+				"VALUES (@p0, @p1, @p2, @p3, @p4, @p5, 0, @p6)", Guid.NewGuid().ToString().ToUpperInvariant(), pubid, subscriber, database,
+				StringArg(arguments, 4, "@description", false), push ? 0L : 1L, jobId);
+			m_results.Done(0, false);
+			return 0;
+		}
+
+		/// <summary>sp_helpmergesubscription [@publication, @subscriber, @subscriber_db]: this database's subscriptions.</summary>
+		private int HelpMergeSubscription(List<Parameter> arguments)
+		{
+			RequireMergePublishing();
+			DataRows rows = new DataRows();
+			foreach (object[] row in Engine.Rows(Connection, "SELECT s.subscriber_server || ':' || s.db_name, p.name, p.publisher, p.publisher_db, s.subscriber_server, s.db_name, " +
+				"s.status, s.subscription_type, s.description, s.merge_jobid FROM sysmergesubscriptions s JOIN sysmergepublications p ON p.pubid = s.pubid " +
+				"WHERE p.name LIKE @p0 AND s.subscriber_server LIKE @p1 AND s.db_name LIKE @p2 ORDER BY s.rowid", StringArg(arguments, 0, "@publication", false) ?? "%",
+				StringArg(arguments, 1, "@subscriber", false) ?? "%", StringArg(arguments, 2, "@subscriber_db", false) ?? "%"))
+			{
+				rows.Add(row);
+			}
+			rows.Send(new[] { "subscription_name", "publication", "publisher", "publisher_db", "subscriber", "subscriber_db", "status", "subscription_type", "description",
+				"merge_jobid" }, m_results);
+			return 0;
+		}
+
+		/// <summary>sp_dropmergesubscription @publication, @subscriber, @subscriber_db: the subscription and its agent job.</summary>
+		private int DropMergeSubscription(List<Parameter> arguments)
+		{
+			string pubid = PublicationId(StringArg(arguments, 0, "@publication"));
+			string subid = (string)Engine.Scalar(Connection, "SELECT subid FROM sysmergesubscriptions WHERE pubid = @p0 AND subscriber_server = @p1 AND db_name = @p2",
+				pubid, StringArg(arguments, 1, "@subscriber"), StringArg(arguments, 2, "@subscriber_db"));
+			if (subid == null)
+			{
+				throw new SqlError(14055, 16, "The subscription does not exist.");
+			}
+			RemoveSubscriptionJobs("subid = @p0", subid);
+			Engine.Run(Connection, "DELETE FROM sysmergesubscriptions WHERE subid = @p0", subid);
+			m_results.Done(0, false);
 			return 0;
 		}
 

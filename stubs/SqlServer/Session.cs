@@ -19,7 +19,9 @@ namespace SqlServerStandIn
 		private const byte TOKEN_DONEPROC = 0xFE;
 		private const byte TOKEN_DONEINPROC = 0xFF;
 
-		private readonly Engine m_engine;
+		private readonly Server m_server;
+		/// <summary>The server the client named at login.</summary>
+		private Engine m_engine;
 		private readonly TcpClient m_client;
 		private readonly TdsStream m_tds;
 		private readonly TokenWriter m_tokens = new TokenWriter();
@@ -33,11 +35,17 @@ namespace SqlServerStandIn
 		private long m_nDoneCount;
 		private ushort m_doneCommand;
 
-		public Session(Engine engine, TcpClient client)
+		public Session(Server server, TcpClient client)
 		{
-			m_engine = engine;
+			m_server = server;
 			m_client = client;
 			m_tds = new TdsStream(client.GetStream());
+		}
+
+		/// <summary>The server's name in messages: the one logged in to, or the instance before that.</summary>
+		private string ServerName
+		{
+			get { return m_engine != null ? m_engine.ServerName : m_server.Instance; }
 		}
 
 		public void Run()
@@ -76,7 +84,7 @@ namespace SqlServerStandIn
 							Send();
 							break;
 						default:
-							m_tokens.Message(50000, 1, 16, "The stand-in does not take TDS messages of type " + type + ".", m_engine.ServerName, "", 1);
+							m_tokens.Message(50000, 1, 16, "The stand-in does not take TDS messages of type " + type + ".", ServerName, "", 1);
 							m_tokens.Done(TOKEN_DONE, DONE_ERROR, 0, 0);
 							Send();
 							break;
@@ -160,16 +168,18 @@ namespace SqlServerStandIn
 			string strUser = LoginString(data, 40);
 			string strPassword = LoginPassword(data, 44);
 			string strDatabase = LoginString(data, 68);
+			// The server as the client names it (host\instance): the one that logs it in, and
+			// what @@SERVERNAME answers.
+			string strServer = LoginString(data, 52);
+			m_engine = m_server.EngineFor(strServer);
 			try
 			{
 				m_state = m_engine.Login(strUser, strPassword, strDatabase);
-				// The server as the client names it (host\instance), which @@SERVERNAME answers.
-				string strServer = LoginString(data, 52);
-				m_state.ServerName = strServer.Contains("\\") ? strServer : m_engine.ServerName;
+				m_state.ServerName = strServer.Contains("\\") ? strServer : ServerName;
 			}
 			catch (SqlError e)
 			{
-				m_tokens.Message(e.Number, e.State, e.Severity, e.Message, m_engine.ServerName, "", 1);
+				m_tokens.Message(e.Number, e.State, e.Severity, e.Message, ServerName, "", 1);
 				m_tokens.Done(TOKEN_DONE, DONE_ERROR, 0, 0);
 				Send();
 				return false;
@@ -179,10 +189,10 @@ namespace SqlServerStandIn
 				m_tds.PacketSize = nPacketSize;
 			}
 			m_tokens.EnvChange(1, m_state.Database, "master");
-			m_tokens.Message(5701, 2, 0, "Changed database context to '" + m_state.Database + "'.", m_engine.ServerName, "", 1);
+			m_tokens.Message(5701, 2, 0, "Changed database context to '" + m_state.Database + "'.", ServerName, "", 1);
 			m_tokens.EnvChangeCollation();
 			m_tokens.EnvChange(2, "us_english", "");
-			m_tokens.Message(5703, 1, 0, "Changed language setting to us_english.", m_engine.ServerName, "", 1);
+			m_tokens.Message(5703, 1, 0, "Changed language setting to us_english.", ServerName, "", 1);
 			m_tokens.EnvChange(4, m_tds.PacketSize.ToString(), "4096");
 			m_tokens.LoginAck("Microsoft SQL Server", new byte[] { 8, 0, 0x07, 0xF7 });
 			m_tokens.Done(TOKEN_DONE, 0, 0, 0);
@@ -249,14 +259,14 @@ namespace SqlServerStandIn
 				bError = true;
 				EndResultSet();
 				FlushDone(true);
-				m_tokens.Message(e.Number, e.State, e.Severity, e.Message, m_engine.ServerName, e.Procedure ?? "", e.Line);
+				m_tokens.Message(e.Number, e.State, e.Severity, e.Message, ServerName, e.Procedure ?? "", e.Line);
 			}
 			catch (Exception e)
 			{
 				bError = true;
 				EndResultSet();
 				FlushDone(true);
-				m_tokens.Message(50000, 1, 16, e.Message, m_engine.ServerName, "", 1);
+				m_tokens.Message(50000, 1, 16, e.Message, ServerName, "", 1);
 			}
 			EndResultSet();
 			if (m_bDonePending && finalToken == TOKEN_DONE && !bError)
@@ -343,7 +353,7 @@ namespace SqlServerStandIn
 
 		public void Info(int nNumber, string strMessage)
 		{
-			m_tokens.Message(nNumber, 1, 0, strMessage, m_engine.ServerName, "", 1);
+			m_tokens.Message(nNumber, 1, 0, strMessage, ServerName, "", 1);
 		}
 
 		public void DatabaseChanged(string strOld, string strNew)

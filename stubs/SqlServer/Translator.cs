@@ -241,7 +241,7 @@ namespace SqlServerStandIn
 						Translate(tokens, arguments[0].Item1, arguments[0].Item2) + "))";
 				}
 				case "IDENT_CURRENT":
-					return "(SELECT current FROM __identity WHERE tbl = " + NameArgument(tokens, arguments[0]) + ")";
+					return "(SELECT ifnull(current, seed) FROM __identity WHERE tbl = " + NameArgument(tokens, arguments[0]) + ")";
 				case "IDENT_SEED":
 					return "(SELECT seed FROM __identity WHERE tbl = " + NameArgument(tokens, arguments[0]) + ")";
 				case "IDENT_INCR":

@@ -14,7 +14,7 @@ GO
 CREATE TABLE [dbo].[ParameterTable] (
 	[RegionId] [int] NULL ,
 	[LastArchiveDate] [float] NULL ,
-	[AutoAlias] [bit] NOT NULL CONSTRAINT [DF_ParameterTable_AutoAlias] DEFAULT (0),
+	[Alias] [bit] NOT NULL CONSTRAINT [DF_ParameterTable_Alias] DEFAULT (0),
 	[ManualAlias] [bit] NOT NULL CONSTRAINT [DF_ParameterTable_ManualAlias] DEFAULT (0)
 ) ON [PRIMARY]
 GO
@@ -66,7 +66,7 @@ CREATE TABLE [dbo].[AlarmTable] (
 GO
 
 CREATE PROCEDURE [dbo].[usp_Parameter_Alias] @AutoAlias bit, @ManualAlias bit AS
-UPDATE ParameterTable SET AutoAlias = @AutoAlias, ManualAlias = @ManualAlias
+UPDATE ParameterTable SET Alias = @AutoAlias, ManualAlias = @ManualAlias
 GO
 
 INSERT INTO ParameterTable (RegionId, LastArchiveDate) VALUES (NULL, NULL)

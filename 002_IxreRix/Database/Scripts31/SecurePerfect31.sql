@@ -23,6 +23,10 @@ if not exists (select COLUMN_NAME from INFORMATION_SCHEMA.COLUMNS where TABLE_NA
 ALTER TABLE [dbo].[Region] ADD [HistoryReplicationSchedule] [int] NULL
 GO
 
+if not exists (select COLUMN_NAME from INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = 'ParameterTable' and COLUMN_NAME = 'UniqueEmpNum')
+ALTER TABLE [dbo].[ParameterTable] ADD [UniqueEmpNum] [int] NOT NULL CONSTRAINT [DF_ParameterTable_UniqueEmpNum] DEFAULT (0)
+GO
+
 if not exists (select COLUMN_NAME from INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = 'ClientTable' and COLUMN_NAME = 'RegionId')
 ALTER TABLE [dbo].[ClientTable] ADD [RegionId] [int] NULL
 GO

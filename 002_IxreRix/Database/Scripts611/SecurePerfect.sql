@@ -18,8 +18,9 @@ GO
 CREATE TABLE [dbo].[ParameterTable] (
 	[RegionId] [int] NULL ,
 	[LastArchiveDate] [float] NULL ,
-	[AutoAlias] [bit] NOT NULL CONSTRAINT [DF_ParameterTable_AutoAlias] DEFAULT (0),
-	[ManualAlias] [bit] NOT NULL CONSTRAINT [DF_ParameterTable_ManualAlias] DEFAULT (0)
+	[Alias] [bit] NOT NULL CONSTRAINT [DF_ParameterTable_Alias] DEFAULT (0),
+	[ManualAlias] [bit] NOT NULL CONSTRAINT [DF_ParameterTable_ManualAlias] DEFAULT (0),
+	[UniqueEmpNum] [int] NOT NULL CONSTRAINT [DF_ParameterTable_UniqueEmpNum] DEFAULT (0)
 ) ON [PRIMARY]
 GO
 
@@ -120,7 +121,7 @@ CREATE TABLE [dbo].[IntegrityCheckSetTable] (
 GO
 
 CREATE PROCEDURE [dbo].[usp_Parameter_Alias] @AutoAlias bit, @ManualAlias bit AS
-UPDATE ParameterTable SET AutoAlias = @AutoAlias, ManualAlias = @ManualAlias
+UPDATE ParameterTable SET Alias = @AutoAlias, ManualAlias = @ManualAlias
 GO
 
 CREATE PROCEDURE [dbo].[usp_MutexUNLock] AS

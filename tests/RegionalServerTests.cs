@@ -1,0 +1,175 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using IxreRix;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// P3, L14 and P4 with the Regional role: the server-type page with its list of SQL Servers,
+	/// the login page's check of the Global server, and the create page setting this server up as
+	/// a region of the tests' Global server, on a second server of this machine.
+	/// </summary>
+	[Collection("Machine")]
+	public class RegionalServerTests
+	{
+		private static string RegionalInstance
+		{
+			get { return StandIn.RegionalAddress + "\\SPSQL"; }
+		}
+
+		private static string Query(string strInstance, string strSql)
+		{
+			clsBase cBase = new clsBase();
+			cBase.Database = StandIn.Login();
+			cBase.Database.InstanceName = strInstance;
+			cBase.Progress = new ProgressBar();
+			return cBase.ReturnExecuteQuery(strSql);
+		}
+
+		/// <summary>The settings of the Regional server's machine: its server and its own data folder.</summary>
+		private static void RegionalMachine(bool bRegional)
+		{
+			string strData = Path.Combine(StandIn.StateDir, bRegional ? "regional" : "data");
+			Directory.CreateDirectory(strData);
+			StandIn.Setting("Database\\ComputersName", "1", bRegional ? RegionalInstance : StandIn.Instance);
+			StandIn.Setting("Configuration\\Paths", "Database Path", strData);
+			StandIn.Setting("Configuration\\Paths", "Transaction Log Path", strData);
+		}
+
+		/// <summary>The server-type page with Regional chosen and the Global server's name typed.</summary>
+		private static frmQueryReplication ServerTypePage(string strGlobal)
+		{
+			frmQueryReplication page = new frmQueryReplication(null);
+			page.Show();
+			Forms.Field<RadioButton>(page, "rdoReplicationClient").Checked = true;
+			Forms.Field<TextBox>(page, "txtServerName").Text = strGlobal;
+			return page;
+		}
+
+		/// <summary>The login page after the server-type page, with both passwords, and Next clicked.</summary>
+		private static frmCreateDB Login(frmQueryReplication page)
+		{
+			Forms.ClickNext(page);
+			frmCreateDB login = Assert.IsType<frmCreateDB>(Forms.Field<Form>(page, "frmNextForm"));
+			Forms.Field<TextBox>(login, "txtPassword").Text = StandIn.SaPassword;
+			Forms.Field<TextBox>(login, "txtRemotePassword").Text = StandIn.SaPassword;
+			Forms.ClickNext(login);
+			return login;
+		}
+
+		/// <summary>Runs an agent of the Regional server's subscriptions again, as its job's schedule would.</summary>
+		private static void RunAgent(string strAgent)
+		{
+			clsDatabase database = StandIn.Login();
+			database.InstanceName = RegionalInstance;
+			database.ReplicationOption = clsDatabase.replication.CLIENT;
+			database.RemoteInstanceName = StandIn.Instance;
+			database.RemoteUserName = "sa";
+			database.RemotePassword = StandIn.SaPassword;
+			clsDatabaseReplication replication = new clsDatabaseReplication();
+			replication.Database = database;
+			typeof(clsDatabaseReplication).GetField("m_bAlert", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(replication, false);
+			typeof(clsDatabaseReplication).GetMethod("SetHistoryPublicationName", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(replication, null);
+			typeof(clsDatabaseReplication).GetMethod(strAgent, BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null).Invoke(replication, null);
+		}
+
+		[Fact]
+		public void RegionalSetUpFromTheServerListSubscribesToTheGlobalServerAndRowsFlowBothWays()
+		{
+			GlobalServerTests.EmptyServer();
+			GlobalServerTests.CreateGlobal();
+			RegionalMachine(true);
+			try
+			{
+				frmQueryReplication page = ServerTypePage("");
+				// "..." lists the servers that answer on this machine; the Global server is picked.
+				Timer picker = new Timer { Interval = 50 };
+				picker.Tick += delegate
+				{
+					Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Select SQL Server" && f.Visible);
+					if (dialog == null) return;
+					picker.Stop();
+					ListBox servers = dialog.Controls.OfType<ListBox>().Single();
+					servers.SelectedItem = servers.Items.Cast<string>().Single(s => s.Equals(StandIn.Instance, StringComparison.OrdinalIgnoreCase));
+					((Button)dialog.AcceptButton).PerformClick();
+				};
+				picker.Start();
+				Forms.Field<Button>(page, "btnListSqlServers").PerformClick();
+				picker.Dispose();
+				Assert.Equal(StandIn.Instance, Forms.Field<TextBox>(page, "txtServerName").Text, StringComparer.OrdinalIgnoreCase);
+				using (MessageBoxes messages = new MessageBoxes())
+				{
+					frmLogFilePaths create = Assert.IsType<frmLogFilePaths>(Forms.Field<Form>(Login(page), "frmNextForm"));
+					// The login page's version check failed to open SecurePerfect, and the connection
+					// pool refuses the same connection for a few seconds after, longer than a test
+					// takes to the next page.
+					System.Data.SqlClient.SqlConnection.ClearAllPools();
+					CreatePageTests.Create(create, messages, "successfully created");
+				}
+
+				// The Global server's article rows, and the region with its own identity range.
+				Assert.Equal(Query(StandIn.Instance, "SELECT COUNT(*) FROM SecurePerfect..OperatorTable"), Query(RegionalInstance, "SELECT COUNT(*) FROM SecurePerfect..OperatorTable"));
+				string region = Query(RegionalInstance, "SELECT RegionId FROM SecurePerfect..ParameterTable");
+				Assert.Equal(region, Query(RegionalInstance, "SELECT Id FROM SecurePerfect..Region WHERE Description = '" + StandIn.RegionalAddress + "' AND IsGlobal = 0"));
+				Assert.Equal("1", Query(RegionalInstance, "SELECT COUNT(*) FROM SecurePerfect..Region WHERE Description = '" + StandIn.Address + "' AND IsGlobal = 1"));
+				Assert.True(int.Parse(region) > 1000);
+				clsRegistry registry = new clsRegistry { SubKey = clsDatabase.REGISTRY_KEY_DATABASE };
+				Assert.Equal("Regional", registry.Read("GlobalEditionServerType"));
+				registry.SubKey = clsDatabase.REGISTRY_KEY_DATABASE_COMPUTER_NAME;
+				Assert.Equal(StandIn.Instance, registry.Read("GlobalDatabaseServer"), StringComparer.OrdinalIgnoreCase);
+				Assert.Equal("3", Query(StandIn.Instance, "SELECT COUNT(*) FROM msdb..sysjobsteps s JOIN msdb..sysjobs j ON j.job_id = s.job_id " +
+					"WHERE j.name = '" + RegionalInstance + "-SPPublication' AND s.step_name IN ('Check Database Mutex - Lock', 'Run agent.', 'Check Database Mutex - Unlock') AND s.step_id IN (2, 3, 4)"));
+
+				// What the region writes reaches the Global server at the agents' next runs.
+				Assert.Equal("1", Query(RegionalInstance, "INSERT INTO SecurePerfectHistory..OperatorHistoryTable (Login, HappenedDate, RegionId) VALUES ('Regional operator', GETDATE(), " + region + ") SELECT 1"));
+				RunAgent("StartMergeAgent");
+				RunAgent("StartHistoryMergeAgent");
+				Assert.Equal("1", Query(StandIn.Instance, "SELECT COUNT(*) FROM SecurePerfect..Region WHERE Id = " + region + " AND Description = '" + StandIn.RegionalAddress + "'"));
+				Assert.Equal("1", Query(StandIn.Instance, "SELECT COUNT(*) FROM SecurePerfectGlobalHistory..OperatorHistoryTable WHERE Login = 'Regional operator' AND RegionId = " + region));
+
+				// A second create takes the region's subscriber off the Global server and sets it up again.
+				System.Data.SqlClient.SqlConnection.ClearAllPools();
+				using (MessageBoxes messages = new MessageBoxes(DialogResult.Yes))
+				{
+					frmLogFilePaths create = Assert.IsType<frmLogFilePaths>(Forms.Field<Form>(Login(ServerTypePage(StandIn.Instance)), "frmNextForm"));
+					CreatePageTests.Create(create, messages, "successfully created");
+				}
+				Assert.Equal("1", Query(StandIn.Instance, "SELECT COUNT(*) FROM SecurePerfect..sysmergesubscriptions WHERE subscriber_server = '" + RegionalInstance + "'"));
+				Assert.Equal("2", Query(StandIn.Instance, "SELECT COUNT(*) FROM msdb..sysjobs WHERE name LIKE '" + RegionalInstance + "-%'"));
+			}
+			finally
+			{
+				RegionalMachine(false);
+			}
+		}
+
+		[Fact]
+		public void ARegionalServerNeedsTheNameOfAGlobalServerThatIsADistributor()
+		{
+			GlobalServerTests.EmptyServer();
+			RegionalMachine(true);
+			try
+			{
+				using (MessageBoxes messages = new MessageBoxes())
+				{
+					frmQueryReplication page = ServerTypePage("");
+					Forms.ClickNext(page);
+					Assert.Null(Forms.Field<Form>(page, "frmNextForm"));
+					Assert.Equal("ERROR: Server Name is empty, a server name must be provided.", messages.Texts.Single());
+
+					frmCreateDB login = Login(ServerTypePage(StandIn.Instance));
+					Assert.Null(Forms.Field<Form>(login, "frmNextForm"));
+					Assert.StartsWith("Error contacting Global Database server!", messages.Texts.Last());
+				}
+			}
+			finally
+			{
+				RegionalMachine(false);
+			}
+		}
+	}
+}
