@@ -1203,19 +1203,19 @@ namespace IxreRix
 		}
 
 		/// <summary>
-		/// Repaints the progress bar on the thread that owns it: the chains' handlers run on their
-		/// workers, and a control painted from two threads at once fails under Mono.
+		/// The chains' handlers change the page's controls, which Mono allows only on the thread
+		/// that owns them: a handler raised on a worker runs on that thread, the worker waiting for
+		/// it. There it needs no DoEvents, which would also take the quit message of a page that the
+		/// completion closes.
 		/// </summary>
-		private static void RefreshProgress()
+		private static bool OnProgressThread(DMOThreadEvent handler, object sender, EventArgs args)
 		{
 			if(!clsBase.m_pbDatabase.InvokeRequired)
 			{
-				clsBase.m_pbDatabase.Refresh();
+				return false;
 			}
-			else if(!clsBase.m_pbDatabase.IsDisposed)
-			{
-				clsBase.m_pbDatabase.BeginInvoke(new System.Windows.Forms.MethodInvoker(clsBase.m_pbDatabase.Refresh));
-			}
+			clsBase.m_pbDatabase.Invoke(handler, sender, args);
+			return true;
 		}
 
 		private SQLMERGXLib.STATUS_RETURN_CODE MergeAgentStatus(string strMessage, int nPercent)
@@ -1258,6 +1258,7 @@ namespace IxreRix
 
 		private void OnGlobalThreadIndexChange(object sender, EventArgs args)
 		{
+			if(OnProgressThread(new DMOThreadEvent(OnGlobalThreadIndexChange), sender, args)) {return;}
 			if(m_bTerminateThreads) { m_bThreadEnded = true; return;}
 
 			try
@@ -1337,8 +1338,7 @@ namespace IxreRix
 						break;
 				}
 
-				RefreshProgress();
-				System.Windows.Forms.Application.DoEvents();
+				clsBase.m_pbDatabase.Refresh();
 			}
 			catch(Exception e)
 			{
@@ -1349,6 +1349,7 @@ namespace IxreRix
 
         private void OnRegionalThreadIndexChange(object sender, EventArgs args)
 		{
+			if(OnProgressThread(new DMOThreadEvent(OnRegionalThreadIndexChange), sender, args)) {return;}
 			if(m_bTerminateThreads) { m_bThreadEnded = true; return;}
 
 			try
@@ -1433,8 +1434,7 @@ namespace IxreRix
 						break;
 				}
 
-				RefreshProgress();
-				System.Windows.Forms.Application.DoEvents();
+				clsBase.m_pbDatabase.Refresh();
 			}
 			catch(Exception e)
 			{
@@ -1444,6 +1444,7 @@ namespace IxreRix
 
 		private void OnDefaultThreadIndexChange(object sender, EventArgs args)
 		{
+			if(OnProgressThread(new DMOThreadEvent(OnDefaultThreadIndexChange), sender, args)) {return;}
 			if(m_bTerminateThreads) { m_bThreadEnded = true; return;}
 
 			try
@@ -1474,8 +1475,7 @@ namespace IxreRix
 						break;
 				}
 
-				RefreshProgress();
-				System.Windows.Forms.Application.DoEvents();
+				clsBase.m_pbDatabase.Refresh();
 			}
 			catch(Exception e)
 			{
@@ -1489,6 +1489,7 @@ namespace IxreRix
 		/// </summary>
 		private void OnSynchronize(object sender, EventArgs args)
 		{
+			if(OnProgressThread(new DMOThreadEvent(OnSynchronize), sender, args)) {return;}
 			if(m_bTerminateThreads) { m_bThreadEnded = true; return;}
 
 			try
@@ -1527,8 +1528,7 @@ namespace IxreRix
 						break;
 				}
 
-				RefreshProgress();
-				System.Windows.Forms.Application.DoEvents();
+				clsBase.m_pbDatabase.Refresh();
 			}
 			catch(Exception e)
 			{
@@ -1543,6 +1543,7 @@ namespace IxreRix
 		/// </summary>
 		private void OnRecreateGlobalThreadIndexChange(object sender, EventArgs args)
 		{
+			if(OnProgressThread(new DMOThreadEvent(OnRecreateGlobalThreadIndexChange), sender, args)) {return;}
 			if(m_bTerminateThreads) { m_bThreadEnded = true; return;}
 
 			try
@@ -1601,8 +1602,7 @@ namespace IxreRix
 						break;
 				}
 
-				RefreshProgress();
-				System.Windows.Forms.Application.DoEvents();
+				clsBase.m_pbDatabase.Refresh();
 			}
 			catch(Exception e)
 			{

@@ -774,6 +774,12 @@ namespace IxreRix
 		/// </summary>
 		private void OnEventNotify(object sender, clsMessageEventArgs e)
 		{
+			// Replication raises this from its worker thread; the page is changed on its own thread.
+			if (InvokeRequired)
+			{
+				Invoke(new UserMessageEvent(OnEventNotify), sender, e);
+				return;
+			}
 			Cursor.Current = Cursors.Default;
 			pbConvertDatabase.Visible = false;
 			lblProcessing.Visible = false;
