@@ -48,7 +48,7 @@ namespace Tests
 		}
 
 		/// <summary>Clicks Convert Database and lets the page run until a message names strEnd.</summary>
-		private static void Convert(frmConvertDB page, MessageBoxes messages, string strEnd)
+		internal static void Convert(frmConvertDB page, MessageBoxes messages, string strEnd)
 		{
 			Forms.Field<Button>(page, "btnConvertDatabase").PerformClick();
 			Stopwatch watch = Stopwatch.StartNew();

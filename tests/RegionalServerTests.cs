@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -21,23 +23,37 @@ namespace Tests
 			get { return StandIn.RegionalAddress + "\\SPSQL"; }
 		}
 
+		/// <summary>
+		/// The first value a query gives, on one of the two servers; through SqlClient, as the
+		/// wizard's classes share one connection setting that a page in use must keep.
+		/// </summary>
 		private static string Query(string strInstance, string strSql)
 		{
-			clsBase cBase = new clsBase();
-			cBase.Database = StandIn.Login();
-			cBase.Database.InstanceName = strInstance;
-			cBase.Progress = new ProgressBar();
-			return cBase.ReturnExecuteQuery(strSql);
+			SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder { DataSource = strInstance, UserID = "sa", Password = StandIn.SaPassword, Pooling = false };
+			using (SqlConnection connection = new SqlConnection(builder.ConnectionString))
+			using (SqlCommand command = new SqlCommand(strSql, connection))
+			{
+				connection.Open();
+				return Convert.ToString(command.ExecuteScalar());
+			}
 		}
 
-		/// <summary>The settings of the Regional server's machine: its server and its own data folder.</summary>
+		/// <summary>
+		/// The settings of the Regional server's machine: its server, without the product's
+		/// databases, and its own data folder.
+		/// </summary>
 		private static void RegionalMachine(bool bRegional)
 		{
+			foreach (string name in bRegional ? new[] { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory" } : new string[0])
+			{
+				Query(RegionalInstance, "IF EXISTS (SELECT * FROM sysdatabases WHERE name = '" + name + "') DROP DATABASE " + name);
+			}
 			string strData = Path.Combine(StandIn.StateDir, bRegional ? "regional" : "data");
 			Directory.CreateDirectory(strData);
 			StandIn.Setting("Database\\ComputersName", "1", bRegional ? RegionalInstance : StandIn.Instance);
 			StandIn.Setting("Configuration\\Paths", "Database Path", strData);
 			StandIn.Setting("Configuration\\Paths", "Transaction Log Path", strData);
+			StandIn.Setting("Database", "GlobalEditionServerType", bRegional ? null : "Global");
 		}
 
 		/// <summary>The server-type page with Regional chosen and the Global server's name typed.</summary>
@@ -59,6 +75,36 @@ namespace Tests
 			Forms.Field<TextBox>(login, "txtRemotePassword").Text = StandIn.SaPassword;
 			Forms.ClickNext(login);
 			return login;
+		}
+
+		/// <summary>The create page after the server-type page and the login page, run to its end.</summary>
+		private static void CreateRegional(frmQueryReplication page, params DialogResult[] answers)
+		{
+			using (MessageBoxes messages = new MessageBoxes(answers))
+			{
+				frmLogFilePaths create = Assert.IsType<frmLogFilePaths>(Forms.Field<Form>(Login(page), "frmNextForm"));
+				// The login page's version check failed to open SecurePerfect, and the connection
+				// pool refuses the same connection for a few seconds after, longer than a test
+				// takes to the next page.
+				System.Data.SqlClient.SqlConnection.ClearAllPools();
+				CreatePageTests.Create(create, messages, "successfully created");
+			}
+		}
+
+		/// <summary>Answers the region status window of a Global conversion with a button, and keeps its table.</summary>
+		private static Timer RegionStatus(string strButton, Action<DataTable> regions)
+		{
+			Timer answer = new Timer { Interval = 50 };
+			answer.Tick += delegate
+			{
+				frmVerifyRegionInfo dialog = Application.OpenForms.OfType<frmVerifyRegionInfo>().FirstOrDefault(f => f.Visible);
+				if (dialog == null) return;
+				answer.Stop();
+				regions((DataTable)Forms.Field<DataGrid>(dialog, "dgRegionInfo").DataSource);
+				Forms.Field<Button>(dialog, strButton).PerformClick();
+			};
+			answer.Start();
+			return answer;
 		}
 
 		/// <summary>Runs an agent of the Regional server's subscriptions again, as its job's schedule would.</summary>
@@ -101,15 +147,7 @@ namespace Tests
 				Forms.Field<Button>(page, "btnListSqlServers").PerformClick();
 				picker.Dispose();
 				Assert.Equal(StandIn.Instance, Forms.Field<TextBox>(page, "txtServerName").Text, StringComparer.OrdinalIgnoreCase);
-				using (MessageBoxes messages = new MessageBoxes())
-				{
-					frmLogFilePaths create = Assert.IsType<frmLogFilePaths>(Forms.Field<Form>(Login(page), "frmNextForm"));
-					// The login page's version check failed to open SecurePerfect, and the connection
-					// pool refuses the same connection for a few seconds after, longer than a test
-					// takes to the next page.
-					System.Data.SqlClient.SqlConnection.ClearAllPools();
-					CreatePageTests.Create(create, messages, "successfully created");
-				}
+				CreateRegional(page);
 
 				// The Global server's article rows, and the region with its own identity range.
 				Assert.Equal(Query(StandIn.Instance, "SELECT COUNT(*) FROM SecurePerfect..OperatorTable"), Query(RegionalInstance, "SELECT COUNT(*) FROM SecurePerfect..OperatorTable"));
@@ -133,11 +171,7 @@ namespace Tests
 
 				// A second create takes the region's subscriber off the Global server and sets it up again.
 				System.Data.SqlClient.SqlConnection.ClearAllPools();
-				using (MessageBoxes messages = new MessageBoxes(DialogResult.Yes))
-				{
-					frmLogFilePaths create = Assert.IsType<frmLogFilePaths>(Forms.Field<Form>(Login(ServerTypePage(StandIn.Instance)), "frmNextForm"));
-					CreatePageTests.Create(create, messages, "successfully created");
-				}
+				CreateRegional(ServerTypePage(StandIn.Instance), DialogResult.Yes);
 				Assert.Equal("1", Query(StandIn.Instance, "SELECT COUNT(*) FROM SecurePerfect..sysmergesubscriptions WHERE subscriber_server = '" + RegionalInstance + "'"));
 				Assert.Equal("2", Query(StandIn.Instance, "SELECT COUNT(*) FROM msdb..sysjobs WHERE name LIKE '" + RegionalInstance + "-%'"));
 			}
@@ -145,6 +179,64 @@ namespace Tests
 			{
 				RegionalMachine(false);
 			}
+		}
+
+		[Fact]
+		public void AGlobalServerIsConvertedBeforeItsRegionsAfterTheRegionStatus()
+		{
+			GlobalServerTests.EmptyServer();
+			GlobalServerTests.CreateGlobal();
+			RegionalMachine(true);
+			try
+			{
+				CreateRegional(ServerTypePage(StandIn.Instance));
+				// The merge job's next run takes the region's row to the Global server.
+				RunAgent("StartMergeAgent");
+				Assert.True(StandIn.Sql("UPDATE SecurePerfect..VersionTable SET Version = '6.1'"));
+				Query(RegionalInstance, "UPDATE SecurePerfect..VersionTable SET Version = '6.1' SELECT 1");
+
+				// The Regional server waits for its Global server's version.
+				using (MessageBoxes messages = new MessageBoxes(DialogResult.Yes))
+				{
+					frmConvertDB convert = Assert.IsType<frmConvertDB>(Forms.Field<Form>(Login(ServerTypePage(StandIn.Instance)), "frmNextForm"));
+					Forms.Field<Button>(convert, "btnConvertDatabase").PerformClick();
+					Assert.Contains("Convert the Global database server to version 6.11 before this Regional server.", messages.Texts.Last());
+				}
+				Assert.Equal("6.1", Query(RegionalInstance, "SELECT Version FROM SecurePerfect..VersionTable"));
+			}
+			finally
+			{
+				RegionalMachine(false);
+			}
+
+			frmQueryReplication page = new frmQueryReplication(null);
+			page.Show();
+			Forms.ClickNext(page);
+			frmCreateDB login = Assert.IsType<frmCreateDB>(Forms.Field<Form>(page, "frmNextForm"));
+			Forms.Field<TextBox>(login, "txtPassword").Text = StandIn.SaPassword;
+			using (MessageBoxes messages = new MessageBoxes(DialogResult.Yes))
+			{
+				Forms.ClickNext(login);
+				frmConvertDB convert = Assert.IsType<frmConvertDB>(Forms.Field<Form>(login, "frmNextForm"));
+				// The licence stand-in gives no region a password, so the region is not reached.
+				DataTable regions = null;
+				using (RegionStatus("btnCancel", t => regions = t))
+				{
+					Forms.Field<Button>(convert, "btnConvertDatabase").PerformClick();
+				}
+				DataRow region = Assert.Single(regions.Rows.Cast<DataRow>());
+				Assert.Equal(StandIn.RegionalAddress, region["RegionDBName"]);
+				Assert.Equal("Not Connected", region["Connect"]);
+				Assert.Equal("6.1", Query(StandIn.Instance, "SELECT Version FROM SecurePerfect..VersionTable"));
+
+				using (RegionStatus("btnOK", t => { }))
+				{
+					ConvertTests.Convert(convert, messages, "successfully converted");
+				}
+			}
+			Assert.Equal("6.11", Query(StandIn.Instance, "SELECT Version FROM SecurePerfect..VersionTable"));
+			Assert.Equal("1", Query(StandIn.Instance, "SELECT snapshot_ready FROM SecurePerfect..sysmergepublications WHERE name = 'SPPublication'"));
+			Assert.Equal("1", Query(StandIn.Instance, "SELECT COUNT(*) FROM sysdatabases WHERE name = 'SecurePerfectDistributor'"));
 		}
 
 		[Fact]

@@ -24,7 +24,8 @@ namespace IxreRix
 				return;
 			}
 			SQLDMO.SQLServer publisher = bRegional ? m_sqlRemoteServer : m_sqlServer;
-			string strError = RunSnapShotAgent(publisher, VerifyPublicationDatabase(SECUREPERFECT, publisher), PUBLICATION_NAME,
+			// This server's database is found as the publication's articles were added to it.
+			string strError = RunSnapShotAgent(publisher, bRegional ? VerifyPublicationDatabase(SECUREPERFECT, publisher) : VerifyDatabase(SECUREPERFECT, publisher), PUBLICATION_NAME,
 				bRegional ? m_cDatabase.RemoteUserName : m_cDatabase.UserName, bRegional ? m_cDatabase.RemotePassword : m_cDatabase.Password);
 			if(strError != null)
 			{

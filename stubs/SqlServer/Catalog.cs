@@ -381,7 +381,8 @@ namespace SqlServerStandIn
 			{
 				string description = (index.Clustered ? "clustered" : "nonclustered") + (index.Unique ? ", unique" : "") +
 					(index.PrimaryKey ? ", primary key" : index.UniqueKey ? ", unique key" : "") + " located on PRIMARY";
-				indexes.Add(index.Name, description, string.Join(", ", index.Columns));
+				// A key made without a name has the one SQL Server gives it.
+				indexes.Add(index.Name ?? (index.PrimaryKey ? "PK__" : "UQ__") + name, description, string.Join(", ", index.Columns));
 			}
 			indexes.Send(new[] { "index_name", "index_description", "index_keys" }, m_results);
 			DataRows constraints = new DataRows();

@@ -16,11 +16,11 @@ ALTER TABLE [dbo].[Region] ADD [LicenseNumber] [nvarchar] (50) NULL
 GO
 
 if not exists (select COLUMN_NAME from INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = 'Region' and COLUMN_NAME = 'SPReplicationSchedule')
-ALTER TABLE [dbo].[Region] ADD [SPReplicationSchedule] [int] NULL
+ALTER TABLE [dbo].[Region] ADD [SPReplicationSchedule] [int] NOT NULL CONSTRAINT [DF_Region_SPReplicationSchedule] DEFAULT (5)
 GO
 
 if not exists (select COLUMN_NAME from INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = 'Region' and COLUMN_NAME = 'HistoryReplicationSchedule')
-ALTER TABLE [dbo].[Region] ADD [HistoryReplicationSchedule] [int] NULL
+ALTER TABLE [dbo].[Region] ADD [HistoryReplicationSchedule] [int] NOT NULL CONSTRAINT [DF_Region_HistoryReplicationSchedule] DEFAULT (30)
 GO
 
 if not exists (select COLUMN_NAME from INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = 'ParameterTable' and COLUMN_NAME = 'UniqueEmpNum')

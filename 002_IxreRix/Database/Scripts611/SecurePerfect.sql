@@ -9,8 +9,8 @@ CREATE TABLE [dbo].[Region] (
 	[RegionDBName] [nvarchar] (50) NULL ,
 	[IsGlobal] [bit] NOT NULL CONSTRAINT [DF_Region_IsGlobal] DEFAULT (0),
 	[LicenseNumber] [nvarchar] (50) NULL ,
-	[SPReplicationSchedule] [int] NULL ,
-	[HistoryReplicationSchedule] [int] NULL ,
+	[SPReplicationSchedule] [int] NOT NULL CONSTRAINT [DF_Region_SPReplicationSchedule] DEFAULT (5),
+	[HistoryReplicationSchedule] [int] NOT NULL CONSTRAINT [DF_Region_HistoryReplicationSchedule] DEFAULT (30),
 	CONSTRAINT [PK_Region] PRIMARY KEY CLUSTERED ([Id]) ON [PRIMARY]
 ) ON [PRIMARY]
 GO
