@@ -89,14 +89,9 @@ namespace SQLDMO
 
 	#region Plumbing
 
-	/// <summary>What a member that is not given its behaviour yet throws.</summary>
+	/// <summary>What the members share: SQL-DMO's errors and T-SQL names and literals.</summary>
 	internal static class Dmo
 	{
-		internal static NotImplementedException NI(string strJob = "L3")
-		{
-			return new NotImplementedException(strJob);
-		}
-
 		/// <summary>An error as SQL-DMO raises it: a COM error with the server's message.</summary>
 		internal static COMException Error(string strMessage)
 		{
@@ -1757,8 +1752,16 @@ namespace SQLDMO
 		public string Description { get; set; }
 		public Schedule DefaultMergeSchedule { get { return m_schedule; } }
 		public ReplicationSecurity ReplicationSecurity { get { return m_security; } }
-		public void BeginAlter() { throw Dmo.NI("P6"); }
-		public void DoAlter() { throw Dmo.NI("P6"); }
+		public void BeginAlter()
+		{
+		}
+
+		/// <summary>What changed since BeginAlter goes to the publisher (sp_changesubscriber).</summary>
+		public void DoAlter()
+		{
+			m_server.Server.Execute("master", "EXEC sp_changesubscriber @subscriber = @p0, @security_mode = @p1, @login = @p2, @password = @p3",
+				Name, (int)m_security.SecurityMode == 0 ? 0 : 1, m_security.StandardLogin, m_security.StandardPassword);
+		}
 
 		/// <summary>RegisteredSubscribers.Add: sp_addsubscriber and the default merge schedule.</summary>
 		internal void Create(SQLServer server)

@@ -28,6 +28,7 @@ namespace SqlServerStandIn
 			{ "sp_addsubscriber", (e, a) => e.AddSubscriber(a) },
 			{ "sp_addsubscriber_schedule", (e, a) => e.AddSubscriberSchedule(a) },
 			{ "sp_dropsubscriber", (e, a) => e.DropSubscriber(a) },
+			{ "sp_changesubscriber", (e, a) => e.ChangeSubscriber(a) },
 			{ "sp_helpsubscriberinfo", (e, a) => e.HelpSubscriberInfo(a) },
 			{ "sp_addmergesubscription", (e, a) => e.AddMergeSubscription(a) },
 			{ "sp_helpmergesubscription", (e, a) => e.HelpMergeSubscription(a) },
@@ -360,6 +361,24 @@ namespace SqlServerStandIn
 				if (Engine.Run(master, "UPDATE syssubscribers SET frequency_type = @p1, frequency_interval = @p2, frequency_subday = @p3, frequency_subday_interval = @p4 WHERE name = @p0",
 					subscriber, Arg(arguments, 99, "@frequency_type", false) ?? 64L, Arg(arguments, 99, "@frequency_interval", false) ?? 1L,
 					Arg(arguments, 99, "@frequency_subday", false) ?? 4L, Arg(arguments, 99, "@frequency_subday_interval", false) ?? 5L) == 0)
+				{
+					throw new SqlError(14048, 16, "The server '" + subscriber + "' is not a Subscriber.");
+				}
+			}
+			m_results.Done(0, false);
+			return 0;
+		}
+
+		/// <summary>sp_changesubscriber @subscriber [, @security_mode, @login, @password, @description]: what is given changes.</summary>
+		private int ChangeSubscriber(List<Parameter> arguments)
+		{
+			string subscriber = StringArg(arguments, 0, "@subscriber");
+			using (SqliteConnection master = m_engine.OpenMaster())
+			{
+				SubscriberCatalog(master);
+				if (Engine.Run(master, "UPDATE syssubscribers SET security_mode = ifnull(@p1, security_mode), login = ifnull(@p2, login), password = ifnull(@p3, password), " +
+					"description = ifnull(@p4, description) WHERE name = @p0", subscriber, Arg(arguments, 99, "@security_mode", false), StringArg(arguments, 99, "@login", false),
+					StringArg(arguments, 99, "@password", false), StringArg(arguments, 99, "@description", false)) == 0)
 				{
 					throw new SqlError(14048, 16, "The server '" + subscriber + "' is not a Subscriber.");
 				}
