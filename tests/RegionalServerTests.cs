@@ -18,7 +18,7 @@ namespace Tests
 	[Collection("Machine")]
 	public class RegionalServerTests
 	{
-		private static string RegionalInstance
+		internal static string RegionalInstance
 		{
 			get { return StandIn.RegionalAddress + "\\SPSQL"; }
 		}
@@ -27,7 +27,7 @@ namespace Tests
 		/// The first value a query gives, on one of the two servers; through SqlClient, as the
 		/// wizard's classes share one connection setting that a page in use must keep.
 		/// </summary>
-		private static string Query(string strInstance, string strSql)
+		internal static string Query(string strInstance, string strSql)
 		{
 			SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder { DataSource = strInstance, UserID = "sa", Password = StandIn.SaPassword, Pooling = false };
 			using (SqlConnection connection = new SqlConnection(builder.ConnectionString))
@@ -38,16 +38,18 @@ namespace Tests
 			}
 		}
 
-		/// <summary>
-		/// The settings of the Regional server's machine: its server, without the product's
-		/// databases, and its own data folder.
-		/// </summary>
-		private static void RegionalMachine(bool bRegional)
+		/// <summary>The Regional server without the product's databases.</summary>
+		private static void EmptyRegion()
 		{
-			foreach (string name in bRegional ? new[] { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory" } : new string[0])
+			foreach (string name in new[] { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory" })
 			{
 				Query(RegionalInstance, "IF EXISTS (SELECT * FROM sysdatabases WHERE name = '" + name + "') DROP DATABASE " + name);
 			}
+		}
+
+		/// <summary>The settings of the Regional server's machine: its server and its own data folder.</summary>
+		internal static void RegionalMachine(bool bRegional)
+		{
 			string strData = Path.Combine(StandIn.StateDir, bRegional ? "regional" : "data");
 			Directory.CreateDirectory(strData);
 			StandIn.Setting("Database\\ComputersName", "1", bRegional ? RegionalInstance : StandIn.Instance);
@@ -57,7 +59,7 @@ namespace Tests
 		}
 
 		/// <summary>The server-type page with Regional chosen and the Global server's name typed.</summary>
-		private static frmQueryReplication ServerTypePage(string strGlobal)
+		internal static frmQueryReplication ServerTypePage(string strGlobal)
 		{
 			frmQueryReplication page = new frmQueryReplication(null);
 			page.Show();
@@ -78,7 +80,7 @@ namespace Tests
 		}
 
 		/// <summary>The create page after the server-type page and the login page, run to its end.</summary>
-		private static void CreateRegional(frmQueryReplication page, params DialogResult[] answers)
+		internal static void CreateRegional(frmQueryReplication page, params DialogResult[] answers)
 		{
 			using (MessageBoxes messages = new MessageBoxes(answers))
 			{
@@ -89,6 +91,25 @@ namespace Tests
 				System.Data.SqlClient.SqlConnection.ClearAllPools();
 				CreatePageTests.Create(create, messages, "successfully created");
 			}
+		}
+
+		/// <summary>A Global server with a Regional server set up against it by the wizard.</summary>
+		internal static void GlobalAndRegion()
+		{
+			GlobalServerTests.EmptyServer();
+			EmptyRegion();
+			GlobalServerTests.CreateGlobal();
+			RegionalMachine(true);
+			try
+			{
+				CreateRegional(ServerTypePage(StandIn.Instance));
+			}
+			finally
+			{
+				RegionalMachine(false);
+			}
+			// The merge job's next run takes the region's row to the Global server.
+			RunAgent("StartMergeAgent");
 		}
 
 		/// <summary>Answers the region status window of a Global conversion with a button, and keeps its table.</summary>
@@ -108,7 +129,7 @@ namespace Tests
 		}
 
 		/// <summary>Runs an agent of the Regional server's subscriptions again, as its job's schedule would.</summary>
-		private static void RunAgent(string strAgent)
+		internal static void RunAgent(string strAgent)
 		{
 			clsDatabase database = StandIn.Login();
 			database.InstanceName = RegionalInstance;
@@ -127,6 +148,7 @@ namespace Tests
 		public void RegionalSetUpFromTheServerListSubscribesToTheGlobalServerAndRowsFlowBothWays()
 		{
 			GlobalServerTests.EmptyServer();
+			EmptyRegion();
 			GlobalServerTests.CreateGlobal();
 			RegionalMachine(true);
 			try
@@ -184,14 +206,10 @@ namespace Tests
 		[Fact]
 		public void AGlobalServerIsConvertedBeforeItsRegionsAfterTheRegionStatus()
 		{
-			GlobalServerTests.EmptyServer();
-			GlobalServerTests.CreateGlobal();
+			GlobalAndRegion();
 			RegionalMachine(true);
 			try
 			{
-				CreateRegional(ServerTypePage(StandIn.Instance));
-				// The merge job's next run takes the region's row to the Global server.
-				RunAgent("StartMergeAgent");
 				Assert.True(StandIn.Sql("UPDATE SecurePerfect..VersionTable SET Version = '6.1'"));
 				Query(RegionalInstance, "UPDATE SecurePerfect..VersionTable SET Version = '6.1' SELECT 1");
 

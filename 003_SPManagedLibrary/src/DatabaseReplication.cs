@@ -46,6 +46,7 @@ namespace SPManagedLibrary
             REMOVE_ALL_SUBSCRIPTIONS,
             REMOVE_PUBLICATIONS,
             CREATE_PUBLICATIONS,
+            PREPARE_DATABASE,
             START_SNAPSHOT_AGENT,
             CREATE_SUBSCRIPTION,
             START_MERGE_AGENT,
@@ -76,6 +77,7 @@ namespace SPManagedLibrary
             REMOVE_ALL_SUBSCRIPTIONS,
             REMOVE_PUBLICATIONS,
             CREATE_PUBLICATIONS,
+            PREPARE_HISTORY_DATABASE,
             START_HISTORY_SNAPSHOT_AGENT,
             CREATE_HISTORY_SUBSCRIPTION,
             START_HISTORY_MERGE_AGENT,
@@ -1030,7 +1032,7 @@ namespace SPManagedLibrary
                 {		
                     string strTable = table.Name;
 					// SET: IDENTITY_INSERT for tables...
-                    ExecuteQuery("SET IDENTITY_INSERT " + strTable + " OFF", cDatabase);
+                    ExecuteNonQuery("SET IDENTITY_INSERT " + strTable + " OFF", myConnect);
                 }
             }
             catch(Exception ex)
@@ -1052,6 +1054,7 @@ namespace SPManagedLibrary
         public void InitializeSubscriptionRefesh(bool bIsStandard, string strPublicationName)
         {            
             DisconnectDMO();
+            m_nThreadIndex = 0;
             m_strPublicationName = strPublicationName;
             m_bThreadEnded = false;
             if(bIsStandard)  
@@ -1081,6 +1084,7 @@ namespace SPManagedLibrary
             bool bPublicationFound = false;
             bool bHistory = false;
             bool bStandard = false;
+            m_nThreadIndex = 0;
             m_strPublicationName = strPublicationName;
             try 
             {                
@@ -1379,6 +1383,12 @@ namespace SPManagedLibrary
                         m_Thread = new Thread(threadStart);
                         m_Thread.Start();
                         break;
+                    case StandardThread.PREPARE_DATABASE :
+                        m_lblProcessing.Text = "Preparing Secure Perfect database...";
+                        threadStart = new ThreadStart(PrepareForReinitialization);
+                        m_Thread = new Thread(threadStart);
+                        m_Thread.Start();
+                        break;
                     case StandardThread.START_SNAPSHOT_AGENT :
                         m_lblProcessing.Text = "Starting SnapShot Agent...";
                         m_pbProcessing.Value = 100;                        
@@ -1408,6 +1418,7 @@ namespace SPManagedLibrary
                         m_Thread.Start();
                         break;
                     default :
+                        mDMOThreadEvent -= new DMOThreadEvent(OnThreadIndexChange);
                         msg = "Successfully completed.";
                         SendErrorMessage(msg, false);                                   
                         break;                    
@@ -1467,6 +1478,12 @@ namespace SPManagedLibrary
                         m_Thread = new Thread(threadStart);
                         m_Thread.Start();
                         break;
+                    case HistoryThread.PREPARE_HISTORY_DATABASE :
+                        m_lblProcessing.Text = "Preparing Secure Perfect History database...";
+                        threadStart = new ThreadStart(PrepareHistoryForReinitialization);
+                        m_Thread = new Thread(threadStart);
+                        m_Thread.Start();
+                        break;
                     case HistoryThread.START_HISTORY_SNAPSHOT_AGENT :
                         m_lblProcessing.Text = "Starting SnapShot Agent...";
                         m_pbProcessing.Value = 100;                        
@@ -1496,6 +1513,7 @@ namespace SPManagedLibrary
                         m_Thread.Start();
                         break;
                     default :
+                        mDMOThreadEvent -= new DMOThreadEvent(OnHistoryThreadIndexChange);
                         msg = "Successfully completed.";
                         SendErrorMessage(msg, false);                                   
                         break;                    
@@ -1549,6 +1567,7 @@ namespace SPManagedLibrary
                         m_Thread.Start();
                         break;
                     default :
+                        mDMOThreadEvent -= new DMOThreadEvent(OnIdentityThreadIndexChange);
                         msg = "Successfully completed.";
                         SendErrorMessage(msg, false);
                         break;                    
@@ -1713,11 +1732,10 @@ namespace SPManagedLibrary
                         + tempTable.Name+"] WHERE [Id] NOT IN (SELECT [Id] FROM  ["+table.Name+"])";
 
                     RegionalDatabase.Database = db.Name;
-                    // IDENTITY_INSERT is turned on so the stored Id values are kept. Each
-                    // statement opens its own connection through ExecuteNonQuery.
-                    ExecuteNonQuery("SET IDENTITY_INSERT "+ table.Name.ToString() + " ON", RegionalDatabase);
-                    ExecuteNonQuery(strInsert, RegionalDatabase);
-                    ExecuteNonQuery("SET IDENTITY_INSERT "+ table.Name.ToString() + " OFF", RegionalDatabase);
+                    // IDENTITY_INSERT is turned on so the stored Id values are kept. It holds only
+                    // on the connection that sets it, and ExecuteNonQuery opens one per call, so
+                    // the three statements go as one batch.
+                    ExecuteNonQuery("SET IDENTITY_INSERT "+ table.Name.ToString() + " ON " + strInsert + " SET IDENTITY_INSERT "+ table.Name.ToString() + " OFF", RegionalDatabase);
                     tempTable.Remove();
                     // Refreshes the cached table list after the drop, so the caller's loop and any
                     // later lookups see the current set.
@@ -1960,9 +1978,6 @@ namespace SPManagedLibrary
                     SendErrorMessage("Unable to create History Publication/Articles. Could not connect to Server.");
                     return;
                 }
-                // Called directly here. Its CheckThreadState then raises the chain event before
-                // this method continues.
-                PrepareHistoryForReinitialization();
                 SQLDMO._MergePublication pub = null;
                 SQLDMO.ReplicationDatabase replicationDatabase = m_sqlGlobalServer.Replication.ReplicationDatabases.Item(VerifyPublicationDatabase(GE_SECUREPERFECTHISTORY, m_sqlGlobalServer));
                 try

@@ -786,8 +786,9 @@ namespace SqlServerStandIn
 		}
 
 		/// <summary>
-		/// sp_adjustpublisheridentityrange: a table whose identity range is used up past its
-		/// threshold gets the next range.
+		/// sp_adjustpublisheridentityrange: a table whose publisher range (the pub_range values up
+		/// to max_used) is used up past its threshold gets the next range from next_seed, which the
+		/// subscribers' ranges also come from.
 		/// </summary>
 		private int AdjustPublisherIdentityRange(List<Parameter> arguments)
 		{
@@ -801,9 +802,9 @@ namespace SqlServerStandIn
 			long nextSeed = Convert.ToInt64(range[0][0]);
 			long publisherRange = Convert.ToInt64(range[0][1]);
 			long threshold = Convert.ToInt64(range[0][2]);
+			long rangeStart = Convert.ToInt64(range[0][3]) - publisherRange + 1;
 			long current = Convert.ToInt64(Engine.Scalar(Connection, "SELECT ifnull(current, seed - incr) FROM __identity WHERE tbl = @p0", table) ?? 0L);
-			long rangeStart = nextSeed - publisherRange;
-			if (current - rangeStart >= publisherRange * threshold / 100)
+			if (current - rangeStart + 1 >= publisherRange * threshold / 100)
 			{
 				Engine.Run(Connection, "UPDATE __identity SET current = @p1 - 1 WHERE tbl = @p0", table, nextSeed);
 				Engine.Run(Connection, "UPDATE MSrepl_identity_range SET next_seed = next_seed + pub_range, max_used = @p1 + pub_range - 1 WHERE tablename = @p0", table, nextSeed);
