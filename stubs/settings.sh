@@ -16,6 +16,8 @@
 #   SP_STATE_DIR    where databases and logs go (default: <checkout>/run)
 #   SP_SQL_DATA     where the stand-in keeps its servers (default: <checkout>/run/sqlserver)
 #   SP_SERVICE_ACCOUNT  the domain account the SQL Server services run as (default: SPDOMAIN\sqlservice)
+#   SP_GLOBAL_SQL_HOST  on a Regional server's machine, the host of its Global server (the wizard
+#                   writes it there after a Regional create; the library's replication upkeep reads it)
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 SP_SQL_HOST=${SP_SQL_HOST:-localhost}
@@ -51,7 +53,7 @@ mkdir -p "$SP_STATE_DIR/data" "$SP_STATE_DIR/logs" "$SP_STATE_DIR/video" "$SP_ST
 SCRIPTS="$ROOT/002_IxreRix/Database"
 PRODUCT='SOFTWARE\GE Lorreria\Secure Perfect'
 
-regkey "$PRODUCT\\Database\\ComputersName" 1 "$SP_SQL_HOST\\SPSQL"
+regkey "$PRODUCT\\Database\\ComputersName" 1 "$SP_SQL_HOST\\SPSQL" ${SP_GLOBAL_SQL_HOST:+GlobalDatabaseServer "$SP_GLOBAL_SQL_HOST\\SPSQL"}
 regkey "$PRODUCT\\Database" DefaultUser sa DefaultUserPassword "$SP_SA_PASSWORD"
 # Where the server-type page's list of SQL Servers asks (SQL Server Resolution Protocol).
 regkey "$PRODUCT\\Configuration" Alias 0 "SQL Server Browse Address" "${SP_SQL_ADDRESS%%,*}"

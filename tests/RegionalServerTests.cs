@@ -85,10 +85,6 @@ namespace Tests
 			using (MessageBoxes messages = new MessageBoxes(answers))
 			{
 				frmLogFilePaths create = Assert.IsType<frmLogFilePaths>(Forms.Field<Form>(Login(page), "frmNextForm"));
-				// The login page's version check failed to open SecurePerfect, and the connection
-				// pool refuses the same connection for a few seconds after, longer than a test
-				// takes to the next page.
-				System.Data.SqlClient.SqlConnection.ClearAllPools();
 				CreatePageTests.Create(create, messages, "successfully created");
 			}
 		}
@@ -192,7 +188,6 @@ namespace Tests
 				Assert.Equal("1", Query(StandIn.Instance, "SELECT COUNT(*) FROM SecurePerfectGlobalHistory..OperatorHistoryTable WHERE Login = 'Regional operator' AND RegionId = " + region));
 
 				// A second create takes the region's subscriber off the Global server and sets it up again.
-				System.Data.SqlClient.SqlConnection.ClearAllPools();
 				CreateRegional(ServerTypePage(StandIn.Instance), DialogResult.Yes);
 				Assert.Equal("1", Query(StandIn.Instance, "SELECT COUNT(*) FROM SecurePerfect..sysmergesubscriptions WHERE subscriber_server = '" + RegionalInstance + "'"));
 				Assert.Equal("2", Query(StandIn.Instance, "SELECT COUNT(*) FROM msdb..sysjobs WHERE name LIKE '" + RegionalInstance + "-%'"));

@@ -400,6 +400,11 @@ namespace IxreRix
 				
 			try
 			{	
+				// The connection starts in master, where a missing SecurePerfect is only the
+				// ChangeDatabase error below: a Regional server's Global server check leaves
+				// SecurePerfect in the settings, and a login to a database that does not exist yet
+				// is refused again by the connection pool for a while, create included.
+				m_cDatabase.Database = "master";
 				conVerify = new SqlConnection(m_cDatabase.ConnectString);
 				SqlCommand cmdVerify = new SqlCommand();
 		

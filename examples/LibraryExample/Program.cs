@@ -7,7 +7,8 @@ namespace LibraryExample
 	/// <summary>
 	/// Calls the library the way the product's programs do. Run it after the settings script and a
 	/// database create; "autoupdate" also opens the auto-update settings dialog, "burn" the window that
-	/// records the video clips of the Video Path folder to CD.
+	/// records the video clips of the Video Path folder to CD, "replication" the Regional server's
+	/// replication upkeep.
 	/// </summary>
 	public static class Program
 	{
@@ -77,6 +78,50 @@ namespace LibraryExample
 			if (Array.IndexOf(args, "autoupdate") >= 0)
 			{
 				new SPAutoUpdateConfig().AutoUpdateConfig(1, 1033, 1);
+			}
+
+			// Replication upkeep (L3) on a Regional server, as the maintenance dialog runs it: the
+			// Global server's publications, then each refresh, each ended by its message.
+			if (Array.IndexOf(args, "replication") >= 0)
+			{
+				CDatabase global = new CDatabase("SecurePerfect", diag);
+				global.InstanceName = (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\GE Lorreria\\Secure Perfect\\Database\\ComputersName").GetValue("GlobalDatabaseServer");
+				DatabaseReplication replication = new DatabaseReplication();
+				replication.GlobalDatabase = global;
+				replication.RegionalDatabase = database;
+				replication.Processing = new System.Windows.Forms.Label();
+				replication.Progress = new System.Windows.Forms.ProgressBar();
+				string strEnd = null;
+				replication.MessageAlert += delegate(object sender, MessageEventArgs e) { strEnd = e.ErrorMessage; };
+				Console.WriteLine("Global server " + global.InstanceName + " is a distributor: " + replication.IsDistributor(null));
+				System.Windows.Forms.ComboBox publications = new System.Windows.Forms.ComboBox();
+				replication.PopulatePublicationCombo(publications);
+				foreach (object publication in publications.Items)
+				{
+					Console.WriteLine("Publication: " + publication);
+				}
+				string[] names = { "Subscription refresh", "History subscription refresh", "Publication refresh", "History publication refresh", "Identity refresh" };
+				Action[] refreshes =
+				{
+					() => replication.InitializeSubscriptionRefesh(true, replication.PublicationName),
+					() => replication.InitializeSubscriptionRefesh(false, replication.HistoryPublicationName),
+					() => replication.InitializePublicationRefresh(replication.PublicationName),
+					() => replication.InitializePublicationRefresh(replication.HistoryPublicationName),
+					() => replication.InitializeIdentityRefesh(),
+				};
+				for (int i = 0; i < refreshes.Length; i++)
+				{
+					strEnd = null;
+					replication.BeginProcess();
+					refreshes[i]();
+					DateTime end = DateTime.Now.AddMinutes(2);
+					while (strEnd == null && DateTime.Now < end)
+					{
+						System.Windows.Forms.Application.DoEvents();
+						System.Threading.Thread.Sleep(20);
+					}
+					Console.WriteLine(names[i] + ": " + (strEnd ?? "no message"));
+				}
 			}
 
 			// Burn video clips to CD (L5), as the video viewer does: open the window, then poll it.
