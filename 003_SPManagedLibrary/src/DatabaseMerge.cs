@@ -641,24 +641,17 @@ namespace SPManagedLibrary
 		 * Function: SetIdentityInsert
 		 * Abstract: Used to set the table to accept identity keys inserted with data.
 		 */
-		private void SetIdentityInsert(bool bSet, string strTableName)
+		private void SetIdentityInsert(bool bSet, string strTableName, SqlConnection con)
 		{
 			string strSetOn = "ON";
 			
-			SqlConnection con = new SqlConnection(m_cLocalDatabase.ConnectString);
 			try
 			{
-				con.Open();
-				con.ChangeDatabase(m_sqlLocalDatabase.Name.ToString());
 				strSetOn = bSet ? "ON" : "OFF";
 				this.ExecuteQuery("SET IDENTITY_INSERT " + strTableName + " " + strSetOn, con);
 			}
 			catch (Exception)
 			{
-			}
-			finally
-			{
-				con.Close();
 			}
 		}
 
@@ -950,16 +943,14 @@ namespace SPManagedLibrary
 			
 				string strValue = "";
 				int nValue = 0;
-				bool bIgnore = false;
 				// Check to see if a value should be ignored.
 				DataView dvIgnoreData = new DataView(m_dtIgnoreUnique);
 				dvIgnoreData.Sort = "TableName, IgnoreValue";
 				int nCnt = dvIgnoreData.Count;
 				for (int j=0;j<objDataTable.Rows.Count;j++)
 				{
-					// A row is checked against the local database only while no ignore entry has
-					// matched yet. Once one row matches, bIgnore stays set, and the rows after it
-					// are not queried.
+					// A row is checked against the local database unless its value was ignored.
+					bool bIgnore = false;
 					int nDuplicateResult = 0;
 					string strQuery = "";
 					SqlParameter[] parameters = new SqlParameter[0];
@@ -1368,8 +1359,12 @@ namespace SPManagedLibrary
 					}
 				}
 
-				// Allow identity values to be inserted unless identities are ignored.
-				SetIdentityInsert(!bIgnoreIdentity, strTableName);
+				// Allow identity values to be inserted unless identities are ignored, on the
+				// connection of the inserts, as the setting is per session.
+				SqlConnection con = adapterLocal.InsertCommand.Connection;
+				con.Open();
+				con.ChangeDatabase(m_sqlLocalDatabase.Name.ToString());
+				SetIdentityInsert(!bIgnoreIdentity, strTableName, con);
 				try
 				{
 					adapterLocal.Update(dsLocalTable,strTableName);
@@ -1381,7 +1376,8 @@ namespace SPManagedLibrary
 				}
 				adapterLocal.Dispose();
 				adapterRemote.Dispose();
-				SetIdentityInsert(false, strTableName);
+				SetIdentityInsert(false, strTableName, con);
+				con.Close();
 			}
 			catch (Exception e)
 			{
@@ -1692,7 +1688,7 @@ namespace SPManagedLibrary
 					// If no copy exists, the lookup throws, and the catch goes straight on to
 					// building it.
 					tempTable = (_Table)db.Tables.Item(strTempTableName, DBO_OWNER);
-					foreach (_Key key in table.Keys)
+					foreach (_Key key in tempTable.Keys)
 					{
 						if (key.Type == SQLDMO_KEY_TYPE.SQLDMOKey_Foreign)
 						{

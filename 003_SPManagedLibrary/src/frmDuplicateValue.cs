@@ -426,7 +426,7 @@ namespace SPManagedLibrary
             DataGrid.HitTestInfo hitTest = dgDuplicate.HitTest(e.X, e.Y);
             try
             {
-                if ((hitTest.Type == DataGrid.HitTestType.Cell) && hitTest.Column == 3)
+                if ((hitTest.Type == DataGrid.HitTestType.Cell) && hitTest.Column == 2)
                 {
                     // This flips the Ignore cell with a single click instead of first entering
                     // edit mode.

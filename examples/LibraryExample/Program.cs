@@ -8,7 +8,7 @@ namespace LibraryExample
 	/// Calls the library the way the product's programs do. Run it after the settings script and a
 	/// database create; "autoupdate" also opens the auto-update settings dialog, "burn" the window that
 	/// records the video clips of the Video Path folder to CD, "replication" the Regional server's
-	/// replication upkeep.
+	/// replication upkeep, "merge" and an instance the merge of that server's databases.
 	/// </summary>
 	public static class Program
 	{
@@ -122,6 +122,24 @@ namespace LibraryExample
 					}
 					Console.WriteLine(names[i] + ": " + (strEnd ?? "no message"));
 				}
+			}
+
+			// Database merge (L2): "merge" and another server's instance bring that server's rows
+			// into this server's databases; each value both hold opens the duplicate-value dialog (L6).
+			int nMerge = Array.IndexOf(args, "merge");
+			if (nMerge >= 0 && nMerge + 1 < args.Length)
+			{
+				CDatabase remote = new CDatabase("SecurePerfect", diag);
+				remote.InstanceName = args[nMerge + 1];
+				DatabaseMerge merge = new DatabaseMerge();
+				merge.RemoteDatabase = remote;
+				merge.Processing = new System.Windows.Forms.Label();
+				merge.Progress = new System.Windows.Forms.ProgressBar();
+				merge.MessageAlert += delegate(object sender, MessageEventArgs e) { Console.WriteLine("Merge: " + e.ErrorMessage); };
+				merge.CheckDatabase = new System.Collections.ArrayList { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory" };
+				merge.SetLogFileInfo();
+				merge.CheckDatabaseMerge();
+				Console.WriteLine("Merge log: " + System.IO.Path.Combine(merge.LogFilePath, merge.LogFileName));
 			}
 
 			// Burn video clips to CD (L5), as the video viewer does: open the window, then poll it.

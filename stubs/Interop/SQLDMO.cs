@@ -21,7 +21,7 @@ namespace SQLDMO
 
 	public enum SQLDMO_KEY_TYPE { SQLDMOKey_Unknown = 0, SQLDMOKey_Primary = 1, SQLDMOKey_Unique = 2, SQLDMOKey_Foreign = 3 }
 
-	[Flags]
+	// Imported from the type library, so without [Flags]: a combination prints as its number.
 	public enum SQLDMO_INDEX_TYPE
 	{
 		SQLDMOIndex_Default = 0, SQLDMOIndex_IgnoreDupKey = 1, SQLDMOIndex_Unique = 2, SQLDMOIndex_Identity = 4,
@@ -1304,8 +1304,10 @@ namespace SQLDMO
 			if (description.Contains(", unique")) type |= SQLDMO_INDEX_TYPE.SQLDMOIndex_Unique;
 			if (description.Contains("primary key")) type |= SQLDMO_INDEX_TYPE.SQLDMOIndex_DRIPrimaryKey;
 			if (description.Contains("unique key")) type |= SQLDMO_INDEX_TYPE.SQLDMOIndex_DRIUniqueKey;
-			Type = type;
 			m_columns.AddRange(TableData.Split(row["index_keys"]));
+			DataRow identity = table.Data.Identity;
+			if (identity != null && m_columns.Count == 1 && Dmo.Same((string)identity["Identity"], m_columns[0])) type |= SQLDMO_INDEX_TYPE.SQLDMOIndex_Identity;
+			Type = type;
 			IndexedColumns = string.Join(", ", m_columns.Select(Dmo.Quote));
 		}
 

@@ -43,6 +43,7 @@ CREATE TABLE [dbo].[OperatorTable] (
 	[LanguageId] [int] NULL ,
 	[Modified] [float] NULL ,
 	CONSTRAINT [PK_OperatorTable] PRIMARY KEY CLUSTERED ([Id]) ON [PRIMARY] ,
+	CONSTRAINT [IX_OperatorTable_Login] UNIQUE NONCLUSTERED ([Login]) ON [PRIMARY] ,
 	CONSTRAINT [FK_OperatorTable_FacilityTable] FOREIGN KEY ([FacilityId]) REFERENCES [dbo].[FacilityTable] ([Id])
 ) ON [PRIMARY]
 GO

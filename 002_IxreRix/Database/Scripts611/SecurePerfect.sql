@@ -50,6 +50,7 @@ CREATE TABLE [dbo].[OperatorTable] (
 	[Modified] [float] NULL ,
 	[PasswordEncrypted] [bit] NULL CONSTRAINT [DF_OperatorTable_PasswordEncrypted] DEFAULT (1),
 	CONSTRAINT [PK_OperatorTable] PRIMARY KEY CLUSTERED ([Id]) ON [PRIMARY] ,
+	CONSTRAINT [IX_OperatorTable_Login] UNIQUE NONCLUSTERED ([Login]) ON [PRIMARY] ,
 	CONSTRAINT [FK_OperatorTable_FacilityTable] FOREIGN KEY ([FacilityId]) REFERENCES [dbo].[FacilityTable] ([Id])
 ) ON [PRIMARY]
 GO

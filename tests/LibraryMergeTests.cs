@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using SPManagedLibrary;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// L2 and L6: the library's merge brings a second installation's rows (on the tests' second
+	/// server) into the local databases with new keys, and hands the values both hold to the
+	/// duplicate-value dialog.
+	/// </summary>
+	[Collection("Machine")]
+	public class LibraryMergeTests
+	{
+		private static string Local(string strSql)
+		{
+			return RegionalServerTests.Query(StandIn.Instance, strSql);
+		}
+
+		private static string Remote(string strSql)
+		{
+			return RegionalServerTests.Query(RegionalServerTests.RegionalInstance, strSql);
+		}
+
+		/// <summary>A standard installation on each server, made by the wizard, and an operator on both.</summary>
+		private static void TwoInstallations()
+		{
+			GlobalServerTests.EmptyServer();
+			RegionalServerTests.RegionalMachine(true);
+			try
+			{
+				foreach (string name in new[] { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory" })
+				{
+					Remote("IF EXISTS (SELECT * FROM sysdatabases WHERE name = '" + name + "') DROP DATABASE " + name);
+				}
+				using (MessageBoxes messages = new MessageBoxes())
+				{
+					CreatePageTests.Create(CreatePageTests.CreatePage(), messages, "successfully created");
+				}
+			}
+			finally
+			{
+				RegionalServerTests.RegionalMachine(false);
+			}
+			using (MessageBoxes messages = new MessageBoxes())
+			{
+				CreatePageTests.Create(CreatePageTests.CreatePage(), messages, "successfully created");
+			}
+			StandIn.ProgramLogin();
+			Local("INSERT INTO SecurePerfect..OperatorTable (Login, FacilityId) VALUES ('Tech', 1) SELECT 1");
+			Remote("INSERT INTO SecurePerfect..OperatorTable (Login, FacilityId) VALUES ('Tech', 1) SELECT 1");
+		}
+
+		/// <summary>
+		/// Merges the second server's databases into the tests' server, as a caller sets the merge
+		/// up; each duplicate-value dialog is handed to the answer, with its table and caption.
+		/// </summary>
+		private static string Merge(Action<frmDuplicateValue, DataGrid, DataTable> answer)
+		{
+			Timer dialogs = new Timer { Interval = 50 };
+			dialogs.Tick += delegate
+			{
+				frmDuplicateValue dialog = Application.OpenForms.OfType<frmDuplicateValue>().FirstOrDefault(f => f.Visible && f.DialogResult == DialogResult.None);
+				if (dialog == null) return;
+				DataGrid grid = Forms.Field<DataGrid>(dialog, "dgDuplicate");
+				answer(dialog, grid, (DataTable)grid.DataSource);
+			};
+			dialogs.Start();
+			try
+			{
+				DatabaseMerge merge = new DatabaseMerge();
+				CDatabase remote = new CDatabase("SecurePerfect", null);
+				remote.InstanceName = RegionalServerTests.RegionalInstance;
+				merge.RemoteDatabase = remote;
+				merge.Processing = new Label();
+				merge.Progress = new ProgressBar();
+				string strEnd = null;
+				merge.MessageAlert += delegate(object sender, MessageEventArgs e) { strEnd = e.ErrorMessage; };
+				merge.CheckDatabase = new System.Collections.ArrayList { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory" };
+				merge.SetLogFileInfo();
+				merge.CheckDatabaseMerge();
+				return strEnd;
+			}
+			finally
+			{
+				dialogs.Dispose();
+			}
+		}
+
+		/// <summary>The grid row of an old value; the grid lists only the rows that clash.</summary>
+		private static int GridRow(DataGrid grid, string strValue)
+		{
+			int nRows = ((CurrencyManager)grid.BindingContext[grid.DataSource, grid.DataMember]).Count;
+			return Enumerable.Range(0, nRows).Single(i => strValue.Equals(grid[i, 0]));
+		}
+
+		[Fact]
+		public void MergeBringsTheOtherInstallationsRowsWithNewKeysAndStoresTheDialogsNewValue()
+		{
+			TwoInstallations();
+			Remote("INSERT INTO SecurePerfect..FacilityTable (Description) VALUES ('Remote facility') " +
+				"INSERT INTO SecurePerfect..OperatorTable (Login, FacilityId) SELECT 'Remote operator', Id FROM SecurePerfect..FacilityTable WHERE Description = 'Remote facility' SELECT 1");
+
+			List<string> captions = new List<string>();
+			string strEnd = Merge(delegate(frmDuplicateValue dialog, DataGrid grid, DataTable table)
+			{
+				captions.Add(grid.CaptionText);
+				if (grid.CaptionText == "OperatorTable - Login")
+				{
+					// The operators both hold: one typed, the other from Auto Fill's prefix.
+					Forms.Field<Button>(dialog, "btnAutoFill").PerformClick();
+					table.Rows.Cast<DataRow>().Single(r => "Tech".Equals(r[1]))[2] = "Remote tech";
+				}
+				else
+				{
+					Forms.Field<CheckBox>(dialog, "ckIgnoreAll").Checked = true;
+				}
+				Forms.Field<Button>(dialog, "btnSubmit").PerformClick();
+			});
+
+			Assert.Equal("Merged databases.", strEnd);
+			Assert.Contains("OperatorTable - Login", captions);
+			Assert.Contains("MutexTable - Name", captions);
+			// The remote rows come in above the local keys, their references renumbered with them.
+			Assert.Equal("Remote facility", Local("SELECT f.Description FROM SecurePerfect..OperatorTable o JOIN SecurePerfect..FacilityTable f ON f.Id = o.FacilityId WHERE o.Login = 'Remote operator'"));
+			Assert.Equal("3", Local("SELECT Id FROM SecurePerfect..FacilityTable WHERE Description = 'Remote facility'"));
+			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..OperatorTable WHERE Login = 'Remote tech' AND Id > 2"));
+			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..OperatorTable o JOIN SecurePerfect..FacilityToOperatorMapTable m ON m.OperatorId = o.Id WHERE o.Login = '02-Secure'"));
+			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..OperatorTable WHERE Login = 'Secure'"));
+			// Ignored values stay out; the remote copies are gone.
+			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..MutexTable"));
+			Assert.Equal("0", Remote("SELECT COUNT(*) FROM SecurePerfect..sysobjects WHERE name LIKE 'temp[_]%'"));
+		}
+
+		[Fact]
+		public void IgnoreClickedInTheDialogLeavesTheRowOutAndANewValueThatClashesIsAskedAgain()
+		{
+			TwoInstallations();
+			Local("INSERT INTO SecurePerfect..OperatorTable (Login, FacilityId) VALUES ('Taken', 1) SELECT 1");
+			// The copy an aborted merge left on the remote server.
+			Remote("USE SecurePerfect CREATE TABLE temp_OperatorTable (Id int) SELECT 1");
+
+			List<string[]> asked = new List<string[]>();
+			Merge(delegate(frmDuplicateValue dialog, DataGrid grid, DataTable table)
+			{
+				if (grid.CaptionText == "OperatorTable - Login")
+				{
+					int nRows = ((CurrencyManager)grid.BindingContext[grid.DataSource, grid.DataMember]).Count;
+					asked.Add(Enumerable.Range(0, nRows).Select(i => (string)grid[i, 0]).ToArray());
+					if (asked.Count == 1)
+					{
+						// A click on the Ignore cell of Secure; Tech gets a value the local server holds.
+						Rectangle cell = grid.GetCellBounds(GridRow(grid, "Secure"), 2);
+						MouseEventArgs click = new MouseEventArgs(MouseButtons.Left, 1, cell.X + cell.Width / 2, cell.Y + cell.Height / 2, 0);
+						typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { click });
+						table.Rows.Cast<DataRow>().Single(r => "Tech".Equals(r[1]))[2] = "Taken";
+					}
+					else
+					{
+						table.Rows.Cast<DataRow>().Single(r => "Taken".Equals(r[1]))[2] = "Remote tech";
+					}
+				}
+				else
+				{
+					Forms.Field<CheckBox>(dialog, "ckIgnoreAll").Checked = true;
+				}
+				Forms.Field<Button>(dialog, "btnSubmit").PerformClick();
+			});
+
+			Assert.Equal(new[] { new[] { "Secure", "Tech" }, new[] { "Taken" } }, asked);
+			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..OperatorTable WHERE Login = 'Secure'"));
+			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..OperatorTable WHERE Login = 'Remote tech'"));
+			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..OperatorTable WHERE Login = 'Taken'"));
+			// The remote table keeps its own foreign key.
+			Assert.Equal("1", Remote("SELECT COUNT(*) FROM SecurePerfect..sysobjects WHERE name = 'FK_OperatorTable_FacilityTable'"));
+		}
+	}
+}
