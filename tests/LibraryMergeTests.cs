@@ -32,25 +32,21 @@ namespace Tests
 		private static void TwoInstallations()
 		{
 			GlobalServerTests.EmptyServer();
-			RegionalServerTests.RegionalMachine(true);
-			try
+			RegionalServerTests.EmptyRegion();
+			foreach (bool bRemote in new[] { true, false })
 			{
-				foreach (string name in new[] { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory" })
+				RegionalServerTests.RegionalMachine(bRemote);
+				try
 				{
-					Remote("IF EXISTS (SELECT * FROM sysdatabases WHERE name = '" + name + "') DROP DATABASE " + name);
+					using (MessageBoxes messages = new MessageBoxes())
+					{
+						CreatePageTests.Create(CreatePageTests.CreatePage(), messages, "successfully created");
+					}
 				}
-				using (MessageBoxes messages = new MessageBoxes())
+				finally
 				{
-					CreatePageTests.Create(CreatePageTests.CreatePage(), messages, "successfully created");
+					RegionalServerTests.RegionalMachine(false);
 				}
-			}
-			finally
-			{
-				RegionalServerTests.RegionalMachine(false);
-			}
-			using (MessageBoxes messages = new MessageBoxes())
-			{
-				CreatePageTests.Create(CreatePageTests.CreatePage(), messages, "successfully created");
 			}
 			StandIn.ProgramLogin();
 			Local("INSERT INTO SecurePerfect..OperatorTable (Login, FacilityId) VALUES ('Tech', 1) SELECT 1");
@@ -93,11 +89,11 @@ namespace Tests
 			}
 		}
 
-		/// <summary>The grid row of an old value; the grid lists only the rows that clash.</summary>
-		private static int GridRow(DataGrid grid, string strValue)
+		/// <summary>The old values the grid lists, in its order; it lists only the rows that clash.</summary>
+		private static string[] GridValues(DataGrid grid)
 		{
 			int nRows = ((CurrencyManager)grid.BindingContext[grid.DataSource, grid.DataMember]).Count;
-			return Enumerable.Range(0, nRows).Single(i => strValue.Equals(grid[i, 0]));
+			return Enumerable.Range(0, nRows).Select(i => (string)grid[i, 0]).ToArray();
 		}
 
 		[Fact]
@@ -151,12 +147,11 @@ namespace Tests
 			{
 				if (grid.CaptionText == "OperatorTable - Login")
 				{
-					int nRows = ((CurrencyManager)grid.BindingContext[grid.DataSource, grid.DataMember]).Count;
-					asked.Add(Enumerable.Range(0, nRows).Select(i => (string)grid[i, 0]).ToArray());
+					asked.Add(GridValues(grid));
 					if (asked.Count == 1)
 					{
 						// A click on the Ignore cell of Secure; Tech gets a value the local server holds.
-						Rectangle cell = grid.GetCellBounds(GridRow(grid, "Secure"), 2);
+						Rectangle cell = grid.GetCellBounds(Array.IndexOf(GridValues(grid), "Secure"), 2);
 						MouseEventArgs click = new MouseEventArgs(MouseButtons.Left, 1, cell.X + cell.Width / 2, cell.Y + cell.Height / 2, 0);
 						typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { click });
 						table.Rows.Cast<DataRow>().Single(r => "Tech".Equals(r[1]))[2] = "Taken";

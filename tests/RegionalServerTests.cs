@@ -39,7 +39,7 @@ namespace Tests
 		}
 
 		/// <summary>The Regional server without the product's databases.</summary>
-		private static void EmptyRegion()
+		internal static void EmptyRegion()
 		{
 			foreach (string name in new[] { "SecurePerfect", "SecurePerfectArchive", "SecurePerfectHistory" })
 			{
