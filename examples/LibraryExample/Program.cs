@@ -53,14 +53,7 @@ namespace LibraryExample
 
 			// Windows-only helpers (L12): WinHlp32 and the main window's handle.
 			HelperFunction.LaunchWinHelp("SecurePerfect.hlp", "");
-			try
-			{
-				Console.WriteLine("Main window: " + HelperFunction.GetSPWindowHandle());
-			}
-			catch (Exception e)
-			{
-				Console.WriteLine("Main window: " + e.GetType().Name);
-			}
+			Console.WriteLine("Main window: " + HelperFunction.GetSPWindowHandle());
 
 			// Integrity check (L1) of the three databases against the schema snapshot, as the wizard
 			// runs it: AutoCorrect (on unless set off) repairs what differs.
