@@ -96,6 +96,14 @@ namespace Tests
 			XElement procedure = Named(database, "storedprocedure", "usp_SnapCount");
 			Assert.Equal("CREATE PROCEDURE [dbo].[usp_SnapCount] AS SELECT COUNT(*) FROM SnapParent", (string)procedure.Element(m_ns + "Text"));
 			Assert.Empty(database.Descendants(m_ns + "table").Where(t => ((string)t.Attribute("Name")).StartsWith("sys")));
+
+			// Without one of the databases the run stops before it opens the file, which keeps the
+			// snapshot written before.
+			string strFile = Path.Combine(StandIn.StateDir, "snapshot", "DatabaseIntegrity", "CopyXMLSchema", "DatabaseSchemaValues.xml");
+			string strBefore = File.ReadAllText(strFile);
+			Assert.True(StandIn.Sql("DROP DATABASE SecurePerfectHistory"));
+			Snapshot();
+			Assert.Equal(strBefore, File.ReadAllText(strFile));
 		}
 
 		[Fact]

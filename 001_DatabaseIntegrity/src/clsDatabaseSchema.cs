@@ -57,9 +57,8 @@ namespace DatabaseIntegrity
 		}
 
 		/// <summary>
-		/// Returns null when neither lookup succeeds. CreateXML does not check for null, so a
-		/// missing database ends the whole run at the first member access, with only the message
-		/// printed.
+		/// Returns null when neither lookup succeeds; CreateXML then stops before it opens the
+		/// output file.
 		/// </summary>
 		private SQLDMO._Database2 VerifyDatabase(string strDatabase, SQLDMO.SQLServer server)
 		{
@@ -83,14 +82,26 @@ namespace DatabaseIntegrity
 
 		public void CreateXML()
 		{
+			XmlTextWriter writer = null;
 			try
 			{
 				m_sqlServer = new SQLDMO.SQLServerClass();
 				m_sqlServer.Connect(m_cDatabase.InstanceName, m_cDatabase.UserName, m_cDatabase.Password);
-				// Opens the file for overwrite before any database is read, so a run that fails
+				// Every database is looked up before the file is opened, so a missing one leaves
+				// the file of an earlier run as it was.
+				SQLDMO._Database2[] databases = new SQLDMO._Database2[m_strDatabase.Length];
+				for (int i = 0; i < m_strDatabase.Length; i++)
+				{
+					databases[i] = VerifyDatabase(m_strDatabase[i],(SQLDMO.SQLServer) m_sqlServer);
+					if (databases[i] == null)
+					{
+						throw new ApplicationException("Database " + m_strDatabase[i] + " was not found.");
+					}
+				}
+				// Opens the file for overwrite before the databases are read, so a run that fails
 				// part way leaves a truncated file behind. The null encoding makes XmlTextWriter
 				// write UTF-8.
-				XmlTextWriter writer = new XmlTextWriter(INTEGRITY_PATH + m_strXMLDocument, null);
+				writer = new XmlTextWriter(INTEGRITY_PATH + m_strXMLDocument, null);
 				writer.Formatting = Formatting.Indented;
 				writer.Indentation = 2;
 				NameTable nt = new NameTable();
@@ -106,7 +117,7 @@ namespace DatabaseIntegrity
 				writer.WriteAttributeString("xmlns", null, m_strXSDDocument);
 				for (int i = 0; i < m_strDatabase.Length; i++)
 				{
-					SQLDMO._Database2 database = VerifyDatabase(m_strDatabase[i],(SQLDMO.SQLServer) m_sqlServer);
+					SQLDMO._Database2 database = databases[i];
 					writer.WriteStartElement("database");
 					writer.WriteAttributeString("Name", database.Name);
 					writer.WriteStartElement("tables");
@@ -129,13 +140,24 @@ namespace DatabaseIntegrity
 				writer.WriteEndElement();	
 				writer.WriteEndDocument();
 				writer.Flush();
-				// Skipped on any exception above, leaving the file handle open until the writer is
-				// finalized.
 				writer.Close();
 			}
 			catch(Exception ex)
 			{
 				Console.WriteLine(ex.Message);
+			}
+			finally
+			{
+				// After a failure the file is let go as far as it was written, without the end
+				// tags that Close would add; the server is let go on every way out.
+				if (writer != null && writer.WriteState != WriteState.Closed)
+				{
+					writer.BaseStream.Close();
+				}
+				if (m_sqlServer != null)
+				{
+					m_sqlServer.DisConnect();
+				}
 			}
 		}
 
@@ -190,9 +212,8 @@ namespace DatabaseIntegrity
 					writer.WriteElementString("TypeOf",table.TypeOf.ToString());
 					writer.WriteElementString("UniqueIndexForFullText",table.UniqueIndexForFullText);
 					writer.WriteElementString("UserData", table.UserData.ToString());
-					// Each child writer catches its own errors and prints them. After a failure
-					// part way, its elements stay open and the later End calls close the wrong
-					// elements.
+					// Each child writer prints its error and passes it on, so a failure part way
+					// ends the run instead of leaving its elements open for the later End calls.
 					WriteColumnSchema(table.Columns, writer);
 					WriteKeySchema(table.Keys, writer);
 					WriteCheckSchema(table.Checks, writer);
@@ -265,6 +286,7 @@ namespace DatabaseIntegrity
 			catch (Exception err)
 			{
 				Console.WriteLine("Error writing column information to xml file. " + err.Message);
+				throw;
 			}
 		}
 
@@ -309,6 +331,7 @@ namespace DatabaseIntegrity
 			catch (Exception err)
 			{
 				Console.WriteLine("Error writing key information to xml file. " + err.Message);
+				throw;
 			}
 		}
 
@@ -333,6 +356,7 @@ namespace DatabaseIntegrity
 			catch (Exception err)
 			{
 				Console.WriteLine("Error writing check information to xml file. " + err.Message);
+				throw;
 			}
 		}
 
@@ -375,6 +399,7 @@ namespace DatabaseIntegrity
 			catch (Exception err)
 			{
 				Console.WriteLine("Error writing index information to xml file. " + err.Message);
+				throw;
 			}
 		}
 
@@ -411,6 +436,7 @@ namespace DatabaseIntegrity
 			catch (Exception err)
 			{
 				Console.WriteLine("Error writing trigger information to xml file. " + err.Message);
+				throw;
 			}
 		}
 
