@@ -162,6 +162,17 @@ namespace Tests
 					Convert(page, messages, "Data files missing.");
 				}
 				page.Close();
+
+				// Without the step's folder in the settings the convert stops with a message too,
+				// and Convert Database can be clicked again.
+				StandIn.Setting("Configuration\\Paths", "Script Path", null);
+				page = ConvertPage();
+				using (MessageBoxes messages = new MessageBoxes())
+				{
+					Convert(page, messages, "Unable to convert database.");
+				}
+				Assert.True(Forms.Field<Button>(page, "btnConvertDatabase").Enabled);
+				page.Close();
 			}
 			finally
 			{

@@ -122,7 +122,87 @@ namespace Tests
 			Forms.Field<Button>(page, "btnBrowseDataPath").PerformClick();
 			picker.Dispose();
 			Assert.Equal(chosen, dataDirectory.Text);
+
+			// An empty box opens the picker too; Close leaves the box as it was.
+			dataDirectory.Text = "";
+			picker = new System.Windows.Forms.Timer { Interval = 50 };
+			picker.Tick += delegate
+			{
+				frmDirectoryDialog dialog = Application.OpenForms.OfType<frmDirectoryDialog>().FirstOrDefault(f => f.Visible);
+				if (dialog == null) return;
+				picker.Stop();
+				Forms.Field<Button>(dialog, "btnClose").PerformClick();
+			};
+			picker.Start();
+			Forms.Field<Button>(page, "btnBrowseDataPath").PerformClick();
+			picker.Dispose();
+			Assert.Equal("", dataDirectory.Text);
 			page.Close();
+		}
+
+		[Fact]
+		public void TheFolderTreeOfAStartBelowTheRootStopsAtItsFoldersAndAnExpandedFolderShowsItsChildrensFolders()
+		{
+			// /tmp is one level below the root: the tree lists its folders and nothing below them.
+			string marker = Path.Combine("/tmp", "sp-folders-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(marker, "a", "b", "c"));
+			try
+			{
+				using (frmDirectoryDialog dialog = new frmDirectoryDialog(new DirectoryInfo("/tmp")))
+				{
+					dialog.Show();
+					TreeView tree = Forms.Field<TreeView>(dialog, "treeView1");
+					TreeNode tmp = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "tmp");
+					TreeNode node = tmp.Nodes.Cast<TreeNode>().Single(n => n.Text == Path.GetFileName(marker));
+					Assert.Empty(node.Nodes);
+					// Choosing a folder, then expanding its child, shows the folders of the child's children.
+					tree.SelectedNode = node;
+					TreeNode a = node.Nodes.Cast<TreeNode>().Single();
+					a.Expand();
+					Assert.Equal("c", a.Nodes.Cast<TreeNode>().Single().Nodes.Cast<TreeNode>().Single().Text);
+				}
+			}
+			finally
+			{
+				Directory.Delete(marker, true);
+			}
+		}
+
+		[Fact]
+		public void TheStepsRunEveryBatchOfTheirScriptsAndAFailedStepOrAMissingFileFailsThem()
+		{
+			string folder = Path.Combine(StandIn.StateDir, "steps-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			// The last batch has no GO after it.
+			File.WriteAllText(Path.Combine(folder, "Steps.sql"), "CREATE TABLE StepFirst (Id int)\nGO\nCREATE TABLE StepLast (Id int)\n");
+			string step = "<Step><version>6.11</version><command>{0}</command><filename>{1}</filename><database>SecurePerfectArchive</database><sqlcommand>{2}</sqlcommand><description /><type>1</type></Step>";
+			string steps = Path.Combine(folder, "Steps.xml");
+			File.WriteAllText(steps, "<CreateDB>" + string.Format(step, 0, "Steps.sql", "") + string.Format(step, 2, "", "INSERT INTO NoSuchTable (Id) VALUES (1)") +
+				string.Format(step, 2, "", "SELECT 1") + "</CreateDB>");
+			Assert.True(StandIn.Sql("IF NOT EXISTS (SELECT * FROM sysdatabases WHERE name = 'SecurePerfectArchive') CREATE DATABASE SecurePerfectArchive"));
+			Assert.True(StandIn.Sql("USE SecurePerfectArchive IF EXISTS (SELECT * FROM sysobjects WHERE name = 'StepFirst') DROP TABLE StepFirst " +
+				"IF EXISTS (SELECT * FROM sysobjects WHERE name = 'StepLast') DROP TABLE StepLast"));
+
+			clsDatabase database = StandIn.Login();
+			database.ScriptPath = folder;
+			clsCreateDatabase create = new clsCreateDatabase();
+			create.Database = database;
+			create.Progress = new ProgressBar();
+			create.Processing = new Label();
+			Assert.False(create.CallDatabaseScript(steps, "6.11"));
+			Assert.Equal("1", Query("SELECT COUNT(*) FROM SecurePerfectArchive..sysobjects WHERE name = 'StepLast'"));
+
+			string missing = Path.Combine(folder, "NoSuchSteps.xml");
+			Assert.False(create.CallDatabaseScript(missing, "6.11"));
+			Assert.False(create.FilesExist(missing, "6.11"));
+			Assert.Equal(0, create.CountRows(missing, "6.11"));
+
+			// A server that refuses the login: the queries fail and the version is the latest.
+			database.Password = "not the password";
+			create.Database = database;
+			Assert.False(create.ExecuteQuery("SELECT 1"));
+			Assert.Equal("", create.ReturnExecuteQuery("SELECT 1"));
+			Assert.Equal("6.11", create.GetCurrentVersion());
 		}
 	}
 }

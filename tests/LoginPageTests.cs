@@ -23,12 +23,16 @@ namespace Tests
 			Assert.Equal(strVersion, cBase.ReturnExecuteQuery("SELECT Version FROM SecurePerfect..VersionTable"));
 		}
 
-		/// <summary>Shows the login page as the edition page opens it, types the password, clicks Next.</summary>
-		private static frmCreateDB Login(string strPassword, MessageBoxes messages)
+		/// <summary>Shows the login page as the edition page opens it, types the password (and a user name), clicks Next.</summary>
+		private static frmCreateDB Login(string strPassword, MessageBoxes messages, string strUserName = null)
 		{
 			clsDatabase database = new clsDatabase();
 			frmCreateDB page = new frmCreateDB(null, ref database);
 			page.Show();
+			if (strUserName != null)
+			{
+				Forms.Field<TextBox>(page, "txtServerUsername").Text = strUserName;
+			}
 			Forms.Field<TextBox>(page, "txtPassword").Text = strPassword;
 			Forms.ClickNext(page);
 			return page;
@@ -71,6 +75,14 @@ namespace Tests
 				frmCreateDB page = Login("not the password", messages);
 				Assert.StartsWith("Error connecting to database. Login failed for user 'sa'.", messages.Texts[0]);
 				Assert.Equal("", Forms.Field<TextBox>(page, "txtPassword").Text);
+				Assert.Null(Forms.Field<Form>(page, "frmNextForm"));
+				page.Close();
+			}
+			// The user name typed is the one checked, with sa's password.
+			using (MessageBoxes messages = new MessageBoxes())
+			{
+				frmCreateDB page = Login(StandIn.SaPassword, messages, "nobody");
+				Assert.StartsWith("Error connecting to database. Login failed for user 'nobody'.", messages.Texts[0]);
 				Assert.Null(Forms.Field<Form>(page, "frmNextForm"));
 				page.Close();
 			}

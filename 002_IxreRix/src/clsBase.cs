@@ -200,6 +200,12 @@ namespace IxreRix
 			Cursor.Current = Cursors.WaitCursor;
 			bool success = true;
 			XmlDataDocument xmlDataDocument = RetrieveXML(strSchema);
+			// RetrieveXML has logged a missing schema file: no file of it can be found.
+			if(xmlDataDocument == null)
+			{
+				Cursor.Current = Cursors.Arrow;
+				return false;
+			}
 
 			for(int i=0; i < xmlDataDocument.DataSet.Tables.Count; i++)
 			{// Count number of tables in strSchema
@@ -265,6 +271,12 @@ namespace IxreRix
 			Cursor.Current = Cursors.WaitCursor;
 			int iNumberOfRows = 0;	// Maximum spread for progress bar
 			XmlDataDocument xmlDataDocument = RetrieveXML(strSchema);
+			// RetrieveXML has logged a missing schema file: it has no rows to count.
+			if(xmlDataDocument == null)
+			{
+				Cursor.Current = Cursors.Arrow;
+				return iNumberOfRows;
+			}
 			
 			for(int i=0; i < xmlDataDocument.DataSet.Tables.Count; i++)
 			{// Count number of tables in strSchema
@@ -345,8 +357,11 @@ namespace IxreRix
 				finally
 				{
 					// The connection is switched back to master before it is closed, so the pooled
-					// connection returns in master.
-					connection.ChangeDatabase("master");
+					// connection returns in master; one that did not open has nothing to switch.
+					if(connection.State == ConnectionState.Open)
+					{
+						connection.ChangeDatabase("master");
+					}
 					connection.Close();
 				}
 			}
@@ -425,7 +440,10 @@ namespace IxreRix
 				}
 				finally
 				{
-					connection.ChangeDatabase("master");
+					if(connection.State == ConnectionState.Open)
+					{
+						connection.ChangeDatabase("master");
+					}
 					connection.Close();
 				}
 			}
@@ -524,11 +542,11 @@ namespace IxreRix
 										//Building query
 										string query = dataRow["sqlcommand"].ToString() + "'" + m_cDatabase.ScriptPath.Trim() + "\\" + dataRow["filename"].ToString() + "' WITH (FORMATFILE = '" + m_cDatabase.ScriptPath.Trim() + "\\" + dataRow["description"].ToString() + "')";
 										
-										success = ExecuteQuery(query);
+										success &= ExecuteQuery(query);
 										break;
 									case xmlcommand.QUERY:
 										//Excute the sql command
-										success = ExecuteQuery(dataRow["sqlcommand"].ToString());
+										success &= ExecuteQuery(dataRow["sqlcommand"].ToString());
 										break;
 										// END CASE
 								}
@@ -541,6 +559,7 @@ namespace IxreRix
 			catch(Exception e)
 			{
 				m_cUtility.WriteFile("Error CallDatabaseScript() " + e.Message);
+				success = false;
 			}
 			Cursor.Current = Cursors.Arrow;
 			return success;
@@ -554,6 +573,8 @@ namespace IxreRix
 		protected void OpenScriptFile(string filename)
 		{
 			Cursor.Current = Cursors.WaitCursor;
+			System.IO.StreamReader streamreader = null;
+			SqlConnection connection = null;
 			// Get the script path.
 			try
 			{
@@ -566,11 +587,11 @@ namespace IxreRix
 					return;
 
 				}
-				System.IO.StreamReader streamreader = new System.IO.StreamReader(System.IO.File.OpenRead(m_cDatabase.ScriptPath + "\\" + filename), System.Text.Encoding.ASCII);
+				streamreader = new System.IO.StreamReader(System.IO.File.OpenRead(m_cDatabase.ScriptPath + "\\" + filename), System.Text.Encoding.ASCII);
 				string strCommand;
 				string strNewScript = "";
 				m_cUtility.WriteFile("Opening file " + filename + ".");
-				SqlConnection connection = new SqlConnection(m_cDatabase.ConnectString);
+				connection = new SqlConnection(m_cDatabase.ConnectString);
 				connection.Open();
 
 				while((strCommand = streamreader.ReadLine())!=null)
@@ -592,6 +613,8 @@ namespace IxreRix
 						strNewScript = "";
 					}
 				}
+				// The text after the last GO is a batch of its own.
+				ExecuteQuery(strNewScript.Trim(), ref connection);
 				connection.Close();
 				m_cUtility.WriteFile("The end of the file " + filename + " has been reached.");
 				streamreader.Close();
@@ -603,6 +626,18 @@ namespace IxreRix
 			catch (Exception e)
 			{
 				m_cUtility.WriteFile("Error OpenScriptFile() utility! " + e.Message);
+			}
+			finally
+			{
+				// Both are let go when the connection or a batch fails too.
+				if(connection != null)
+				{
+					connection.Close();
+				}
+				if(streamreader != null)
+				{
+					streamreader.Close();
+				}
 			}
 			Cursor.Current = Cursors.Arrow;
 		}
@@ -665,7 +700,10 @@ namespace IxreRix
 				}
 				finally
 				{
-					connection.ChangeDatabase("master");
+					if(connection.State == ConnectionState.Open)
+					{
+						connection.ChangeDatabase("master");
+					}
 					connection.Close();
 				}
 				Cursor.Current = Cursors.Arrow;

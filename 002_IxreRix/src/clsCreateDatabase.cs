@@ -225,7 +225,10 @@ namespace IxreRix
 				}
 				finally
 				{
-					sqlconn.Close();
+					if(sqlconn != null)
+					{
+						sqlconn.Close();
+					}
 				}
 			}
 
@@ -285,9 +288,9 @@ namespace IxreRix
 		}
 		
 		/// <summary>
-		/// The file names follow the pattern used by CreateDatabase: "&lt;name&gt;DAT.mdf" and
-		/// "&lt;name&gt;_log.ldf". A missing file is logged, not treated as an error. An exception
-		/// is logged and the loop moves on to the next database.
+		/// The file names and folders follow CreateDatabase: "&lt;name&gt;DAT.mdf" in the data path
+		/// and "&lt;name&gt;_log.ldf" in the log path. A missing file is logged, not treated as an
+		/// error. An exception is logged and the loop moves on to the next database.
 		/// </summary>
 		public void DeleteDataFiles()
 		{
@@ -302,6 +305,7 @@ namespace IxreRix
 					string LogFileName = m_strDatabase[i] + "_log.ldf";
 
 					string FilePath = m_cDatabase.DatabasePath;
+					string LogFilePath = m_cDatabase.DatabaseLogPath;
 
 					if(File.Exists(FilePath + "\\" + DatFileName))
 					{
@@ -315,16 +319,16 @@ namespace IxreRix
 						m_cUtility.WriteFile("No database file: " + DatFileName + " at location " + FilePath);
 					}
 
-					if(File.Exists(FilePath + "\\" + LogFileName))
+					if(File.Exists(LogFilePath + "\\" + LogFileName))
 					{
-						m_lblProcessing.Text = "Removing " + FilePath + "\\" + LogFileName + "...";
+						m_lblProcessing.Text = "Removing " + LogFilePath + "\\" + LogFileName + "...";
 						Application.DoEvents();
-						File.Delete(FilePath + "\\" + LogFileName);
-						m_cUtility.WriteFile("Database Log file: " + LogFileName + " deleted successfully at location " + FilePath);
+						File.Delete(LogFilePath + "\\" + LogFileName);
+						m_cUtility.WriteFile("Database Log file: " + LogFileName + " deleted successfully at location " + LogFilePath);
 					}
 					else
 					{
-						m_cUtility.WriteFile("No database file: " + LogFileName + " at location " + FilePath);
+						m_cUtility.WriteFile("No database file: " + LogFileName + " at location " + LogFilePath);
 					}
 				}
 				catch(Exception exc)

@@ -62,7 +62,8 @@ namespace IxreRix
 		private string REPLICATION_DATA_PATH				= @"\\" + Environment.MachineName + @"\Replication";
 		private string ARTICLES_FILE						= "sparticles.xml";
 		private string HISTORY_ARTICLES_FILE				= "sphistoryarticles.xml";
-		protected string REGIONAL_CONVERSION_PASSWORD		= "test";
+		// A password of this run's own, which no one can know beforehand.
+		protected string REGIONAL_CONVERSION_PASSWORD		= Guid.NewGuid().ToString("N");
 		private string REMOVE_FOREIGN_KEY_FILE				= "SPEE61DropFK.sql";
 		private string ADD_FOREIGN_KEY_FILE					= "SPEE61FKey.sql";
 
@@ -281,8 +282,8 @@ namespace IxreRix
 				}
 
 				SQLDMO.Distributor oDistributor = m_sqlServer.Replication.Distributor;
-				// The agent is stopped around Uninstall and started again afterwards, even when
-				// the uninstall is the step being retried.
+				// The agent is stopped around Uninstall and started again afterwards, also when
+				// the uninstall fails.
 				StartStopSQLAGENT("stop");
 				oDistributor.Uninstall();
 				StartStopSQLAGENT("start");
@@ -291,6 +292,7 @@ namespace IxreRix
 			{
 				bReturnValue = false;
 				m_cUtility.WriteFile("Unable to remove SecurePerfect from the Distributor. May not be able to delete the Database. " + e.Message);			
+				StartStopSQLAGENT("start");
 			}
 
 			return bReturnValue;
@@ -1017,7 +1019,10 @@ namespace IxreRix
 					}
 					finally
 					{ 
-						remoteSqlConn.ChangeDatabase("master");
+						if(remoteSqlConn.State == ConnectionState.Open)
+						{
+							remoteSqlConn.ChangeDatabase("master");
+						}
 						remoteSqlConn.Close();
 					}
 					
@@ -1073,13 +1078,11 @@ namespace IxreRix
 				isDefault.Value				= 1;
 
 				sqlConn.Open();
-				agentProfile.ExecuteReader();
+				agentProfile.ExecuteNonQuery();
 				
 				// The output parameter can be read only after the procedure has run.
 				int nProfileId				= Convert.ToInt32(agentProfile.Parameters["@profile_id"].Value);
 
-				// The data reader from ExecuteReader stays open on this connection. Closing and
-				// reopening the connection frees it so that further commands can run on it.
 				sqlConn.Close(); //close and reopen the connection
 
 				sqlConn.Open();
@@ -2488,6 +2491,7 @@ namespace IxreRix
 		{
 			int		nGlobalRegionalId	= 0;
 			int		nLocalRegionalId	= 0;
+			bool	bGlobalRead			= false;
 
 			string	strQuery			= "SELECT TOP 1 UniqueEmpNum FROM ParameterTable"; 
 
@@ -2504,6 +2508,7 @@ namespace IxreRix
 					{
 						sqlRemoteConn.ChangeDatabase(SECUREPERFECT);
 						nGlobalRegionalId		= Convert.ToInt32(ReturnExecuteQuery(strQuery, ref sqlRemoteConn));
+						bGlobalRead				= true;
 					}
 					catch(Exception e )
 					{
@@ -2531,9 +2536,9 @@ namespace IxreRix
 					m_cUtility.WriteFile("Error querying Regional Database for Unique Employee value. " + e.Message);
 				}
 
-			    // The region's UniqueEmpNum is overwritten with the global value only when they
-			    // differ. If either query fails, its value stays 0.
-			    if(nGlobalRegionalId != nLocalRegionalId)
+			    // The region's UniqueEmpNum is overwritten with the global value only when that
+			    // was read and they differ. If the region's query fails, its value stays 0.
+			    if(bGlobalRead && nGlobalRegionalId != nLocalRegionalId)
 			    {
 				    string strQueryTwo		= "UPDATE ParameterTable SET UniqueEmpNum = " + nGlobalRegionalId;
 

@@ -473,10 +473,11 @@ namespace IxreRix
 					}
 					catch(Exception ex)
 					{
-                        // Errors from the chosen branch are only logged, and the buttons keep
-                        // whatever state they had at that point.
+                        // An error from the chosen branch stops the conversion as ReturnError
+                        // does, with the buttons back and the message shown.
                         m_cUtility.WriteFile("Option: " + m_cDatabase.ReplicationOption);
                         m_cUtility.WriteFile("ERROR IN CASE" + ex.Message);
+                        ReturnError("Unable to convert database. " + ex.Message);
 					}
 				}
 			}
@@ -752,6 +753,7 @@ namespace IxreRix
 				p.StartInfo.FileName = m_cUtility.LogPath + "\\" + m_cUtility.FileName;
 				p.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
 				p.Start();
+				p.Dispose();
 			}
 			catch (Exception exViewLog)
 			{
@@ -906,6 +908,7 @@ namespace IxreRix
 		{
 			string strProcedure = null;
 			bool bReturnVal=false;
+			SqlConnection cnn = null;
 			
 			try 
 			{
@@ -956,7 +959,7 @@ namespace IxreRix
                     "END";
                
 				//Get DB Connection
-				SqlConnection cnn = new SqlConnection(m_cDatabase.ConnectString);
+				cnn = new SqlConnection(m_cDatabase.ConnectString);
 				cnn.Open();
 				// The procedure is created in the global history database, and the connection is
 				// switched back to master before it closes.
@@ -978,6 +981,14 @@ namespace IxreRix
 			{	m_cUtility.WriteFile("Error: Unable to create usp_AddColumn in SecurePerfectGlobalHistory. " + exSQL.Message);		}
 			catch (Exception ex) 
 			{	m_cUtility.WriteFile("Error: Unable to create usp_AddColumn in SecurePerfectGlobalHistory. " + ex.Message);		}
+			finally
+			{
+				// The connection is let go on the error path too.
+				if(cnn != null)
+				{
+					cnn.Close();
+				}
+			}
 
 			return bReturnVal;
 		}

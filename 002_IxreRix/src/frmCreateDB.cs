@@ -197,11 +197,13 @@ namespace IxreRix
 			}
 			catch(Exception e)
 			{
-				// A registry read failure disposes this form and closes the parent; if there is no
-				// parent form this throws from the constructor.
+				// A registry read failure disposes this form and closes the parent, if there is one.
 				m_cUtility.PrintApplicationError("Error encountered reading value from the registry. " + e.Message,MessageBoxButtons.OK);
 				this.Dispose(true);
-				frmParentForm.Close();
+				if(frmParentForm != null)
+				{
+					frmParentForm.Close();
+				}
 			}
 		}
 
@@ -501,8 +503,10 @@ namespace IxreRix
 				m_cDatabase.InstanceName = txtOverrideInstance.Text;
 			}
 
-			// The passwords are stored before they are checked, so a rejected password still stays
+			// The logins are stored before they are checked, so a rejected password still stays
 			// in the database object until it is re-entered.
+			m_cDatabase.UserName = txtServerUsername.Text;
+			m_cDatabase.RemoteUserName = txtRemoteUsername.Text;
 			m_cDatabase.Password = txtPassword.Text.ToString();
 			m_cDatabase.RemotePassword = txtRemotePassword.Text.ToString();
 			

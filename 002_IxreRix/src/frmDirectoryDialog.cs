@@ -165,7 +165,8 @@ namespace IxreRix
 							dir.Expand();
 							// nCount is the number of levels still to scan below dir's children.
 							// For "C:\Data\Db", Count is 3, so 0 is passed and Db is found among
-							// Data's children and selected.
+							// Data's children and selected. For "C:\Data" it is -1: Data's
+							// children are listed and nothing below them.
 							AddSubNode(dir, m_alPath.Count-3);
 						}
 					}	
@@ -184,8 +185,17 @@ namespace IxreRix
 			//Create all child drive nodes if we have not already done so
 			try
 			{
-				// Each node is filled only once. A node that already has children is left
-				// unchanged, so repeated expand or select adds no duplicates.
+				// Each node is filled only once, so repeated expand or select adds no duplicates.
+				// A node that already has children fills theirs instead, with a count of -1 (fill
+				// this level, select nothing), so the children of an expanded folder show whether
+				// they have folders of their own.
+				if (parent.Nodes.Count > 0 && nCount > 0)
+				{
+					foreach (TreeNode child in parent.Nodes)
+					{
+						AddSubNode(child, -1);
+					}
+				}
 				if (parent.Nodes.Count == 0)
 				{		
 					// create a DirectoryInfo object refrencing the parent
@@ -213,7 +223,7 @@ namespace IxreRix
 						}
 						// This recursion runs for every child, not only matching ones, so each
 						// child gets its own children loaded one level further down.
-						if (nCount!=0)			// call recursively through the directories
+						if (nCount>0)			// call recursively through the directories
 							AddSubNode(dir, nCount-1);
 					}
 				}

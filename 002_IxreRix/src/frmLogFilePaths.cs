@@ -408,7 +408,7 @@ namespace IxreRix
 				case clsBase.return_status.CANCELED:
 					lblProcessing.Visible = false;
 					pbCreateDatabase.Visible = false;
-					lnkViewErrorLog.Visible = true;
+					lnkViewErrorLog.Enabled = true;
 					ButtonCancelEnabled = true;
 					ButtonCancelRename = "Close";
 					return;
@@ -638,6 +638,7 @@ namespace IxreRix
 				view.StartInfo.FileName    = m_cUtility.LogPath + "\\" + m_cUtility.FileName;
 				view.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
 				view.Start();
+				view.Dispose();
 			}
 			catch (Exception ex)
 			{
@@ -716,7 +717,10 @@ namespace IxreRix
 
                 m_cUtility.WriteFile("Secure Perfect Database created successfully!");
 				this.Dispose(true);
-				frmParentForm.Close();
+				if(frmParentForm != null)
+				{
+					frmParentForm.Close();
+				}
 			}
 
 		}
@@ -774,7 +778,8 @@ namespace IxreRix
 		{
 			string strNewPath = strOldPath;
 
-            DirectoryInfo dirInfo = new DirectoryInfo(strOldPath);
+            // An empty box starts the picker in the working folder.
+            DirectoryInfo dirInfo = new DirectoryInfo(strOldPath.Trim().Length == 0 ? Environment.CurrentDirectory : strOldPath);
             frmDirectoryDialog frmDirectory = new frmDirectoryDialog(dirInfo);
 
             if (frmDirectory.ShowDialog() == DialogResult.OK)

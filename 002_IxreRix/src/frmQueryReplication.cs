@@ -299,8 +299,9 @@ namespace IxreRix
 				}
 				OpenNextForm(sender, e);
 			}
-			catch ( Exception )
+			catch ( Exception ex )
 			{
+				m_cDatabase.Utility.PrintApplicationError("ERROR: " + ex.Message, MessageBoxButtons.OK);
 			}
 		}
 
@@ -314,8 +315,9 @@ namespace IxreRix
 				frmNextForm = new frmCreateDB(this, ref m_cDatabase);
 				base.btnNext_Click(sender, e);
 			}
-			catch ( Exception )
+			catch ( Exception ex )
 			{
+				m_cDatabase.Utility.PrintApplicationError("ERROR: " + ex.Message, MessageBoxButtons.OK);
 			}
 		}
 	}

@@ -190,7 +190,10 @@ namespace IxreRix
                     if (m_dt.DefaultView[e.Row][e.Column].ToString().Equals("Not Connected"))
                     {
                         e.ForeBrush = Brushes.Red;
-                        e.TextFont = new Font(e.TextFont.Name, e.TextFont.Size, System.Drawing.FontStyle.Bold);
+                        // The regular font made above is replaced, so it is let go here.
+                        Font regular = e.TextFont;
+                        e.TextFont = new Font(regular.Name, regular.Size, System.Drawing.FontStyle.Bold);
+                        regular.Dispose();
                     }
                 }
             }
