@@ -196,14 +196,18 @@ namespace Tests
 		[Fact]
 		public void RecordRefusesMoreClipsThanTheWriterHolds()
 		{
-			long lTotal = DriveOf(Path.Combine(StandIn.StateDir, "video")).TotalSize;
-			Clips(1024, lTotal + 1048576);
-			using (MessageBoxes boxes = new MessageBoxes())
+			DriveInfo drive = DriveOf(Path.Combine(StandIn.StateDir, "video"));
+			// More than the disc holds; more than is free on it, though less than it holds.
+			foreach (long lSize in new[] { drive.TotalSize + 1048576, drive.AvailableFreeSpace + (drive.TotalSize - drive.AvailableFreeSpace) / 2 })
 			{
-				Form wizard = ChooseAllClips(new SPRecordingToCD(), 2);
-				Forms.Field<Button>(wizard, "btnStartRecording").PerformClick();
-				Assert.Equal("The selected video clips do not fit on the disc. Remove some clips and try again.", Assert.Single(boxes.Texts));
-				wizard.Close();
+				Clips(1024, lSize);
+				using (MessageBoxes boxes = new MessageBoxes())
+				{
+					Form wizard = ChooseAllClips(new SPRecordingToCD(), 2);
+					Forms.Field<Button>(wizard, "btnStartRecording").PerformClick();
+					Assert.Equal("The selected video clips do not fit on the disc. Remove some clips and try again.", Assert.Single(boxes.Texts));
+					wizard.Close();
+				}
 			}
 		}
 	}

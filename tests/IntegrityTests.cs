@@ -156,17 +156,19 @@ namespace Tests
 			string saved = new IxreRix.clsRegistry { SubKey = IxreRix.clsDatabase.REGISTRY_KEY_CONFIG_PATHS }.Read("Main Path");
 			StandIn.Setting("Configuration\\Paths", "Main Path", folder + "/");
 			List<MessageEventArgs> messages = new List<MessageEventArgs>();
+			SPManagedLibrary.DatabaseIntegrity integrity = Integrity(messages);
 			try
 			{
-				Integrity(messages).ValidateSchema();
+				integrity.ValidateSchema();
 			}
 			finally
 			{
 				StandIn.Setting("Configuration\\Paths", "Main Path", saved);
 			}
 			Assert.True(Assert.Single(messages).ErrorStatus);
+			// The same check validates the shipped snapshot again, without the earlier error.
 			messages.Clear();
-			Integrity(messages).ValidateSchema();
+			integrity.ValidateSchema();
 			Assert.Equal("Successfully validated xml schema!!", Assert.Single(messages).ErrorMessage);
 		}
 	}

@@ -101,7 +101,8 @@ namespace Tests
 		{
 			TwoInstallations();
 			Remote("INSERT INTO SecurePerfect..FacilityTable (Description) VALUES ('Remote facility') " +
-				"INSERT INTO SecurePerfect..OperatorTable (Login, FacilityId) SELECT 'Remote operator', Id FROM SecurePerfect..FacilityTable WHERE Description = 'Remote facility' SELECT 1");
+				"INSERT INTO SecurePerfect..OperatorTable (Login, FacilityId) SELECT 'Remote operator', Id FROM SecurePerfect..FacilityTable WHERE Description = 'Remote facility' " +
+				"INSERT INTO SecurePerfectHistory..OperatorHistoryTable (Login, Type, HappenedDate) VALUES ('Remote history', 1234, '2026-01-02 03:04:05') SELECT 1");
 
 			List<string> captions = new List<string>();
 			string strEnd = Merge(delegate(frmDuplicateValue dialog, DataGrid grid, DataTable table)
@@ -129,6 +130,9 @@ namespace Tests
 			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..OperatorTable WHERE Login = 'Remote tech' AND Id > 2"));
 			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..OperatorTable o JOIN SecurePerfect..FacilityToOperatorMapTable m ON m.OperatorId = o.Id WHERE o.Login = '02-Secure'"));
 			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..OperatorTable WHERE Login = 'Secure'"));
+			// A history row keeps its time and its number.
+			Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5).ToString(), Local("SELECT HappenedDate FROM SecurePerfectHistory..OperatorHistoryTable WHERE Login = 'Remote history'"));
+			Assert.Equal("1234", Local("SELECT Type FROM SecurePerfectHistory..OperatorHistoryTable WHERE Login = 'Remote history'"));
 			// Ignored values stay out; the remote copies are gone.
 			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..MutexTable"));
 			Assert.Equal("0", Remote("SELECT COUNT(*) FROM SecurePerfect..sysobjects WHERE name LIKE 'temp[_]%'"));
@@ -174,6 +178,43 @@ namespace Tests
 			Assert.Equal("1", Local("SELECT COUNT(*) FROM SecurePerfect..OperatorTable WHERE Login = 'Taken'"));
 			// The remote table keeps its own foreign key.
 			Assert.Equal("1", Remote("SELECT COUNT(*) FROM SecurePerfect..sysobjects WHERE name = 'FK_OperatorTable_FacilityTable'"));
+		}
+
+		[Fact]
+		public void ANewValueThatIsAnotherRowsOldValueIsClearedInItsOwnRow()
+		{
+			// The table the merge hands the dialog: id, value, new value, Ignore; the rows to ask about modified.
+			DataTable table = new DataTable("OperatorTable");
+			table.Columns.Add("Id", typeof(int));
+			table.Columns.Add("Login", typeof(string));
+			table.Columns.Add("NewValue", typeof(string));
+			table.Columns.Add("Ignore", typeof(bool));
+			DataRow first = table.Rows.Add(1, "First", null, true);
+			DataRow second = table.Rows.Add(2, "Second", null, true);
+			table.AcceptChanges();
+			first[3] = false;
+			second[3] = false;
+
+			Timer dialogs = new Timer { Interval = 50 };
+			dialogs.Tick += delegate
+			{
+				frmDuplicateValue dialog = Application.OpenForms.OfType<frmDuplicateValue>().FirstOrDefault(f => f.Visible);
+				if (dialog == null) return;
+				dialogs.Stop();
+				first[2] = "Second";
+				second[2] = "Third";
+				Forms.Field<Button>(dialog, "btnSubmit").PerformClick();
+				Forms.Field<Button>(dialog, "btnCancel").PerformClick();
+			};
+			using (MessageBoxes messages = new MessageBoxes())
+			{
+				dialogs.Start();
+				Assert.Equal(0, new RequestDataValue().GetNewValue(ref table, "OperatorTable", "Login", true));
+				dialogs.Dispose();
+				Assert.Equal("Cannot enter duplicate value. Please enter a different value.", Assert.Single(messages.Texts));
+			}
+			Assert.Equal(" ", first[2]);
+			Assert.Equal("Third", second[2]);
 		}
 	}
 }

@@ -36,8 +36,8 @@ namespace Tests
 			return replication;
 		}
 
-		/// <summary>Starts a run and waits for the message that ends it.</summary>
-		private static MessageEventArgs Run(DatabaseReplication replication, Action start)
+		/// <summary>Starts a run and waits for the message that ends it, an error where bError says so.</summary>
+		private static MessageEventArgs Run(DatabaseReplication replication, Action start, bool bError = false)
 		{
 			MessageEventArgs end = null;
 			replication.MessageAlert += (sender, args) => end = args;
@@ -49,7 +49,7 @@ namespace Tests
 				Thread.Sleep(20);
 			}
 			Assert.NotNull(end);
-			Assert.False(end.ErrorStatus, end.ErrorMessage);
+			Assert.True(end.ErrorStatus == bError, end.ErrorMessage);
 			return end;
 		}
 
@@ -76,7 +76,12 @@ namespace Tests
 			Assert.Equal("1", Global("USE SecurePerfect SET IDENTITY_INSERT FacilityTable ON INSERT INTO FacilityTable (Id, Description) VALUES (900, 'Busy') " +
 				"SET IDENTITY_INSERT FacilityTable OFF SELECT 1"));
 
+			// A refresh of a publication the Global server lacks ends with its error; the same
+			// object then runs the identity refresh.
 			DatabaseReplication replication = Replication();
+			Assert.Equal("Publication NoSuchPublication not found in database SecurePerfect",
+				Run(replication, () => replication.InitializeSubscriptionRefesh(true, "NoSuchPublication"), true).ErrorMessage);
+			replication.BeginProcess();
 			Run(replication, () => replication.InitializeIdentityRefesh());
 			Assert.Equal("1", Global("INSERT INTO SecurePerfect..FacilityTable (Description) VALUES ('New range') SELECT COUNT(*) FROM SecurePerfect..FacilityTable " +
 				"WHERE Description = 'New range' AND Id = " + nextSeed));

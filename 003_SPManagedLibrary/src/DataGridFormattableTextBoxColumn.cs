@@ -39,12 +39,13 @@ namespace SPManagedLibrary
 
 				if( args.UseBaseClassDrawing == true)
 				{
+					// The brushes are the handler's, which may have changed them for this cell.
 					base.Paint( g,
 					            bounds,
 					            source,
 					            rowNum,
-					            backBrush,
-					            foreBrush,
+					            args.BackBrush,
+					            args.ForeBrush,
 					            alignToRight);
 				}else
 				{
@@ -58,8 +59,9 @@ namespace SPManagedLibrary
 				{
 					args.TextFont.Dispose(); 
 				}
-			}catch
+			}catch (System.Exception e)
 			{
+				System.Console.WriteLine(e.Message);
 			}
 		}
 

@@ -1311,8 +1311,7 @@ namespace SPManagedLibrary
 				{
 					string tableName = table.Name.ToString();
 					// Remove(0, prefix length) cuts exactly the leading "temp_", so "temp_temp_X"
-					// becomes "temp_X". ReCreateDefaults uses TrimStart instead, which behaves
-					// differently.
+					// becomes "temp_X", as in ReCreateDefaults.
 					string tempTable = tableName.Remove(0, TEMPORARY_TABLE_PREFIX.Length);
 					table = (SQLDMO._Table2) m_cSqlDatabase.Tables.Item(tempTable, DBO_OWNER);
 					retVal = table.Columns.Item(strColumnName).AllowNulls.ToString();
@@ -2089,7 +2088,6 @@ namespace SPManagedLibrary
 				{
 					cTrigger.Text = rTrigger["Text"].ToString();
 				}
-				cTrigger.Text = rTrigger["Text"].ToString();
 				cTrigger.UserData = Convert.ToInt32(rTrigger["UserData"].ToString());
 
 				table.Triggers.Add(cTrigger);
@@ -2343,7 +2341,6 @@ namespace SPManagedLibrary
 			bool bRetVal = true;
 			try
 			{
-				char [] tt = null;
 				foreach (SQLDMO._Column2 column in table.Columns)
 				{
 					if(column.DRIDefault.Name != null)
@@ -2352,12 +2349,9 @@ namespace SPManagedLibrary
 						{
 							if(column.DRIDefault.Name.StartsWith(TEMPORARY_TABLE_PREFIX))
 							{
-								tt = TEMPORARY_TABLE_PREFIX.ToCharArray();
 								table.BeginAlter();
-								// TrimStart removes any leading run of the characters t, e, m, p
-								// and _ in any order, not just the literal prefix. For example,
-								// "temp_pk" becomes "k".
-								column.DRIDefault.Name = column.DRIDefault.Name.TrimStart(tt);
+								// Only the literal prefix is cut: "temp_pk" becomes "pk".
+								column.DRIDefault.Name = column.DRIDefault.Name.Remove(0, TEMPORARY_TABLE_PREFIX.Length);
 								table.DoAlter();
 							}
 						}
@@ -2532,6 +2526,8 @@ namespace SPManagedLibrary
 		public void ValidateSchema()
 		{
 			string strError = "";
+			// Each validation starts without the error of an earlier one.
+			m_bValidateError = false;
 			try
 			{
 				if(SetDocumentPaths())
@@ -2565,9 +2561,7 @@ namespace SPManagedLibrary
 							for(int i=0; i<100; i++)
 							{
 								vdrValidate.Read();
-								// m_bValidateError is set by ValidationCallBack. It is never reset
-								// in the code shown, so an error from an earlier run is reported
-								// again.
+								// m_bValidateError is set by ValidationCallBack.
 								if(m_bValidateError)
 								{
 									SendValidateMessage("Error attempting to validate xml schema!! The file XMLDatabaseSchema.xsd is incorrect. Please refer\nto the Secure Perfect diagnostics log for more details." + "\n\n" + strError, true);

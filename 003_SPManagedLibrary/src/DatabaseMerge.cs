@@ -239,6 +239,18 @@ namespace SPManagedLibrary
 			{
 				SPDiagUser.PrintDiag (m_pSPDiagUser, e2.Message.ToString(), DiagType.DebugLow);
 			}
+			finally
+			{
+				// Both servers are let go on every way out, the early returns included.
+				if (m_sqlRemoteServer != null)
+				{
+					m_sqlRemoteServer.DisConnect();
+				}
+				if (m_sqlLocalServer != null)
+				{
+					m_sqlLocalServer.DisConnect();
+				}
+			}
 		}
 
 		/*
@@ -267,6 +279,7 @@ namespace SPManagedLibrary
 				cmd.CommandTimeout = 600000;
 				cmd.CommandText = strQuery;
 				strRemoteVersion = cmd.ExecuteScalar().ToString().Trim();
+				con.Close();
 
 				SqlConnection conLocal = new SqlConnection(m_cLocalDatabase.ConnectString);
 				SqlCommand cmdLocal = new SqlCommand();
@@ -277,6 +290,7 @@ namespace SPManagedLibrary
 				cmdLocal.CommandTimeout = 600000;
 				cmdLocal.CommandText = strQuery;
 				strLocalVersion = cmdLocal.ExecuteScalar().ToString().Trim();
+				conLocal.Close();
 
 				if (strRemoteVersion.Equals(strLocalVersion))
 				{
@@ -408,9 +422,11 @@ namespace SPManagedLibrary
 				/*
 				 * Convert a bit value to it's enum value description.
 				 */
-				if (Char.IsNumber(index.Type.ToString(),1))
+				// The type is read as its number: a single flag prints as its name, several as a
+				// number.
+				int nBitValue = Convert.ToInt32(index.Type);
+				if (nBitValue != 0)
 				{
-					int nBitValue = Convert.ToInt32(index.Type.ToString());
 					string strValue = "";
 					foreach (int i in Enum.GetValues(typeof(SQLDMO_INDEX_TYPE)))
 					{
@@ -558,9 +574,9 @@ namespace SPManagedLibrary
 				 * dest database to facilite proper merging of data.
 				 */
 				XmlDataDocument spArticles = new XmlDataDocument();
-				// GetXmlDocumentPath returns null when the articles file is missing. The
-				// StreamReader then throws, and the catch below ends the data copy.
-				spArticles.DataSet.ReadXml(new StreamReader(strSPArticles), XmlReadMode.InferSchema);
+				// GetXmlDocumentPath returns null when the articles file is missing. ReadXml then
+				// throws, and the catch below ends the data copy; it closes the file it reads.
+				spArticles.DataSet.ReadXml(strSPArticles, XmlReadMode.InferSchema);
 				DataTable dtbl = spArticles.DataSet.Tables[0];
 
 				DataTable dtblOrder = new DataTable("CopyTableOrder");
@@ -1988,8 +2004,11 @@ namespace SPManagedLibrary
 				}
 				finally
 				{
-					// The connection is switched to master before it is closed.
-					con.ChangeDatabase("master");
+					// The connection is switched to master before it is closed, if it opened.
+					if (con.State == ConnectionState.Open)
+					{
+						con.ChangeDatabase("master");
+					}
 					con.Close();
 				}
 			}
@@ -2037,11 +2056,12 @@ namespace SPManagedLibrary
 		{
 			try
 			{
-				// Both .NET type names and a few SQL type names are mapped. Any other name, such
-				// as "nvarchar" or "datetime", falls through to NVarChar.
+				// Both .NET type names and the SQL type names of numbers and dates are mapped.
+				// Any other name, such as "nvarchar", falls through to NVarChar.
 				switch (strDataType)
 				{
 					case "System.Int64":
+					case "bigint":
 						return SqlDbType.BigInt;
 					case "System.Boolean":
 					case "bit":
@@ -2049,8 +2069,11 @@ namespace SPManagedLibrary
 					case "System.String":
 						return SqlDbType.NVarChar;
 					case "System.DateTime":
+					case "datetime":
 						return SqlDbType.DateTime;
 					case "System.Decimal":
+					case "decimal":
+					case "numeric":
 						return SqlDbType.Decimal;
 					case "System.Double":
 					case "float":
@@ -2059,8 +2082,10 @@ namespace SPManagedLibrary
 					case "int":
 						return SqlDbType.Int;
 					case "System.Single":
+					case "real":
 						return SqlDbType.Real;
 					case "System.Int16":
+					case "smallint":
 						return SqlDbType.SmallInt;
 					case "System.Byte":
 					case "tinyint":

@@ -234,13 +234,13 @@ namespace SPManagedLibrary
                 {
                     m_cRegionalDatabase.Database = SECUREPERFECT;
                     m_sqlRegionalServer = new SQLDMO.SQLServerClass();
-                    // On failure m_sqlRegionalServer is left as a new, unconnected object, so the
-                    // next call skips the connect.
                     m_sqlRegionalServer.Connect(m_cRegionalDatabase.InstanceName, m_cRegionalDatabase.UserName, m_cRegionalDatabase.Password);
                 }
             }
             catch
             {
+                // The unconnected object is dropped, so the next call connects again.
+                m_sqlRegionalServer = null;
                 SPDiagUser.PrintDiag(m_diagUser, "Error: Could not connect to Instance using DMO.", DiagType.Err_Type);
                 return false;
             }
@@ -266,6 +266,7 @@ namespace SPManagedLibrary
             }
             catch
             {
+                m_sqlGlobalServer = null;
                 SPDiagUser.PrintDiag(m_diagUser,"Error: Could not connect to remote Instance using DMO.", DiagType.Err_Type);
                 return false;
             }
@@ -562,10 +563,9 @@ namespace SPManagedLibrary
 			}
 			catch(Exception ex)
 			{
-                // Errors here are only logged, never reported through SendErrorMessage. The chain
-                // is therefore not stopped, but it also does not advance past this step.
-                SPDiagUser.PrintDiag(m_diagUser,"Publication " + m_strPublicationName + " not found in database " + m_strDatabaseName, DiagType.Err_Type);
+                // The chain stops with the error, as the other steps' errors stop it.
                 SPDiagUser.PrintDiag(m_diagUser,ex.Message, DiagType.Err_Type);
+                SendErrorMessage("Publication " + m_strPublicationName + " not found in database " + m_strDatabaseName);
 			}
 		}
 
@@ -1060,8 +1060,8 @@ namespace SPManagedLibrary
             if(bIsStandard)  
             {
                 m_strDatabaseName = SECUREPERFECT;
-                // A handler is added on every call. The default case removes it, so a chain that
-                // stops early leaves it attached, and a later raise would also call it.
+                // A handler is added on every call. The default case removes it; one that a chain
+                // stopped on an error left attached goes at the next BeginProcess.
                 mDMOThreadEvent += new DMOThreadEvent(OnSubscriptionIndexChange);
                 mDMOThreadEvent(this, new EventArgs());
             }
@@ -1646,8 +1646,10 @@ namespace SPManagedLibrary
                                 }
                                 myconnect.Close();
                             }
-                            catch
+                            catch(Exception ex)
                             {
+                                SendErrorMessage("Unable to adjust the identity ranges. " + ex.Message);
+                                return;
                             }
 
                         } // END: for                       
@@ -1807,12 +1809,13 @@ namespace SPManagedLibrary
                                       + ") SELECT "+ strColumns.Substring( 0, strColumns.LastIndexOf(", "))+" FROM ["+table.Name+"]";                                                            
 
                     RegionalDatabase.Database = db.Name;
-                    ExecuteNonQuery(strSave, RegionalDatabase);
-
-                    // Deletion runs only after the INSERT statement has run. ExecuteNonQuery logs
-                    // SQL errors and does not rethrow them.
-                    string strDelete = "DELETE FROM ["+table.Name+"]";
-                    ExecuteNonQuery(strDelete, RegionalDatabase);                    
+                    // The rows are deleted only when the copy took them. ExecuteNonQuery logs SQL
+                    // errors and returns false for them.
+                    if (ExecuteNonQuery(strSave, RegionalDatabase))
+                    {
+                        string strDelete = "DELETE FROM ["+table.Name+"]";
+                        ExecuteNonQuery(strDelete, RegionalDatabase);
+                    }
                 }                 
             }
             catch (Exception ex)
@@ -2285,9 +2288,11 @@ namespace SPManagedLibrary
                 }
                 finally
                 {
-                    // The database is switched back to master before closing. If Open failed, this
-                    // call throws out of the finally block.
-                    myConnect.ChangeDatabase("master");
+                    // The database is switched back to master before closing, if Open succeeded.
+                    if(myConnect.State == ConnectionState.Open)
+                    {
+                        myConnect.ChangeDatabase("master");
+                    }
                     myConnect.Close();        
                 }
             }
@@ -2325,7 +2330,10 @@ namespace SPManagedLibrary
                 }
                 finally
                 {
-                    myConnect.ChangeDatabase("master");                    
+                    if(myConnect.State == ConnectionState.Open)
+                    {
+                        myConnect.ChangeDatabase("master");
+                    }
                     myConnect.Close(); 
                 }           
             }
@@ -2334,10 +2342,11 @@ namespace SPManagedLibrary
         }
 
         /// <summary>
-        /// Same as above, but with the caller's settings and no result.
+        /// Same as above, but with the caller's settings.
         /// </summary>
-        private void ExecuteNonQuery(string strQuery, CDatabase cDatabase)
+        private bool ExecuteNonQuery(string strQuery, CDatabase cDatabase)
         {
+            bool bPassed = true;
             SqlConnection myConnect =  new SqlConnection(cDatabase.ConnectString);
             SqlCommand myCommand = new SqlCommand();
 			
@@ -2355,12 +2364,14 @@ namespace SPManagedLibrary
                 catch(SqlException ex)
                 {
                     SPDiagUser.PrintDiag(m_diagUser,"ExecuteNonQuery(" + strQuery + ") failed. " + ex.Message, DiagType.Err_Type);                   
+                    bPassed = false;
                 }
                 finally
                 {                    
                     myConnect.Close(); 
                 }           
             }
+            return bPassed;
         }
 
         /// <summary>
@@ -2467,8 +2478,13 @@ namespace SPManagedLibrary
         public void BeginProcess()
         {
             // Must be called before each run, because every message, success included, leaves the
-            // terminate flag set.
+            // terminate flag set, and a chain that stopped on an error left its handler attached.
             m_bTerminateThreads = false;
+            mDMOThreadEvent -= new DMOThreadEvent(OnSubscriptionIndexChange);
+            mDMOThreadEvent -= new DMOThreadEvent(OnHistorySubscriptionIndexChange);
+            mDMOThreadEvent -= new DMOThreadEvent(OnThreadIndexChange);
+            mDMOThreadEvent -= new DMOThreadEvent(OnHistoryThreadIndexChange);
+            mDMOThreadEvent -= new DMOThreadEvent(OnIdentityThreadIndexChange);
         }               
        
         /// <summary>

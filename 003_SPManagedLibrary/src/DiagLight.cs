@@ -50,6 +50,7 @@ namespace SPManagedLibrary
                     // A missing Misc key or DiagLightFile value throws here; the outer catch then
                     // writes it to the console and nothing is logged.
                     int nState = (int) RegKey.GetValue("DiagLightFile");
+                    RegKey.Close();
 
                     if (nState != 0) // 0 = off else on
                     {
@@ -60,6 +61,7 @@ namespace SPManagedLibrary
                             try
                             {
                                 string pchLogFile = (string)regKey.GetValue("DiagnosticLog");
+                                regKey.Close();
                                 pchLogFile = pchLogFile + "\\SPDiagLight.txt";
 
                                 DateTime dTime = System.DateTime.Now;

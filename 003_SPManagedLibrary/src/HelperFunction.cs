@@ -75,6 +75,15 @@ namespace SPManagedLibrary
 					SPDiagUser.PrintDiag(diagUser, "Could get ClientId from DB!!", DiagType.sphelper_ERROR);
 					SPDiagUser.PrintDiag(diagUser, e.ToString(), DiagType.sphelper_ERROR);
 				}
+				finally
+				{
+					// The reader and the connection go back after every read.
+					if (dr != null)
+					{
+						dr.Close();
+					}
+					myConnection.Close();
+				}
 				return nRetVal;
 			}
 		}
@@ -120,6 +129,15 @@ namespace SPManagedLibrary
 					SPDiagUser.PrintDiag(diagUser, "Could get RegionId from DB!!", DiagType.sphelper_ERROR);
 					SPDiagUser.PrintDiag(diagUser, e.ToString(), DiagType.sphelper_ERROR);
 				}
+				finally
+				{
+					// The reader and the connection go back after every read.
+					if (dr != null)
+					{
+						dr.Close();
+					}
+					myConnection.Close();
+				}
 				return nRetVal;
 			}
 		}
@@ -139,6 +157,7 @@ namespace SPManagedLibrary
 				RegistryKey rk = Registry.LocalMachine;
 				RegistryKey rkTools = rk.OpenSubKey(strRegKey);			 
 				string strInstallPath = (string)rkTools.GetValue(strSubKey);
+				rkTools.Close();
 				string strHelpWin = "WinHlp32.exe";
 				System.Diagnostics.Process myProcess = new System.Diagnostics.Process();
 				myProcess.StartInfo.FileName = strHelpWin;
@@ -156,6 +175,7 @@ namespace SPManagedLibrary
 			
 				}
 				myProcess.Start();
+				myProcess.Dispose();
 			}
 
 			catch(System.Exception e)

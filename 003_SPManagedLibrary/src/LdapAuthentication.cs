@@ -53,7 +53,8 @@ namespace SPManagedLibrary
 				
 				if(result == null)
 				{
-					// Returning here skips both Dispose calls for the entry and the searcher.
+					search.Dispose();
+					entry.Dispose();
 					return false;
 				}
 				

@@ -38,6 +38,11 @@ namespace SPManagedLibrary
 				Console.WriteLine(ex.Message );
 				return -1;
 			}
+			finally
+			{
+				// The dialog's window is let go once its values are read.
+				frmdupVal.Dispose();
+			}
 			return nRetValue;
 		}		        		    
 	

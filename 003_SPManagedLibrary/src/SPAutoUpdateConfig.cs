@@ -18,13 +18,13 @@ namespace SPManagedLibrary
             try
             {
                 // ShowDialog blocks until the window closes, so Dispose runs only after it is
-                // dismissed; any exception is swallowed and skips Dispose.
+                // dismissed; an exception is written out and skips Dispose.
                 autoupdate.ShowDialog();
                 autoupdate.Dispose();
 
-            } catch (Exception)
+            } catch (Exception ex)
             {
-
+                Console.WriteLine(ex.Message);
             }
         }
 

@@ -46,6 +46,7 @@ namespace SPManagedLibrary
 					        // memory ends up at the bottom of the saved image.
 					        mBitmap.RotateFlip (RotateFlipType.Rotate180FlipX);
 						mBitmap.Save(strInFile, ImageFormat.Jpeg);
+						mBitmap.Dispose();
 					}
 					catch (System.Exception e)
 					{

@@ -802,13 +802,12 @@ namespace SPManagedLibrary
 					sDescription = oReturnObject["Caption"].ToString().ToUpper().Trim();
 					SPDiagUser.PrintDiag(m_pSPDiagUser, sDescription, DiagType.eDiagJustTheFacts);
 
-					// IndexOf > 0 means a match at position 0 does not count. A caption such as
-					// "DVD-RW DRIVE" fails because DVD starts at index 0 and it contains no CD. A
-					// match needs RW together with CD or DVD.
-					if(((oReturnObject["Caption"].ToString().ToUpper().Trim().IndexOf("CD")>0) && 
-						(oReturnObject["Caption"].ToString().ToUpper().Trim().IndexOf("RW")>0 )) ||
-						((oReturnObject["Caption"].ToString().ToUpper().Trim().IndexOf("DVD")>0) && 
-						(oReturnObject["Caption"].ToString().ToUpper().Trim().IndexOf("RW")>0 )))
+					// A match needs RW together with CD or DVD, anywhere in the caption, its
+					// start included, as in "DVD-RW DRIVE".
+					if(((oReturnObject["Caption"].ToString().ToUpper().Trim().IndexOf("CD")>=0) && 
+						(oReturnObject["Caption"].ToString().ToUpper().Trim().IndexOf("RW")>=0 )) ||
+						((oReturnObject["Caption"].ToString().ToUpper().Trim().IndexOf("DVD")>=0) && 
+						(oReturnObject["Caption"].ToString().ToUpper().Trim().IndexOf("RW")>=0 )))
 					{
 						bValid = true;
 						// The trailing backslash lets CreateNode compare these entries with its
@@ -1087,8 +1086,12 @@ namespace SPManagedLibrary
 
 				if (null != strTempPath)
 				{
-					// The value is appended without a separator, so this relies on the stored DLL
-					// path already ending in a backslash.
+					// The trailing backslash is added where the stored DLL path lacks it, as the
+					// copy step does.
+					if (!strTempPath.EndsWith(@"\"))
+					{
+						strTempPath = strTempPath + @"\";
+					}
 					strTempPath = strTempPath + SPCDBURNER_DIRECTORY;
 				
 					// The same file list and folder are used by the copy step, so this total
@@ -1169,9 +1172,8 @@ namespace SPManagedLibrary
 				// usable media, and the operator is offered the external tool instead.
 				if (lAvailableDiskSpace != 0)
 				{
-					// The capacity check uses the total returned by GetRecordableDriveSpace, while
-					// the zero test above uses the out value.
-					if (lSpaceAvailable > lFileSelectionSize)
+					// The selection must fit in the free space, less the viewer files.
+					if (lAvailableDiskSpace > lFileSelectionSize)
 					{
 						this.Cursor = Cursors.WaitCursor;
 
@@ -1282,6 +1284,14 @@ namespace SPManagedLibrary
 
 		private void BurnFilesToCd()
 		{
+			// The copy works on the window's controls, which belong to the thread that made them:
+			// the worker hands the copy to that thread and waits until it ends. Record's cancel
+			// lets the worker go and closes the streams, which ends the copy.
+			if (InvokeRequired)
+			{
+				Invoke(new ThreadStart(BurnFilesToCd));
+				return;
+			}
 			try
 			{
 
@@ -1313,10 +1323,9 @@ namespace SPManagedLibrary
 
 				if (null == strDllPath)
 				{
+					// The message also gives the controls back.
 					string strErrorMessage = m_spresources.GetString("IDS_CANNOT_FIND_REGISTRY_KEY");
-					string strTitle = m_spresources.GetString("IDS_KEY_MISSING_TITLE");
-
-					MessageBox.Show(strErrorMessage, strTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+					SendMessage(strErrorMessage, false);
 					return;
 				}
 
@@ -1403,6 +1412,9 @@ namespace SPManagedLibrary
 					// the next clip.
 					try
 					{
+						// A cancel during the steps before this clip ends the copy here.
+						if (m_tBurnToCD == null)
+							throw new OperationCanceledException();
 						long		lStartoffile		= 0;
 						long		lFilesize			= 0;
 						long		lremainder			= 0;
@@ -1484,11 +1496,24 @@ namespace SPManagedLibrary
 						oOperatorHistory.InsertRecord((byte) AuditOperatorChanges.eAuditVideo, m_spresources.GetString("IDS_VIDEO"),
 							m_spresources.GetString("IDS_BURN_CD"), strDestCopyFile);
 					}
-					catch (Exception ex)
+					// A cancel, which closes the streams and lets the worker go, ends the whole
+					// copy in the outer catch.
+					catch (Exception ex) when (m_tBurnToCD != null)
 					{
 						SPDiagUser.PrintDiag(m_pSPDiagUser, ex.Message + "!!", DiagType.eDiagError);
+						if (reader != null)
+							reader.Close();
+						if (writer != null)
+							writer.Close();
 						string strErrorMsg = AddNewline(m_spresources.GetString("IDS_ERROR_COPYING_FILES"), 3);
 						SendMessage(strErrorMsg, false);
+						// The message gave the controls back; they stay off while the other clips
+						// are copied.
+						btnStartRecording.ImageIndex	 = Convert.ToInt32(mouserecord.RECORD_STOP);
+						btnAddFiles.Enabled				= false;
+						btnRemoveFiles.Enabled			= false;
+						lstSelectedFiles.Enabled		= false;
+						cbRecordingDevice.Enabled		= false;
 					}
 				}
 
@@ -1661,8 +1686,8 @@ namespace SPManagedLibrary
 				if ((m_tBurnToCD != null) && (m_tBurnToCD.IsAlive == true))
 				{
 					lblProgress.Text = "Cancelling request.";
-					// The shared streams are closed before Abort, so a pending read or write on
-					// the worker ends as well.
+					// The shared streams are closed and the worker let go, so the copy's next read
+					// or write fails and the copy ends.
 					if (reader != null)
 						reader.Close();
 					if (writer != null)
@@ -1737,8 +1762,8 @@ namespace SPManagedLibrary
 				MessageEventArgs messageEvent = new MessageEventArgs();
 				messageEvent.ErrorMessage = strMessage;
 				messageEvent.ErrorStatus = bError;
-				// Handlers run on the calling thread; when called from BurnFilesToCd, that is the
-				// worker thread.
+				// Handlers run on the calling thread, which is the window's own: BurnFilesToCd
+				// runs there too.
 				h( this, messageEvent );
 			}
 			catch(Exception ex)

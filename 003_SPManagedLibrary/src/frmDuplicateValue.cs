@@ -225,7 +225,9 @@ namespace SPManagedLibrary
                                 string strError = "Cannot enter duplicate value. Please enter a different value.";
                                 MessageBox.Show(this, strError, "Error");
                                 // The first invalid row stops the submit and leaves the dialog
-                                // open, so the user can correct the value.
+                                // open, so the user can correct the value; the old values stay
+                                // read-only.
+                                tb.Columns[1].ReadOnly = true;
                                 return;
                             }
                         }
@@ -268,9 +270,7 @@ namespace SPManagedLibrary
                         if (strOld.Equals(strCheck) || 
                            (strNew.Equals(strCheck) && (row != aRow) && (strNew.Length > 0)))
                         {
-                            // The row cleared here can be the row being checked itself, when its
-                            // replacement equals its own old value.
-                            aRow[2] = " ";
+                            row[2] = " ";
                             bRet = false;
                         }
                     }
