@@ -92,7 +92,7 @@ namespace DatabaseIntegrity
 				SQLDMO._Database2[] databases = new SQLDMO._Database2[m_strDatabase.Length];
 				for (int i = 0; i < m_strDatabase.Length; i++)
 				{
-					databases[i] = VerifyDatabase(m_strDatabase[i],(SQLDMO.SQLServer) m_sqlServer);
+					databases[i] = VerifyDatabase(m_strDatabase[i], m_sqlServer);
 					if (databases[i] == null)
 					{
 						throw new ApplicationException("Database " + m_strDatabase[i] + " was not found.");
@@ -232,7 +232,7 @@ namespace DatabaseIntegrity
 				foreach (SQLDMO._Column2 column in columns)
 				{
 						writer.WriteStartElement("column");
-						writer.WriteAttributeString("Name", column.Name.ToString());
+						writer.WriteAttributeString("Name", column.Name);
 						// Written as a constant on every column, not read from the database.
 						writer.WriteAttributeString("ColumnRequired","true");
 						writer.WriteElementString("AllowNulls", column.AllowNulls.ToString().ToLower());
@@ -247,7 +247,7 @@ namespace DatabaseIntegrity
 						// text, exactly like columns without a default, so they never differ
 						// between snapshots.
 						if (column.DRIDefault.Name != null &&
-							!(column.DRIDefault.Name.ToString().EndsWith("RegionId")))
+							!(column.DRIDefault.Name.EndsWith("RegionId")))
 						{
 							writer.WriteAttributeString("Name",column.DRIDefault.Name);
 							writer.WriteElementString("Text",column.DRIDefault.Text);
@@ -462,7 +462,7 @@ namespace DatabaseIntegrity
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine("Error obtaining SQL Server version. " + ex.Message.ToString());
+				Console.WriteLine("Error obtaining SQL Server version. " + ex.Message);
 			}
 			finally
 			{
