@@ -69,7 +69,7 @@ regkey "$PRODUCT\\Configuration\\Paths" \
 	"DLL Path" "$SP_STATE_DIR/dll/" \
 	"Database Path" "$SP_STATE_DIR/data" \
 	"Transaction Log Path" "$SP_STATE_DIR/data" \
-	"Main Path" "$ROOT/001_DatabaseIntegrity/DatabaseIntegrity/CopyXMLSchema/" \
+	"Main Path" "$ROOT/DatabaseIntegrity/DatabaseIntegrity/CopyXMLSchema/" \
 	"DiagnosticLog" "$SP_STATE_DIR/logs" \
 	"Video Path" "$SP_STATE_DIR/video"
 # The accounts the SQL Server services run as, where Windows keeps them (read by stubs/Helpers).

@@ -57,7 +57,7 @@ namespace Tests
 			Assert.True(replication.IsDistributor(null));
 			Assert.Equal("1", Query("SELECT snapshot_ready FROM SecurePerfect..sysmergepublications WHERE name = 'SPPublication'"));
 			DataSet articles = new DataSet();
-			articles.ReadXml(Path.Combine(StandIn.Root, "001_DatabaseIntegrity", "DatabaseIntegrity", "CopyXMLSchema", "sparticles.xml"));
+			articles.ReadXml(Path.Combine(StandIn.Root, "DatabaseIntegrity", "DatabaseIntegrity", "CopyXMLSchema", "sparticles.xml"));
 			Assert.Equal(articles.Tables[0].Rows.Count.ToString(), Query("SELECT COUNT(*) FROM SecurePerfect..sysmergearticles"));
 			foreach (DataRow article in articles.Tables[0].Rows)
 			{

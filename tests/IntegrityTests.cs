@@ -149,7 +149,7 @@ namespace Tests
 		{
 			string folder = Path.Combine(StandIn.StateDir, "snapshot-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
-			string shipped = Path.Combine(StandIn.Root, "001_DatabaseIntegrity", "DatabaseIntegrity", "CopyXMLSchema");
+			string shipped = Path.Combine(StandIn.Root, "DatabaseIntegrity", "DatabaseIntegrity", "CopyXMLSchema");
 			File.Copy(Path.Combine(shipped, "XMLDatabaseSchema.xsd"), Path.Combine(folder, "XMLDatabaseSchema.xsd"));
 			File.WriteAllText(Path.Combine(folder, "DatabaseSchemaValues.xml"),
 				File.ReadAllText(Path.Combine(shipped, "DatabaseSchemaValues.xml")).Replace("<AllowNulls>", "<NoSuchElement>").Replace("</AllowNulls>", "</NoSuchElement>"));

@@ -24,7 +24,7 @@ namespace Tests
 			string work = Path.Combine(home, "bin", "Debug");
 			Directory.CreateDirectory(schema);
 			Directory.CreateDirectory(work);
-			File.Copy(Path.Combine(StandIn.Root, "001_DatabaseIntegrity", "DatabaseIntegrity", "CopyXMLSchema", "XMLDatabaseSchema.xsd"),
+			File.Copy(Path.Combine(StandIn.Root, "DatabaseIntegrity", "DatabaseIntegrity", "CopyXMLSchema", "XMLDatabaseSchema.xsd"),
 				Path.Combine(schema, "XMLDatabaseSchema.xsd"), true);
 			string saved = Environment.CurrentDirectory;
 			Environment.CurrentDirectory = work;
