@@ -872,7 +872,6 @@ namespace IxreRix
 			string strServerName="";
 			IntPtr ptrBuffer;
 			Type type = typeof(SERVER_INFO_101);
-			int iSize = Marshal.SizeOf(type);
 			
 			if(RegionName != null)
 			{
@@ -1058,7 +1057,7 @@ namespace IxreRix
 					}
 					catch(Exception e)
 					{
-						m_cUtility.WriteFile("File: " + newProcess.StartInfo.FileName.ToString() + "Error: " + e.Message);
+						m_cUtility.WriteFile("File: " + newProcess.StartInfo.FileName + "Error: " + e.Message);
 						return false;
 					}			
 					return true;

@@ -502,11 +502,9 @@ namespace IxreRix
 			//Check for distribution Publisher
 			try
 			{
-				#pragma warning disable 168
 				// Item throws when no publisher with that name exists. The catch block is the
 				// "create it" path, and the result is only needed to test for existence.
-				SQLDMO.DistributionPublisher oPublisher = (SQLDMO.DistributionPublisher) m_sqlServer.Replication.Distributor.DistributionPublishers.Item(m_cDatabase.InstanceName);
-				#pragma warning restore 168
+				m_sqlServer.Replication.Distributor.DistributionPublishers.Item(m_cDatabase.InstanceName);
 				inc = true;
 
 				m_cUtility.WriteFile("Publisher already exists; We will not attempt to create one.");		
@@ -1847,16 +1845,8 @@ namespace IxreRix
                 Database.Database = VerifyDatabase(strDatabaseName, m_sqlServer);
 				foreach(SQLDMO.Table table in db.Tables)
 				{						
-					#pragma warning disable 168
-					string strTable = table.Name;
-					#pragma warning restore 168
-					
 					foreach(SQLDMO.Column col in table.Columns)
 					{
-						#pragma warning disable 168
-						string strColumn = col.Name;
-						#pragma warning restore 168
-
 						// The column name is matched without regard to case, so "regionid" and
 						// "REGIONID" are both updated.
 						if(col.Name.ToLower().Equals(this.REGIONID.ToLower()))
@@ -2126,20 +2116,16 @@ namespace IxreRix
 				}
 
 
-				#pragma warning disable 168
 				// Item throws when the database is not found, which sends control to the
 				// trailing-space fallback.
-				SQLDMO.ReplicationDatabase replDB = server.Replication.ReplicationDatabases.Item(strDatabase);  
-				#pragma warning restore 168
+				server.Replication.ReplicationDatabases.Item(strDatabase);
 				return strDatabase;
 			}
 			catch(Exception)
 			{
-				#pragma warning disable 168
 				// If the plain name is not found, the same name with one trailing space is tried
 				// and returned. If that lookup also throws, the exception reaches the caller.
-				SQLDMO.ReplicationDatabase replDB = server.Replication.ReplicationDatabases.Item(strDatabase + " ");
-                #pragma warning restore 168
+				server.Replication.ReplicationDatabases.Item(strDatabase + " ");
 				return strDatabase + " ";
 			}
 		}
@@ -2170,18 +2156,14 @@ namespace IxreRix
 					}
 				}
 
-				#pragma warning disable 168
-				SQLDMO.Database db = (SQLDMO.Database)server.Databases.Item(strDatabase, "dbo");  
-				#pragma warning restore 168
+				server.Databases.Item(strDatabase, "dbo");
 				return strDatabase;
 			}
 			catch(Exception)
 			{
-				#pragma warning disable 168
 				// The trailing-space fallback works as in VerifyPublicationDatabase, but it looks
 				// up a database instead of a replication database.
-				SQLDMO.Database db = (SQLDMO.Database)server.Databases.Item(strDatabase + " ", "dbo");  
-				#pragma warning restore 168
+				server.Databases.Item(strDatabase + " ", "dbo");
 				return strDatabase + " ";
 			}
 		}
@@ -2380,9 +2362,7 @@ namespace IxreRix
 
 						try
 						{
-							#pragma warning disable 168
-							SQLDMO._Column sqlCol = oTable.Columns.Item(col.Name); 
-							#pragma warning restore 168
+							oTable.Columns.Item(col.Name);
 						}
 						catch
 						{
@@ -2913,17 +2893,13 @@ namespace IxreRix
 				Database.Database = VerifyDatabase(DatabaseName, m_sqlServer);
 				foreach(SQLDMO.Table table in db.Tables)
 				{						
-					#pragma warning disable 168
-					string strTable = table.Name;
-					#pragma warning restore 168
-
 					foreach(SQLDMO._Index2 index in table.Indexes)
 					{
 						try
 						{
 							if(index.Name != null)
 							{
-								string indexName = index.Name.ToString();
+								string indexName = index.Name;
 								// Only indexes whose names begin with "index_" are removed. Other
 								// indexes are kept, and a failure on one index does not stop the
 								// rest.

@@ -794,7 +794,7 @@ namespace IxreRix
 			if (m_bIntegrityError)
 			{
 				lnkIntegrityReport.Enabled = true;
-                DialogResult d = MessageBox.Show(this, "There where discrepencies found while running the database integrity check. Please check the \nintegrity report for more details.\n\nClick OK to continue.", "Secure Perfect Database", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+                MessageBox.Show(this, "There where discrepencies found while running the database integrity check. Please check the \nintegrity report for more details.\n\nClick OK to continue.", "Secure Perfect Database", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
 
                 if (m_cUtility.Exists())
                 {
@@ -810,7 +810,7 @@ namespace IxreRix
 
 			if (e.ErrorStatus)
 			{
-                DialogResult d = MessageBox.Show(this, "Global/Regional Database has been converted with errors. \nPlease check the error log for details.", "Secure Perfect Database", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+                MessageBox.Show(this, "Global/Regional Database has been converted with errors. \nPlease check the error log for details.", "Secure Perfect Database", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
 
 				m_cUtility.WriteFile("Secure Perfect Database has been converted with errors.");
                 if (m_cUtility.Exists())
@@ -889,7 +889,7 @@ namespace IxreRix
 			catch (Exception ex)
 			{
 				// A failure to open the report is only logged, and the operator sees no message.
-				m_cUtility.WriteFile("Unable to open " + m_cIntegrity.LogFileName + "!! " + ex.Message.ToString());
+				m_cUtility.WriteFile("Unable to open " + m_cIntegrity.LogFileName + "!! " + ex.Message);
 			}
 		}
 
