@@ -80,7 +80,6 @@ namespace IxreRix
 					m_alExistingDatabase = new ArrayList();
 
 					sqlconn = new SqlConnection(m_cDatabase.ConnectString);
-					SqlCommand m_cmd = new SqlCommand();
 					sqlconn.Open();
 
 					for(int nLoop= 0; nLoop < m_strDatabase.Length; nLoop++)
@@ -111,17 +110,16 @@ namespace IxreRix
 					{
 						if(bDBVersionExists == true)
 						{
-							string STR = "WARNING: This will permanently delete ALL data in the SECURE PERFECT database.\n" ;
-							string stra = "It is recommended that you  back up the database before deleting it.\n\n";
-							string strb = "Do you wish to continue and delete the database?";
-							string str1 = STR + stra + strb;
-							string str2 = "Delete Secure Perfect Database";
+							string strMessage = "WARNING: This will permanently delete ALL data in the SECURE PERFECT database.\n" +
+								"It is recommended that you  back up the database before deleting it.\n\n" +
+								"Do you wish to continue and delete the database?";
+							string strCaption = "Delete Secure Perfect Database";
 							MessageBoxButtons buttons = MessageBoxButtons.YesNo;
 							MessageBoxIcon icon = MessageBoxIcon.Exclamation;
 							// Button2 makes No the default, so pressing Enter does not delete
 							// anything.
 							MessageBoxDefaultButton DefButton = MessageBoxDefaultButton.Button2;
-							res = MessageBox.Show(str1, str2, buttons, icon, DefButton); // invokes the MessageBox with the delete message
+							res = MessageBox.Show(strMessage, strCaption, buttons, icon, DefButton); // invokes the MessageBox with the delete message
 						}
 					}
 

@@ -378,7 +378,7 @@ namespace IxreRix
 		//Create Distributory - Global Edition Also
 		private void CreateDistributor()
 		{	
-			bool inc = false;
+			bool bExists = false;
 			bool bReturn = true;
 
 			try
@@ -402,11 +402,11 @@ namespace IxreRix
 							try
 							{
 								m_cUtility.WriteFile("Found existing " + DISTRIBUTOR_NAME + " distribution database on Global Database server.");
-								inc = true;
+								bExists = true;
 								
 								m_cUtility.WriteFile("Removing " + DISTRIBUTOR_NAME + " distribution database on Global Database server.");
 								RemoveDistributor();
-								inc = false;
+								bExists = false;
 								
 								m_cUtility.WriteFile("Successfully Removed " + DISTRIBUTOR_NAME + " distribution database on Global Database server.");
 							}
@@ -418,9 +418,9 @@ namespace IxreRix
 					}
 				}
 
-				// inc is false again once RemoveDistributor has returned, so the database is still
-				// recreated after an existing one has been removed.
-				if(!inc)
+				// bExists is false again once RemoveDistributor has returned, so the database is
+				// still recreated after an existing one has been removed.
+				if(!bExists)
 				{
 					SQLDMO.DistributionDatabase distributionDatabase = new SQLDMO.DistributionDatabaseClass();
 					distributionDatabase.Name = DISTRIBUTOR_NAME;
@@ -481,7 +481,7 @@ namespace IxreRix
 		//Create Publisher - Global Edition Also
 		private void CreatePublisher()
 		{	
-			bool inc = false;
+			bool bExists = false;
 			bool bReturn = true;
 
 			//Connect to Server
@@ -505,7 +505,7 @@ namespace IxreRix
 				// Item throws when no publisher with that name exists. The catch block is the
 				// "create it" path, and the result is only needed to test for existence.
 				m_sqlServer.Replication.Distributor.DistributionPublishers.Item(m_cDatabase.InstanceName);
-				inc = true;
+				bExists = true;
 
 				m_cUtility.WriteFile("Publisher already exists; We will not attempt to create one.");		
 				m_threadAlert(this, new EventArgs());
@@ -516,7 +516,7 @@ namespace IxreRix
 			}
 
             //Creates the Publisher
-			if(!inc)
+			if(!bExists)
 			{
 				try
                 {
@@ -596,11 +596,11 @@ namespace IxreRix
 					return;
 				}
                 
-				XmlDataDocument dedDoc				= RetrieveXML(strDefaultPath);
+				XmlDataDocument xmlDataDocument				= RetrieveXML(strDefaultPath);
 
-				for(int i = 0; i < dedDoc.DataSet.Tables.Count; i++)
+				for(int i = 0; i < xmlDataDocument.DataSet.Tables.Count; i++)
 				{
-					DataRowCollection drCollection = dedDoc.DataSet.Tables[i].Rows;
+					DataRowCollection drCollection = xmlDataDocument.DataSet.Tables[i].Rows;
 									
 					foreach(DataRow dr in drCollection)
 					{
@@ -1063,11 +1063,11 @@ namespace IxreRix
 				SqlParameter profileName	= agentProfile.Parameters.Add("@profile_name", System.Data.SqlDbType.VarChar, 50);
 				profileName.Value			= AGENT_PROFILE;
 
-				SqlParameter SnapShot		= agentProfile.Parameters.Add("@agent_type", System.Data.SqlDbType.VarChar, 20);
-				SnapShot.Value				= "4";
+				SqlParameter agentType		= agentProfile.Parameters.Add("@agent_type", System.Data.SqlDbType.VarChar, 20);
+				agentType.Value				= "4";
 
-				SqlParameter Partial		= agentProfile.Parameters.Add("@profile_type", System.Data.SqlDbType.Int, 4);
-				Partial.Value				= 1;
+				SqlParameter profileType	= agentProfile.Parameters.Add("@profile_type", System.Data.SqlDbType.Int, 4);
+				profileType.Value			= 1;
 
 				SqlParameter description	= agentProfile.Parameters.Add("@description", System.Data.SqlDbType.VarChar, 100);
 				description.Value			= "Profile used by Secure Perfect to perform database replication.";
@@ -1957,11 +1957,11 @@ namespace IxreRix
 					return;
 				}
 				
-				XmlDataDocument dedDoc				= RetrieveXML(strDefaultPath);
+				XmlDataDocument xmlDataDocument				= RetrieveXML(strDefaultPath);
 
-				for(int i = 0; i < dedDoc.DataSet.Tables.Count; i++)
+				for(int i = 0; i < xmlDataDocument.DataSet.Tables.Count; i++)
 				{
-					DataRowCollection drCollection = dedDoc.DataSet.Tables[i].Rows;
+					DataRowCollection drCollection = xmlDataDocument.DataSet.Tables[i].Rows;
 									
 					foreach(DataRow dr in drCollection)
 					{
@@ -2246,10 +2246,10 @@ namespace IxreRix
 						return;
 					}
 
-					XmlDataDocument dedDoc				= RetrieveXML(strDefaultPath);
-					for(int i = 0; i < dedDoc.DataSet.Tables.Count; i++)
+					XmlDataDocument xmlDataDocument				= RetrieveXML(strDefaultPath);
+					for(int i = 0; i < xmlDataDocument.DataSet.Tables.Count; i++)
 					{
-						DataRowCollection drCollection = dedDoc.DataSet.Tables[i].Rows;
+						DataRowCollection drCollection = xmlDataDocument.DataSet.Tables[i].Rows;
 						
 						foreach(DataRow dr in drCollection)
 						{

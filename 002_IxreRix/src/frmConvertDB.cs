@@ -855,11 +855,11 @@ namespace IxreRix
 			// listed below.
 			m_cIntegrity.AutoCorrect = true;
 			//Need to fill the ArrayList
-			ArrayList l = new ArrayList();
-			l.Add("SecurePerfect");
-			l.Add("SecurePerfectArchive");
-			l.Add("SecurePerfectHistory");
-			m_cIntegrity.CheckDatabase = l;
+			ArrayList arrDatabase = new ArrayList();
+			arrDatabase.Add("SecurePerfect");
+			arrDatabase.Add("SecurePerfectArchive");
+			arrDatabase.Add("SecurePerfectHistory");
+			m_cIntegrity.CheckDatabase = arrDatabase;
 			m_cIntegrity.SetConnectionInfo(m_cDatabase.InstanceName, m_cDatabase.UserName, m_cDatabase.Password);
 			m_cIntegrity.SetLogFileInfo();
 			m_cIntegrity.CheckDatabaseIntegrity();

@@ -377,7 +377,7 @@ namespace IxreRix
 				return;
 			}
 
-			int numberOfExtended = 0;
+			int iTotalRows = 0;
 			// This counts the steps the conversion loop below will take. For example, if the
 			// current version is at index 2 and the required version is at index 4, items 3 and 4
 			// are counted. The current version itself is never rerun.
@@ -388,11 +388,11 @@ namespace IxreRix
 				// counted, the same way the conversion loop does.
 				m_cDatabase.ScriptPath	= m_RegKey.Read(m_cConvertDatabase.Database.GetRegistryVersionPath(m_cConvertDatabase.Database.Item(i + 1)));
 
-				numberOfExtended = numberOfExtended + m_cConvertDatabase.CountRows(strScriptFileName, m_cConvertDatabase.Database.Item(i + 1));
+				iTotalRows = iTotalRows + m_cConvertDatabase.CountRows(strScriptFileName, m_cConvertDatabase.Database.Item(i + 1));
 			}
 
 			// The extra tick is for CreateExtended, which runs once on every conversion.
-			m_cConvertDatabase.Progress.Maximum	= numberOfExtended+1; //To upgrade the extended dll's we are executing dropandcreate always.
+			m_cConvertDatabase.Progress.Maximum	= iTotalRows+1; //To upgrade the extended dll's we are executing dropandcreate always.
 
 			lblProcessing.Visible				= true;
 			

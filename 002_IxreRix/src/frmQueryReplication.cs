@@ -59,7 +59,7 @@ namespace IxreRix
 			setHeaderText("Secure Perfect Database", "Select the database installation option from the list below.");
 			rdoReplicationServer.Select();
 			// The server field starts disabled to match the Global Database Server default.
-			DisableServerName(false);
+			EnableServerName(false);
 
 			// Check to see if we're already installed as a GE server
 			try
@@ -237,10 +237,7 @@ namespace IxreRix
 		}
 		#endregion
 
-		/// <summary>
-		/// The argument is the enabled state: true enables both the text box and the browse button.
-		/// </summary>
-		private void DisableServerName(bool bEnable)
+		private void EnableServerName(bool bEnable)
 		{
 			txtServerName.Enabled = bEnable;
 			btnListSqlServers.Enabled = bEnable;
@@ -249,14 +246,14 @@ namespace IxreRix
 		private void rdoReplicationClient_CheckedChanged(object sender, System.EventArgs e)
 		{
 			m_cDatabase.ReplicationOption = clsDatabase.replication.CLIENT;
-			DisableServerName(true);
+			EnableServerName(true);
 			
 		}
 
 		private void rdoReplicationServer_CheckedChanged(object sender, System.EventArgs e)
 		{
 			m_cDatabase.ReplicationOption = clsDatabase.replication.SERVER;
-			DisableServerName(false);
+			EnableServerName(false);
 		}
 
 		private void btnListSqlServers_Click(object sender, System.EventArgs e)
