@@ -50,7 +50,7 @@ regkey() {
 xmlesc() { printf '%s' "$1" | sed -e 's/&/\&amp;/g' -e 's/</\&lt;/g' -e 's/>/\&gt;/g' -e 's/"/\&quot;/g'; }
 
 mkdir -p "$SP_STATE_DIR/data" "$SP_STATE_DIR/logs" "$SP_STATE_DIR/video" "$SP_STATE_DIR/cdwriter"
-SCRIPTS="$ROOT/002_IxreRix/Database"
+SCRIPTS="$ROOT/IxreRix/Database"
 PRODUCT='SOFTWARE\GE Lorreria\Secure Perfect'
 
 regkey "$PRODUCT\\Database\\ComputersName" 1 "$SP_SQL_HOST\\SPSQL" ${SP_GLOBAL_SQL_HOST:+GlobalDatabaseServer "$SP_GLOBAL_SQL_HOST\\SPSQL"}

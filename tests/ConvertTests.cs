@@ -151,7 +151,7 @@ namespace Tests
 			string database = Path.Combine(StandIn.StateDir, "missing-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(database, "Scripts30"));
 			Directory.CreateDirectory(Path.Combine(database, "Resources"));
-			File.Copy(Path.Combine(StandIn.Root, "002_IxreRix", "Database", "Resources", "ConvertDB.xml"), Path.Combine(database, "Resources", "ConvertDB.xml"));
+			File.Copy(Path.Combine(StandIn.Root, "IxreRix", "Database", "Resources", "ConvertDB.xml"), Path.Combine(database, "Resources", "ConvertDB.xml"));
 			string saved = new clsRegistry { SubKey = clsDatabase.REGISTRY_KEY_CONFIG_PATHS }.Read("Script Path");
 			StandIn.Setting("Configuration\\Paths", "Script Path", Path.Combine(database, "Scripts30"));
 			try

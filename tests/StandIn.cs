@@ -106,7 +106,7 @@ namespace Tests
 			create.Processing = new System.Windows.Forms.Label();
 			Assert.Equal(IxreRix.clsBase.return_status.SUCCESS, create.DeleteDatabase(true));
 			Assert.True(create.CreateDatabase());
-			Assert.True(create.CallDatabaseScript(Path.Combine(Root, "002_IxreRix", "Database", "Resources", "CreateDB.xml"), strVersion));
+			Assert.True(create.CallDatabaseScript(Path.Combine(Root, "IxreRix", "Database", "Resources", "CreateDB.xml"), strVersion));
 			create.EncryptDefaultPassword();
 		}
 
