@@ -232,7 +232,7 @@ namespace DatabaseIntegrity
 				foreach (SQLDMO._Column2 column in columns)
 				{
 						writer.WriteStartElement("column");
-						writer.WriteAttributeString("Name", column.Name);
+						writer.WriteAttributeString("Name", column.Name.ToString());
 						// Written as a constant on every column, not read from the database.
 						writer.WriteAttributeString("ColumnRequired","true");
 						writer.WriteElementString("AllowNulls", column.AllowNulls.ToString().ToLower());
@@ -247,7 +247,7 @@ namespace DatabaseIntegrity
 						// text, exactly like columns without a default, so they never differ
 						// between snapshots.
 						if (column.DRIDefault.Name != null &&
-							!(column.DRIDefault.Name.EndsWith("RegionId")))
+							!(column.DRIDefault.Name.ToString().EndsWith("RegionId")))
 						{
 							writer.WriteAttributeString("Name",column.DRIDefault.Name);
 							writer.WriteElementString("Text",column.DRIDefault.Text);
@@ -462,7 +462,7 @@ namespace DatabaseIntegrity
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine("Error obtaining SQL Server version. " + ex.Message);
+				Console.WriteLine("Error obtaining SQL Server version. " + ex.Message.ToString());
 			}
 			finally
 			{

@@ -1057,7 +1057,7 @@ namespace IxreRix
 					}
 					catch(Exception e)
 					{
-						m_cUtility.WriteFile("File: " + newProcess.StartInfo.FileName + "Error: " + e.Message);
+						m_cUtility.WriteFile("File: " + newProcess.StartInfo.FileName.ToString() + "Error: " + e.Message);
 						return false;
 					}			
 					return true;

@@ -2899,7 +2899,7 @@ namespace IxreRix
 						{
 							if(index.Name != null)
 							{
-								string indexName = index.Name;
+								string indexName = index.Name.ToString();
 								// Only indexes whose names begin with "index_" are removed. Other
 								// indexes are kept, and a failure on one index does not stop the
 								// rest.

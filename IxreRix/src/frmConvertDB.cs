@@ -889,7 +889,7 @@ namespace IxreRix
 			catch (Exception ex)
 			{
 				// A failure to open the report is only logged, and the operator sees no message.
-				m_cUtility.WriteFile("Unable to open " + m_cIntegrity.LogFileName + "!! " + ex.Message);
+				m_cUtility.WriteFile("Unable to open " + m_cIntegrity.LogFileName + "!! " + ex.Message.ToString());
 			}
 		}
 

@@ -149,8 +149,8 @@ namespace IxreRix
 			}
 			catch(SqlException cError)
 			{
-				m_cUtility.WriteFile("ERROR: BeginCreate() " + cError.Message);
-				WriteEventLog("Error: Database create failed! " + cError.Message, EventLogEntryType.Error);
+				m_cUtility.WriteFile("ERROR: BeginCreate() " + cError.Message.ToString());
+				WriteEventLog("Error: Database create failed! " + cError.Message.ToString(), EventLogEntryType.Error);
 				return;
 			}
 			finally

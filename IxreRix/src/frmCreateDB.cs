@@ -507,8 +507,8 @@ namespace IxreRix
 			// in the database object until it is re-entered.
 			m_cDatabase.UserName = txtServerUsername.Text;
 			m_cDatabase.RemoteUserName = txtRemoteUsername.Text;
-			m_cDatabase.Password = txtPassword.Text;
-			m_cDatabase.RemotePassword = txtRemotePassword.Text;
+			m_cDatabase.Password = txtPassword.Text.ToString();
+			m_cDatabase.RemotePassword = txtRemotePassword.Text.ToString();
 			
 			// The local login is always checked first; the global server is checked only for
 			// replication clients, and only after the local check passes, because || stops at the
@@ -580,11 +580,11 @@ namespace IxreRix
 				catch(SqlException e)
 				{
 					MessageBox.Show(this, "Error connecting to database. " +
-						e.Message,
+						e.Message.ToString(),
 						"Connection Error",MessageBoxButtons.OK,
 						MessageBoxIcon.Error);
 					m_cUtility.WriteFile("Error: BeginCreate() " + 
-						e.Message);
+						e.Message.ToString());
 					PasswordTxtBox.Text = "";
 					PasswordTxtBox.Focus();
 					bReturn = false;
@@ -719,7 +719,7 @@ namespace IxreRix
 				for(int i=1;i<CommandLineArray.Length;i++) //Start at 1 because 0 is 
 															//the application name.
 				{
-					switch(CommandLineArray[i].ToUpper())
+					switch(CommandLineArray[i].ToString().ToUpper())
 					{
 						case "-U":
 								m_cDatabase.UserName = CommandLineArray[i+1].Trim();

@@ -36,7 +36,7 @@ namespace IxreRix
 			m_alPath = new ArrayList();
 			//  store the directory initial path passed for when
 			// the parent node will be created
-			m_strInitialPath = path.FullName;
+			m_strInitialPath = path.FullName.ToString();
 
 			if (AddDirectories() == true)
             {
@@ -134,7 +134,7 @@ namespace IxreRix
 				blSuccess = false;
 			}
 			catch (Exception e) { 
-				MessageBox.Show(this , "Error, path not found. " + e.Message, "Path Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(this , "Error, path not found. " + e.Message.ToString(), "Path Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				blSuccess = false;
 			}
 			return blSuccess;
@@ -358,7 +358,7 @@ namespace IxreRix
 		private void treeSelect_click(object sender, System.Windows.Forms.TreeViewEventArgs e)
 		{
 			DirectoryInfo di = new DirectoryInfo(NodePath(e.Node.TreeView.SelectedNode));
-			txtSelectedDirectory.Text = di.FullName;
+			txtSelectedDirectory.Text = di.FullName.ToString();
 			m_strDirectory = txtSelectedDirectory.Text;
 		}
 

@@ -806,7 +806,7 @@ namespace IxreRix
             }
             catch(Exception ex)
             {
-                m_cUtility.WriteFile("Unable to open " + m_cIntegrity.LogFileName + "!! " + ex.Message);
+                m_cUtility.WriteFile("Unable to open " + m_cIntegrity.LogFileName + "!! " + ex.Message.ToString());
             }
 
         }

@@ -170,7 +170,7 @@ namespace IxreRix
 					// Stops at the first -R that has a value after it.
 					for ( int iLoop = 1; (iLoop < args.Length) && (bFound == false); iLoop++)
 					{
-						switch ( args[iLoop].ToUpper() )
+						switch ( args[iLoop].ToString().ToUpper() )
 						{
 							case "-R":
 								try
