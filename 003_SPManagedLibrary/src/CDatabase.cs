@@ -86,8 +86,8 @@ namespace SPManagedLibrary
                 	// and InstanceName keep what was read.
                 	try
                 	{
-                		HELPERSLib.Encoder2 e=new HELPERSLib.Encoder2();
-                		Password = e.DecodeString(strDefaultUserPassword);
+                		HELPERSLib.Encoder2 encoder=new HELPERSLib.Encoder2();
+                		Password = encoder.DecodeString(strDefaultUserPassword);
                 	}
                 	catch(Exception e)
                 	{

@@ -919,7 +919,7 @@ namespace SPManagedLibrary
 
 		/*
 		 * Function: CheckIgnore
-		 * Abstract: Used to check the m_dtaIgnoreUnique data table for
+		 * Abstract: Used to check the m_dtIgnoreUnique data table for
 		 * already ignored, but unique Id values to avoid over per cessing
 		 * on a single data row with duplicate Id values.
 		 */

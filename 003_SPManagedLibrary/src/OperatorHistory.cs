@@ -100,19 +100,19 @@ namespace SPManagedLibrary
                 m_iOperatorID = value;
 
                 //Get operator data
-                SqlConnection m_cConnection = new SqlConnection(m_cDatabase.ConnectString);
-                SqlCommand m_cCommand = m_cConnection.CreateCommand();
+                SqlConnection connection = new SqlConnection(m_cDatabase.ConnectString);
+                SqlCommand command = connection.CreateCommand();
 
                 // Zero stands for the system itself: no operator row is read, and the login and
                 // site come from facility 1 instead.
                 if (m_iOperatorID != 0)
                 {
-                    m_cCommand.CommandText = "Select OperatorTable.FacilityId, FacilityTable.Description, OperatorTable.Login from OperatorTable join FacilityTable on OperatorTable.FacilityId = FacilityTable.Id where OperatorTable.id= @OperatorId";
-                    m_cCommand.Parameters.AddWithValue("@OperatorId", m_iOperatorID);
+                    command.CommandText = "Select OperatorTable.FacilityId, FacilityTable.Description, OperatorTable.Login from OperatorTable join FacilityTable on OperatorTable.FacilityId = FacilityTable.Id where OperatorTable.id= @OperatorId";
+                    command.Parameters.AddWithValue("@OperatorId", m_iOperatorID);
                 }
                 else
                 {
-                    m_cCommand.CommandText = "Select FacilityTable.Description from FacilityTable where FacilityTable.id= 1";
+                    command.CommandText = "Select FacilityTable.Description from FacilityTable where FacilityTable.id= 1";
                 }
 
                 SqlDataReader reader = null;
@@ -120,11 +120,11 @@ namespace SPManagedLibrary
                 try
                 {
 
-                    m_cConnection.Open();
+                    connection.Open();
 
                     try
                     {
-                        reader = m_cCommand.ExecuteReader();
+                        reader = command.ExecuteReader();
 
                         // With several rows the last one wins; with none, facility and login keep
                         // their earlier values.
@@ -164,7 +164,7 @@ namespace SPManagedLibrary
                         SPDiagUser.PrintDiag(m_pSPDiagUser, e.ToString(), DiagType.diagError);
                     }
 
-                    m_cConnection.Close();
+                    connection.Close();
                 }
                 catch (SqlException e2)
                 {
@@ -182,9 +182,9 @@ namespace SPManagedLibrary
                     {
                         reader.Close();
                     }
-                    if (m_cConnection != null)
+                    if (connection != null)
                     {
-                        m_cConnection.Close();
+                        connection.Close();
                     }
                 }
 
@@ -285,16 +285,16 @@ namespace SPManagedLibrary
                 SPHISTORYLib.OperatorHistory opHist = new SPHISTORYLib.OperatorHistoryClass();
                 if (opHist != null)
                 {
-                    ((SPHISTORYLib.IOperatorHistory)opHist).Login = Login;
-                    ((SPHISTORYLib.IOperatorHistory)opHist).Type = (short)Type;
-                    ((SPHISTORYLib.IOperatorHistory)opHist).Form = Form;
-                    ((SPHISTORYLib.IOperatorHistory)opHist).Field = Field;
-                    ((SPHISTORYLib.IOperatorHistory)opHist).Object = Object;
-                    ((SPHISTORYLib.IOperatorHistory)opHist).Value = Value;
-                    ((SPHISTORYLib.IOperatorHistory)opHist).Purpose = Purpose;
-                    ((SPHISTORYLib.IOperatorHistory)opHist).HappenedDate = DateTime.Now;
-                    ((SPHISTORYLib.IOperatorHistory)opHist).FacilityID = FacilityID;
-                    ((SPHISTORYLib.IOperatorHistory)opHist).AddOperatorHistoryMsg();
+                    opHist.Login = Login;
+                    opHist.Type = Type;
+                    opHist.Form = Form;
+                    opHist.Field = Field;
+                    opHist.Object = Object;
+                    opHist.Value = Value;
+                    opHist.Purpose = Purpose;
+                    opHist.HappenedDate = DateTime.Now;
+                    opHist.FacilityID = FacilityID;
+                    opHist.AddOperatorHistoryMsg();
                 }
             }
             catch (SystemException e)

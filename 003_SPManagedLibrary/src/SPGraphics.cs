@@ -18,7 +18,7 @@ namespace SPManagedLibrary
 	        }
 		
 		public bool SaveBitmapAsJpeg( String strInFile,
-		                              nint bitmap,
+		                              IntPtr bitmap,
 		                              int xSrc,
 		                              int ySrc)
 		{
@@ -50,11 +50,9 @@ namespace SPManagedLibrary
 					}
 					catch (System.Exception e)
 					{
-						String strDiagMsg  = "";
-						strDiagMsg = e.Message;
 
 					SPDiagUser.PrintDiag(diagUser, "Failed saving bitmap as jpg", DiagType.sphelper_ERROR);
-					SPDiagUser.PrintDiag(diagUser, strDiagMsg, DiagType.sphelper_ERROR);
+					SPDiagUser.PrintDiag(diagUser, e.Message, DiagType.sphelper_ERROR);
 					bReturn = false;
 					}
 				}

@@ -117,9 +117,9 @@ namespace SPManagedLibrary
 		public event RecordMessageEvent	MessageAlert
 		{
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add { h += value; }
+			add { m_messageAlert += value; }
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove { h -= value; }
+			remove { m_messageAlert -= value; }
 		}
 		private SPDiagUser	m_pSPDiagUser = new SPDiagUser();
 		bool m_bIsNetworkPath = false;
@@ -162,7 +162,7 @@ namespace SPManagedLibrary
 		BinaryReader reader;
 		BinaryWriter writer;
 		private int m_SPOperatorID;
-		private RecordMessageEvent h;
+		private RecordMessageEvent m_messageAlert;
 
 		// Files needed to run WaveReader
 		string[] WAVEREADER_REQUIRED_FILES =
@@ -263,7 +263,7 @@ namespace SPManagedLibrary
 			//This program receives messages from a worker thread.
 			//In a multi-threaded environment, there are always delegate
 			//functions as referenced in this code:
-			h += new RecordMessageEvent(OnEventNotify);
+			m_messageAlert += new RecordMessageEvent(OnEventNotify);
 
 			// Add, Remove and Record stay disabled until the Verify methods enable them for a
 			// selection.
@@ -726,18 +726,18 @@ namespace SPManagedLibrary
 			int nTotalRead;
 			int nResult;
 			int resume_handle = 0;
-			IntPtr servers1 = IntPtr.Zero;
+			IntPtr ptrBuffer = IntPtr.Zero;
 			try
 			{
 				// Level 2 also returns paths and permissions and needs administrative rights. On
 				// access denied the call is retried at level 1, which gives names only. A maximum
 				// length of -1 asks for every entry in one buffer, so the resume handle is not
 				// reused.
-				nResult = NetShareEnum( strServerName, nLevel, out servers1, -1, out nEntriesRead, out nTotalRead, ref resume_handle );
+				nResult = NetShareEnum( strServerName, nLevel, out ptrBuffer, -1, out nEntriesRead, out nTotalRead, ref resume_handle );
 				if (ERROR_ACCESS_DENIED == nResult)
 				{
 					nLevel = 1;
-					nResult = NetShareEnum( strServerName, nLevel, out servers1, -1, out nEntriesRead, out nTotalRead, ref resume_handle );
+					nResult = NetShareEnum( strServerName, nLevel, out ptrBuffer, -1, out nEntriesRead, out nTotalRead, ref resume_handle );
 				}
 				if (nResult == NO_ERROR && nEntriesRead > 0)
 				{
@@ -745,7 +745,7 @@ namespace SPManagedLibrary
 					Type type = (2 == nLevel ) ? typeof(SHARE_INFO_2) : typeof(SHARE_INFO_1);
 					int structSize = Marshal.SizeOf(type);
 					int iter = 0;
-					int pointer = servers1.ToInt32();
+					int pointer = ptrBuffer.ToInt32();
 					// The entries lie back to back in the buffer, so each step moves by the
 					// marshalled struct size.
 					while (iter < nEntriesRead)
@@ -781,9 +781,9 @@ namespace SPManagedLibrary
 			{
 				// The buffer belongs to the network API and is released here even when marshalling
 				// throws.
-				if (IntPtr.Zero != servers1)
+				if (IntPtr.Zero != ptrBuffer)
 				{
-					NetApiBufferFree(servers1);
+					NetApiBufferFree(ptrBuffer);
 				}
 			}
 		}
@@ -1453,28 +1453,28 @@ namespace SPManagedLibrary
 						writer = new BinaryWriter(fs);
 						writer.BaseStream.Seek(0, SeekOrigin.Begin);
 						
-						long m_lCurrent = 0;
+						long lCurrent = 0;
 							
 						for (int iLoop = 0; iLoop < lremainder; iLoop++)
 						{
 							// The percentage is taken before this pass writes. The 2,621,440-byte
 							// file therefore shows 0, 40 and 80, and the 100 is set after the
 							// loop.
-							int iPctCompleted = Convert.ToInt32( (double) m_lCurrent / (double) lFilesize * 100 ) ;
+							int iPctCompleted = Convert.ToInt32( (double) lCurrent / (double) lFilesize * 100 ) ;
 							
 							// A strict greater-than sends a tail of exactly 1 MB to the else
-							// branch. That branch does not advance m_lCurrent, which is safe only
+							// branch. That branch does not advance lCurrent, which is safe only
 							// because it is always the last pass by the rounded-up count.
-							if (lFilesize - m_lCurrent > lMulitpleOf)
+							if (lFilesize - lCurrent > lMulitpleOf)
 							{
 								writer.Write(reader.ReadBytes(Convert.ToInt32(lMulitpleOf)), 0, Convert.ToInt32(lMulitpleOf));
-								m_lCurrent += lMulitpleOf;
+								lCurrent += lMulitpleOf;
 							}
 							else
 							{
 								// The last pass reads exactly the remaining bytes, which always
 								// fit in an int because they are at most 1 MB.
-								int lfilereminder = Convert.ToInt32(lFilesize - m_lCurrent);
+								int lfilereminder = Convert.ToInt32(lFilesize - lCurrent);
 								writer.Write(reader.ReadBytes(lfilereminder), 0, lfilereminder);
 							}
 
@@ -1764,7 +1764,7 @@ namespace SPManagedLibrary
 				messageEvent.ErrorStatus = bError;
 				// Handlers run on the calling thread, which is the window's own: BurnFilesToCd
 				// runs there too.
-				h( this, messageEvent );
+				m_messageAlert( this, messageEvent );
 			}
 			catch(Exception ex)
 			{
